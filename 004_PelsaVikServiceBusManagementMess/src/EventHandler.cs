@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Azure.Messaging.ServiceBus;
 using Azure.Messaging.ServiceBus.Administration;
 using Newtonsoft.Json;
+using PelsaVik.Services.Common.Messaging;
 using Serilog;
 
 namespace PelsaVik.ServiceBus.Management.Messaging;
@@ -320,7 +321,7 @@ internal class EventHandler<TEvent> : IEventHandler
             Name = messageType.Name,
             Filter = new SqlRuleFilter($@"MessageType='{messageType.FullName}'")
         };
-        var initializationResponse = await _provider.Initialize(_tenantId, _topicPath, _subscriptionName, _description, customFilter);
+        var initializationResponse = await _provider.Initialize(_tenantId, _topicPath, _subscriptionName, _description, [customFilter]);
         return initializationResponse.Subscription;
     }
 

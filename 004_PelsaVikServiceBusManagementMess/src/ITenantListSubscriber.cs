@@ -11,10 +11,10 @@ public interface ITenantListSubscriber : ITenantIdListProvider
     /// Event to fire when the tenant list is updated to add tenant ids
     /// Also can fire immediately if we are coming on as a new process
     /// </summary>
-    event EventHandler<TenantAddedEventArgs>? TenantAdded;
+    event System.EventHandler<TenantAddedEventArgs>? TenantAdded;
     
     /// <summary>
     /// Event to fire when the tenant list is updated to remove tenant ids
     /// </summary>
-    event EventHandler<TenantRemovedEventArgs>? TenantRemoved;
+    event System.EventHandler<TenantRemovedEventArgs>? TenantRemoved;
 }

@@ -31,12 +31,12 @@ public static class ServiceBusPublisher
     {
         // A sender is created and disposed for every publish, so there is no long-lived sender to
         // manage.
-        await using var sender = clients.TopicClient.CreateSender(topicName);
+        await using var sender = clients.Client.CreateSender(topicName);
         // The caller's delegate runs after conversion, so it can change any property of the built
         // message.
         var message = MessagingExtensions.ToMessage(@event);
         configureMessage?.Invoke(message);
-        await sender.SendAsync(message);
+        await sender.SendMessageAsync(message);
     }
 
     private static async Task CreateQueueIfNotExist<T>(
@@ -47,7 +47,7 @@ public static class ServiceBusPublisher
     {
         ServiceBusAdministrationClient managementClient = clients.AdminClient;
         // Create or check if a queue exists
-        if (await managementClient.QueueExistsAsync(names!.StringValue) is not true)
+        if ((await managementClient.QueueExistsAsync(names!.StringValue)).Value is not true)
         {
             // Sessions are fixed when the queue is created. A later send with a different
             // requireSession does not change an existing queue. The short name is kept as user
@@ -80,9 +80,9 @@ public static class ServiceBusPublisher
 
         // The queue name from MessageName is used both to create the queue and as the send target,
         // so the two always match.
-        await using var sender = clients.ServiceBusClient.CreateSender(names.StringValue);
+        await using var sender = clients.Client.CreateSender(names.StringValue);
         var message = MessagingExtensions.ToMessage(command);
         configureMessage?.Invoke(message);
-        await sender.SendAsync(message);
+        await sender.SendMessageAsync(message);
     }
 }

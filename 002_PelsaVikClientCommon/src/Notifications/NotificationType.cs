@@ -1,12 +1,15 @@
 namespace PelsaVik.Client.Common.Notifications
 {
 	/// <summary>
-	/// The order fixes the underlying values from 0 to 2, so add new members at the end.
+	/// The order fixes the underlying values from 0, so add new members at the end.
 	/// </summary>
 	public enum NotificationType
 	{
 		Information,
 		Alert,
-		Error
+		Error,
+		Completed,
+		Warning,
+		StickyWarning
 	}
 }
