@@ -1,0 +1,125 @@
+// Stand-in for an Azure Service Bus namespace. One port on 127.0.0.1 takes both what the
+// Azure.Messaging.ServiceBus client sends there when its connection string says
+// UseDevelopmentEmulator=true: AMQP connections (they open with the bytes "AMQP") and the
+// administration REST calls (plain HTTP), told apart by the first byte. AMQP connections are
+// passed on to the AMQP listener on a second, internal port.
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Microsoft.Azure.Amqp;
+using Microsoft.Azure.Amqp.Sasl;
+using Microsoft.Azure.Amqp.Transport;
+
+namespace ServiceBusNamespace
+{
+    public sealed class ServiceBusNamespaceHost : IDisposable
+    {
+        private readonly TcpListener _listener;
+        private readonly AmqpTransportListener _amqp;
+        private readonly int _amqpPort;
+        private readonly AdministrationApi _administration;
+
+        private ServiceBusNamespaceHost(int port)
+        {
+            Broker = new Broker();
+            _administration = new AdministrationApi(Broker);
+            var settings = new AmqpSettings { RuntimeProvider = Broker };
+            var sasl = new SaslTransportProvider();
+            sasl.Versions.Add(new AmqpVersion(1, 0, 0));
+            sasl.AddHandler(new SaslAnonymousHandler("MSSBCBS"));
+            sasl.AddHandler(new SaslAnonymousHandler());
+            settings.TransportProviders.Add(sasl);
+            var amqp = new AmqpTransportProvider();
+            amqp.Versions.Add(new AmqpVersion(1, 0, 0));
+            settings.TransportProviders.Add(amqp);
+            Broker.Settings = settings;
+            _amqpPort = FreePort();
+            var tcp = new TcpTransportSettings { Host = IPAddress.Loopback.ToString(), Port = _amqpPort };
+            _amqp = new AmqpTransportListener(new[] { tcp.CreateListener() }, settings);
+            _amqp.Listen(Broker.OnAcceptTransport);
+
+            _listener = new TcpListener(IPAddress.Loopback, port);
+            _listener.Start();
+            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            _ = AcceptAsync();
+        }
+
+        public Broker Broker { get; }
+
+        public int Port { get; }
+
+        public string ConnectionString =>
+            $"Endpoint=sb://127.0.0.1:{Port};SharedAccessKeyName=RootManageSharedAccessKey;SharedAccessKey=c3RhbmQtaW4=;UseDevelopmentEmulator=true";
+
+        public static ServiceBusNamespaceHost Start(int port = 0) => new(port);
+
+        private async Task AcceptAsync()
+        {
+            while (true)
+            {
+                Socket socket;
+                try
+                {
+                    socket = await _listener.AcceptSocketAsync();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+
+                _ = Task.Run(() => DispatchAsync(socket));
+            }
+        }
+
+        private async Task DispatchAsync(Socket socket)
+        {
+            try
+            {
+                var first = new byte[1];
+                if (await socket.ReceiveAsync(first, SocketFlags.Peek) == 0)
+                {
+                    socket.Dispose();
+                }
+                else if (first[0] == (byte)'A')
+                {
+                    await PipeAsync(socket);
+                }
+                else
+                {
+                    await _administration.ServeAsync(new NetworkStream(socket, true));
+                }
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine($"Service Bus stand-in: connection failed: {e.Message}");
+                socket.Dispose();
+            }
+        }
+
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        private async Task PipeAsync(Socket socket)
+        {
+            using var client = new NetworkStream(socket, true);
+            using var inner = new TcpClient();
+            await inner.ConnectAsync(IPAddress.Loopback, _amqpPort);
+            var server = inner.GetStream();
+            await Task.WhenAny(client.CopyToAsync(server), server.CopyToAsync(client));
+        }
+
+        public void Dispose()
+        {
+            _listener.Stop();
+            _amqp.Close();
+            Broker.CloseConnections();
+        }
+    }
+}
