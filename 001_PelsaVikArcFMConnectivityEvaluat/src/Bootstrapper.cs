@@ -395,7 +395,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator
 					IoC.Get<INotificationService>()?.AddMessage(new InfoNotificationViewModel(
 						Properties.Resources.ErrorCheckingForAppUpdate,
 						NotificationType.Error),
-					checkForPreexisting: true);
+					showToast: true);
 				}
 
 				timer.Properties.Add("UpdateFound", appUpdate.UpdateHasBeenApplied.ToString());

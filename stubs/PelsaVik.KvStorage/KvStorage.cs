@@ -89,9 +89,9 @@ namespace PelsaVik.KvStorage.SDK.Operations
 
 namespace PelsaVik.KvStorage.SDK
 {
-    public class KvStorageClient
+    public class KvStorageClient : ServiceClientBase
     {
-        public KvStorageClient(Config config)
+        public KvStorageClient(Config config) : base(config)
         {
             var folder = LocalServiceStore.FolderFor(config.BaseUrl);
             Kv = new KvOperations(folder);

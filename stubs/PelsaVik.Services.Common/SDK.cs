@@ -2,6 +2,7 @@
 // available). The maker's services can't be reached, so their replacements keep their data in a
 // local folder that each service address names (see LocalServiceStore).
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -14,6 +15,32 @@ namespace PelsaVik.Services.Common.SDK
     public class Config
     {
         public string BaseUrl { get; set; }
+    }
+
+    /// <summary>
+    /// Base of the service clients: their address and how they authenticate. The local
+    /// replacements send no requests, so the HTTP handlers and the authenticator are only kept.
+    /// </summary>
+    public abstract class ServiceClientBase
+    {
+        private static readonly List<Func<DelegatingHandler>> DefaultPreHandlers = new();
+
+        protected ServiceClientBase(Config config, HttpMessageHandler innerHandler = null)
+        {
+            Config = config;
+        }
+
+        public Config Config { get; }
+
+        /// <summary>Null when the client calls anonymously.</summary>
+        public IAuthenticator Authenticator { get; private set; }
+
+        /// <summary>Every client created afterwards gets a handler from the factory.</summary>
+        public static void AddDefaultPreHandler(Func<DelegatingHandler> factory) => DefaultPreHandlers.Add(factory);
+
+        public void UseAuthenticator(IAuthenticator authenticator) => Authenticator = authenticator;
+
+        public void UseAnonymous() => Authenticator = null;
     }
 
     /// <summary>The HTTP handler is taken for the maker's signature; the local replacements send no requests.</summary>
@@ -73,6 +100,13 @@ namespace PelsaVik.Services.Common.SDK.Extensions
 {
     public static class ServiceResourceExtensions
     {
+        /// <summary>Puts the handler in front of the inner one.</summary>
+        public static HttpMessageHandler DecorateWith(this HttpMessageHandler inner, DelegatingHandler outer)
+        {
+            outer.InnerHandler = inner;
+            return outer;
+        }
+
         public static Config CreateDefaultConfig(this TenantServiceResource serviceResource)
         {
             return new Config { BaseUrl = serviceResource.Url.ToString() };

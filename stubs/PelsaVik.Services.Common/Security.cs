@@ -2,6 +2,7 @@
 // (not available).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using PelsaVik.Services.Common.ResourceObjects;
 using PelsaVik.Services.Common.Security;
@@ -47,8 +48,32 @@ namespace PelsaVik.Services.Common.Security
     }
 }
 
+namespace PelsaVik.Services.Common
+{
+    /// <summary>Reads the tenant and the roles that a token's claims carry.</summary>
+    public static class ClaimsExtensions
+    {
+        public const string TenantIdClaim = "tenant_id";
+        public const string RoleClaim = "role";
+
+        public static string GetTenantId(this IEnumerable<System.Security.Claims.Claim> claims) =>
+            claims.FirstOrDefault(c => c.Type == TenantIdClaim)?.Value;
+
+        public static string[] GetRoleNames(this IEnumerable<System.Security.Claims.Claim> claims) =>
+            claims.Where(c => c.Type == RoleClaim || c.Type == System.Security.Claims.ClaimTypes.Role).Select(c => c.Value).ToArray();
+    }
+}
+
 namespace PelsaVik.Services.Common.Extensions
 {
+    public static class ServiceResourceNames
+    {
+        public static class Web
+        {
+            public const string Access = "Access";
+        }
+    }
+
     public static class TenantInfoExtensions
     {
         public static TenantServiceResource RequiredServiceResource(this ITenantInfo tenantInfo, string name)

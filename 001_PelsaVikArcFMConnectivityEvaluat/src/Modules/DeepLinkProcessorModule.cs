@@ -45,7 +45,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Modules
             : base(deepLinkProvider, eventAggregator)
         {
             // Subscribe to notifications so we know when the SolutionCenter has been activated
-            _ = eventAggregator.SubscribeOnPublishedThread(this);
+            eventAggregator.SubscribeOnPublishedThread(this);
             _appUpdate = appUpdate;
             _notificationService = notificationService;
             _eventAggregator = eventAggregator;

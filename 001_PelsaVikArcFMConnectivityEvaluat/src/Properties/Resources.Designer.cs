@@ -1382,5 +1382,41 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Properties {
 				return ResourceManager.GetString("WorkflowRunner_Instructions", resourceCulture);
 			}
 		}
+
+        /// <summary>Looks up a localized string similar to Editor logo</summary>
+        public static string EditorAppLogoPath
+		{
+			get
+			{
+				return ResourceManager.GetString("EditorAppLogoPath", resourceCulture);
+			}
+		}
+
+        /// <summary>Looks up a localized string similar to Markup logo</summary>
+        public static string MarkupAppLogoPath
+		{
+			get
+			{
+				return ResourceManager.GetString("MarkupAppLogoPath", resourceCulture);
+			}
+		}
+
+        /// <summary>Looks up a localized string similar to Mobile logo</summary>
+        public static string MobileAppLogoPath
+		{
+			get
+			{
+				return ResourceManager.GetString("MobileAppLogoPath", resourceCulture);
+			}
+		}
+
+        /// <summary>Looks up a localized string similar to Solution Center logo</summary>
+        public static string SolutionCenterAppLogoPath
+		{
+			get
+			{
+				return ResourceManager.GetString("SolutionCenterAppLogoPath", resourceCulture);
+			}
+		}
     }
 }

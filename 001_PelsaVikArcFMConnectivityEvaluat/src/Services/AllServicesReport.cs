@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
 using PelsaVik.ArcFMConnectivityEvaluator.Models;
 using PelsaVik.Client.Auth.Contracts;
-using Paragraph = MigraDoc.DocumentObjectModel.Paragraph;
+using Paragraph = MigraDocCore.DocumentObjectModel.Paragraph;
 using Resources = PelsaVik.ArcFMConnectivityEvaluator.Properties.Resources;
 
 namespace PelsaVik.ArcFMConnectivityEvaluator.Services
@@ -106,7 +106,8 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services
             // only.
             _section.PageSetup.DifferentFirstPageHeaderFooter = true;
 
-            var image = _section.Headers.FirstPage.AddImage(@"Resources//se_green.png");
+            MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource.ImageSourceImpl ??= new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
+            var image = _section.Headers.FirstPage.AddImage(MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource.FromFile(@"Resources//se_green.png"));
             image.Height = "0.75in";
             image.LockAspectRatio = true;
             image.RelativeVertical = RelativeVertical.Line;

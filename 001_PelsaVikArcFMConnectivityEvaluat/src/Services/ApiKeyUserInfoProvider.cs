@@ -14,6 +14,7 @@ using PelsaVik.Services.Common.SDK;
 using PelsaVik.Services.Tenancy.Contracts;
 using PelsaVik.Services.Tenancy.SDK;
 using PelsaVik.Services.Tenancy.SDK.Authentication;
+using Serilog;
 
 namespace PelsaVik.ArcFMConnectivityEvaluator.Services;
 

@@ -1,6 +1,6 @@
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
 using PelsaVik.ArcFMConnectivityEvaluator.Converters;
 using PelsaVik.ArcFMConnectivityEvaluator.Properties;
 using PelsaVik.Client.Auth.Contracts;
@@ -131,7 +131,8 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services
             // pages use the primary header, which is left empty.
             section.PageSetup.DifferentFirstPageHeaderFooter = true;
 
-            var image = section.Headers.FirstPage.AddImage(@"Resources//se_green.png");
+            MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource.ImageSourceImpl ??= new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
+            var image = section.Headers.FirstPage.AddImage(MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource.FromFile(@"Resources//se_green.png"));
             image.Height = "0.75in";
             image.LockAspectRatio = true;
             image.RelativeVertical = RelativeVertical.Line;

@@ -59,7 +59,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
                 .Select(i => new AppViewModel(i)).ToList();
             this.Apps = new BindableCollection<AppViewModel>(apps);
 
-            ActivateAsync();
+            ((IActivate)this).ActivateAsync();
 
             // Initialize runs again on every tenant change, so without clearing, the evaluators
             // would pile up as duplicates.

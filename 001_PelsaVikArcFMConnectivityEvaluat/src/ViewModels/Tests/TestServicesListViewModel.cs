@@ -1,6 +1,6 @@
 using Caliburn.Micro;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.Rendering;
 using Serilog;
 using System;
 using System.Collections.Concurrent;

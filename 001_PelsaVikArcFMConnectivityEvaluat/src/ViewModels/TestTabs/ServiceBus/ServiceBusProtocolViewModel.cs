@@ -226,8 +226,8 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
             var tenancyServiceResource = (await _tenancyServiceClient.Tenants.GetPublicAsync(_userInfoProvider.User.TenantId)).ServiceResource("KvStorage");
             _authenticator = new PelsaVik.Client.Auth.UserAuthenticator(_userInfoProvider, tenancyServiceResource);
 
-            var clientProvider = new ServiceBusClientProvider(arcFmServices: new ArcFmServices(new ArcFmServicesConfig(_authenticator, _tenantInfoProvider)), 
-                configuration: new ServiceBusConfiguration{ TransportType = _protocol == ServiceBusTransportType.AmqpWebSockets ? ServiceBusTransportType.AmqpWebSockets : ServiceBusTransportType.AmqpTcp});
+            var clientProvider = new ServiceBusClientProvider(client: new ArcFmServices(new ArcFmServicesConfig(_authenticator, _tenantInfoProvider)), 
+                serviceBusConfig: new ServiceBusConfiguration{ TransportType = _protocol == ServiceBusTransportType.AmqpWebSockets ? ServiceBusTransportType.AmqpWebSockets : ServiceBusTransportType.AmqpTcp});
 
             _serviceBusListener =
                     new ServiceBusListener(_appName, clientProvider);
@@ -277,7 +277,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
                 new TestEvent($"Test message over {_protocol.ToString().ToUpper()}!")
                 {
                     WorkflowSessionId = Guid.NewGuid().ToString()
-                }, queueName: "JobServices");
+                }, topicName: "JobServices");
             // Shares _tcs with the cancel and success paths. Cancelling it ends this wait without
             // reporting a failure.
             var timeoutTask = Task.Delay(60000, _tcs.Token);

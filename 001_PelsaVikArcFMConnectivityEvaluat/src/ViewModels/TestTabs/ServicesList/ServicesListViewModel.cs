@@ -11,7 +11,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Data;
-using MigraDoc.Rendering;
+using MigraDocCore.Rendering;
 using Newtonsoft.Json.Linq;
 using Serilog;
 using PelsaVik.ArcFMConnectivityEvaluator.Contracts;
@@ -122,7 +122,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServicesList
         public Task AppSelected(IApplicationRequirements requirements)
         {
             // Exact type match, so a subclass of AllServices does not make this list visible.
-            IsVisible = requirements.GetType() == typeof(ApplicationRequirements.AllServices);
+            IsVisible = requirements.GetType() == typeof(Services.ApplicationRequirements.AllServices);
             return Task.CompletedTask;
         }
 

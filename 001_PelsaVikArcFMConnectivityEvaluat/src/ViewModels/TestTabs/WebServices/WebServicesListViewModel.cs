@@ -85,7 +85,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.WebServices
         public async Task AppSelected(IApplicationRequirements applicationRequirements)
         {
             // Exact type check, so a type derived from AllServices is not treated as all services.
-            var isRequirementsAll = applicationRequirements.GetType() == typeof(ApplicationRequirements.AllServices);
+            var isRequirementsAll = applicationRequirements.GetType() == typeof(Services.ApplicationRequirements.AllServices);
 
             if (isRequirementsAll)
             {

@@ -1,0 +1,10 @@
+namespace PelsaVik.ArcFMConnectivityEvaluator.Views.Header
+{
+    public partial class UpdatesIconView : System.Windows.Controls.UserControl
+    {
+        public UpdatesIconView()
+        {
+            InitializeComponent();
+        }
+    }
+}

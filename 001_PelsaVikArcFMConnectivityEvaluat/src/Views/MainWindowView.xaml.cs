@@ -1,0 +1,10 @@
+namespace PelsaVik.ArcFMConnectivityEvaluator.Views
+{
+    public partial class MainWindowView : System.Windows.Window
+    {
+        public MainWindowView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace PelsaVik.ArcFMConnectivityEvaluator.Views.Stages
+{
+    public partial class UpdateStageView : System.Windows.Controls.UserControl
+    {
+        public UpdateStageView()
+        {
+            InitializeComponent();
+        }
+    }
+}

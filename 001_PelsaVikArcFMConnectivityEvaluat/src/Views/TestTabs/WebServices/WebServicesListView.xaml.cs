@@ -1,0 +1,10 @@
+namespace PelsaVik.ArcFMConnectivityEvaluator.Views.TestTabs.WebServices
+{
+    public partial class WebServicesListView : System.Windows.Controls.UserControl
+    {
+        public WebServicesListView()
+        {
+            InitializeComponent();
+        }
+    }
+}

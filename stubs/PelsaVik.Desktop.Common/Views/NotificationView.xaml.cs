@@ -1,0 +1,10 @@
+namespace PelsaVik.Desktop.Common.Views
+{
+    public partial class NotificationView : System.Windows.Controls.UserControl
+    {
+        public NotificationView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace PelsaVik.Desktop.Common.Views
+{
+    public partial class TextHeaderView : System.Windows.Controls.UserControl
+    {
+        public TextHeaderView()
+        {
+            InitializeComponent();
+        }
+    }
+}

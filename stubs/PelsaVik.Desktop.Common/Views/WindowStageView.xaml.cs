@@ -1,0 +1,10 @@
+namespace PelsaVik.WindowsPresentation.Controls
+{
+    public partial class WindowStageView : System.Windows.Controls.UserControl
+    {
+        public WindowStageView()
+        {
+            InitializeComponent();
+        }
+    }
+}
