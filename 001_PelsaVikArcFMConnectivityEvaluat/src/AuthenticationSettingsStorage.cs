@@ -68,10 +68,10 @@ internal class AuthenticationSettingsStorage : IAuthenticationSettingsStorage
     /// </summary>
     public async Task<string> GetTenancyServiceUri()
     {
-        var tenancyServiceUrl = await _standardCache.GetOrCreateObject(TenancyServiceUrlKey, () => "https://tenancy.example");
+        var tenancyServiceUrl = await _standardCache.GetOrCreateObject(TenancyServiceUrlKey, () => "https://tenancy.platform.example");
         // Covers a null stored through SetTenancyServiceUri, which GetOrCreateObject returns as
         // is.
-        return tenancyServiceUrl ?? "https://tenancy.example";
+        return tenancyServiceUrl ?? "https://tenancy.platform.example";
     }
 
     public async Task SetRefreshTokenAsync(string refreshToken)

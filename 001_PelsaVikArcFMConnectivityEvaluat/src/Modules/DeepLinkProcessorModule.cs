@@ -65,15 +65,15 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Modules
                 {
                     // Any stored URI other than the production one counts as dev, so a custom
                     // endpoint also reads as dev.
-                    var isDevTenancyApi = (await _authenticationSettingsStorage.GetTenancyServiceUri()) != "https://tenancy.solutions.example";
+                    var isDevTenancyApi = (await _authenticationSettingsStorage.GetTenancyServiceUri()) != "https://tenancy.platform.example";
 
                     // A restart is needed only when the requested endpoint differs from the stored
                     // one. Otherwise fall through and navigate in this process.
                     if (DeepLinkProvider.DeepLinkArgs.UseDevTenancyService != isDevTenancyApi)
                     {
                         await _authenticationSettingsStorage.SetTenancyServiceUri(DeepLinkProvider.DeepLinkArgs.UseDevTenancyService.Value
-                            ? "https://tenancy-dev.solutions.example"
-                            : "https://tenancy.solutions.example");
+                            ? "https://tenancy-dev.platform.example"
+                            : "https://tenancy.platform.example");
 
                         // Returns without navigating, and the remaining arguments are handed to
                         // the restart.

@@ -161,7 +161,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
                 }
                 _useDevTenancyService = value;
                 NotifyTask.Create(
-                    SaveTenancyServiceUrl(_useDevTenancyService ? "https://tenancy-dev.service.example" : "https://tenancy.service.example"));
+                    SaveTenancyServiceUrl(_useDevTenancyService ? "https://tenancy-dev.platform.example" : "https://tenancy.platform.example"));
 
                 LoginViewModel.ResetOrganizationName();
                 NotifyOfPropertyChange(() => UseDevTenancyService);
@@ -180,7 +180,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
                 // This writes the field, not the property, so reading the stored value does not
                 // trigger the setter's save and restart. Any URI other than production counts as
                 // dev.
-                _useDevTenancyService = await _authSettingsStorage.GetTenancyServiceUri() != "https://tenancy.service.example";
+                _useDevTenancyService = await _authSettingsStorage.GetTenancyServiceUri() != "https://tenancy.platform.example";
 
                 NotifyOfPropertyChange(() => UseDevTenancyService);
 
@@ -198,7 +198,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
             try
             {
                 var organizationName = LoginViewModel.OrganizationName;
-                var client = new TenancyServiceClient(new Config { BaseUrl = UseDevTenancyService ? "https://tenancy-dev.service.example" : "https://tenancy.service.example"});
+                var client = new TenancyServiceClient(new Config { BaseUrl = UseDevTenancyService ? "https://tenancy-dev.platform.example" : "https://tenancy.platform.example"});
                 client.UseAnonymous();
                 var tenant = await client.Tenants.GetPublicAsync(organizationName);
                 await _authSettingsStorage.SetTenantInfo(tenant);

@@ -138,12 +138,12 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
             const int FirstTab = 1;
             IConnectivityEvaluator nextTab;
 
-            var tabIndex = Items.IndexOf(currentTab) - 1;
+            var tabIndex = Items.IndexOf(currentTab) + 1;
             if (tabIndex == -1 && Items.Count > FirstTab)
             {
                 nextTab = Items[FirstTab];
             }
-            else if (tabIndex > -1 && tabIndex < Items.Count - 1)
+            else if (tabIndex > -1 && tabIndex < Items.Count)
             {
                 nextTab = Items[tabIndex];
             }

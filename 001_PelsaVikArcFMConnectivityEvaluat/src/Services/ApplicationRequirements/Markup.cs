@@ -21,6 +21,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
     /// Lists the endpoints the Markup service needs, including the message bus host read from its
     /// connection string.
     /// </summary>
+    [Export(typeof(IApplicationRequirements))]
     public class Markup : BaseVisibilityManager, IApplicationRequirements, IEnabledRequirement, IAuth0Apps
     {
         private readonly IServiceClients _serviceClients;

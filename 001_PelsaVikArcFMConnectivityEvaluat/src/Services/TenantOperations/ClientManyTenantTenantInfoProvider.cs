@@ -34,7 +34,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.TenantOperations
         public ClientManyTenantTenantInfoProvider(DeploymentEnvironment environment, IEnumerable<string> tenantIds, HttpClientHandler innerHandler = null)
             : this(
                 CancellationToken.None,
-                new TenancyServiceClient(innerHandler, new Config { BaseUrl = environment == DeploymentEnvironment.Development ? "https://tenancy-dev.example" : "https://tenancy.example" }),
+                new TenancyServiceClient(innerHandler, new Config { BaseUrl = environment == DeploymentEnvironment.Development ? "https://tenancy-dev.platform.example" : "https://tenancy.platform.example" }),
                 new TenantIdListProvider(tenantIds),
                 new AnonymousAuthenticator())
         {

@@ -30,7 +30,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.TenantOperations
         public ClientMultiTenantTenantInfoProvider(DeploymentEnvironment environment, IAuthenticator authenticator, HttpClientHandler innerHandler = null)
             : this(
                 CancellationToken.None,
-                new TenancyServiceClient(innerHandler, new Config { BaseUrl = environment == DeploymentEnvironment.Development ? "https://tenancy-dev.example" : "https://tenancy.example" }),
+                new TenancyServiceClient(innerHandler, new Config { BaseUrl = environment == DeploymentEnvironment.Development ? "https://tenancy-dev.platform.example" : "https://tenancy.platform.example" }),
                 authenticator)
         {
         }

@@ -130,7 +130,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.Tests
                 }
                 else
                 {
-                    return (false, default, TestResultEnum.Cancelled, string.Format(Resources.WebService_Failed_Format, httpStatusMessage));
+                    return (false, default, TestResultEnum.Failed, string.Format(Resources.WebService_Failed_Format, httpStatusMessage));
                 }
             }
             catch (TaskCanceledException)
