@@ -39,8 +39,6 @@ namespace PelsaVik.Desktop.Common.ViewModels
         public bool IsShowingNotifications => _service.IsShowingNotifications;
 
         public void ClearMessages() => _service.ClearMessages();
-
-        public void HideNotifications() => _service.HideNotifications();
     }
 }
 
@@ -119,8 +117,6 @@ namespace PelsaVik.WindowsPresentation.Controls
         public IStage Stage { get; }
         public string Name { get; }
         public bool IsOpen => Stage is IActivate { IsActive: true };
-
-        public void Close() => Stage.Close();
     }
 }
 
@@ -140,11 +136,8 @@ namespace PelsaVik.WindowsPresentation
         public static Theme Light { get; } = new() { Name = "Light", Background = "#FFFFFFFF", Foreground = "#FF202020" };
         public static Theme Dark { get; } = new() { Name = "Dark", Background = "#FF202020", Foreground = "#FFF0F0F0" };
 
-        public static Theme Current { get; private set; } = Light;
-
         public static void ApplyTheme(Theme theme)
         {
-            Current = theme;
             Execute.OnUIThread(() =>
             {
                 var resources = Application.Current?.Resources;

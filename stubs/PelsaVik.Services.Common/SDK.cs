@@ -27,10 +27,7 @@ namespace PelsaVik.Services.Common.SDK
 
         protected ServiceClientBase(Config config, HttpMessageHandler innerHandler = null)
         {
-            Config = config;
         }
-
-        public Config Config { get; }
 
         /// <summary>Null when the client calls anonymously.</summary>
         public IAuthenticator Authenticator { get; private set; }

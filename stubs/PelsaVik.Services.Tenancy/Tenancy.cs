@@ -28,7 +28,6 @@ namespace PelsaVik.Services.Tenancy.Contracts
     /// <summary>A region that serves the tenant, with the address its traffic comes from.</summary>
     public class RegionResource
     {
-        public string Name { get; set; }
         public string IPAddress { get; set; }
     }
 }
