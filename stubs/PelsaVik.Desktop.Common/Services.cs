@@ -124,14 +124,14 @@ namespace PelsaVik.Desktop.Common.Services.Implementation
     /// <summary>Runs the modules' steps in their order: startup, setup, initialize, shell loaded, tear down on exit.</summary>
     public abstract class ModuleManagerBase : IModuleManager
     {
-        private readonly IEnumerable<Lazy<IModule, IOrderable>> _modules;
+        private readonly List<Lazy<IModule, IOrderable>> _modules;
 
         protected ModuleManagerBase(IEnumerable<Lazy<IModule, IOrderable>> modules)
         {
-            _modules = modules;
+            _modules = modules.ToBuilder().Ordered().ToList();
         }
 
-        protected IEnumerable<IModule> Modules => _modules.ToBuilder().Ordered().Select(m => m.Value);
+        protected IEnumerable<IModule> Modules => _modules.Select(m => m.Value);
 
         public async Task OnStartup(StartupEventArgs e)
         {

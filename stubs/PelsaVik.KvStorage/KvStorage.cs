@@ -46,6 +46,8 @@ namespace PelsaVik.KvStorage.SDK.Operations
     /// <summary>Keys under one folder; a '/' in a key makes a subfolder.</summary>
     public class KvOperations
     {
+        private static readonly char[] InvalidFileNameChars = Path.GetInvalidFileNameChars();
+
         private readonly string _folder;
 
         public KvOperations(string folder)
@@ -81,7 +83,7 @@ namespace PelsaVik.KvStorage.SDK.Operations
         private string PathFor(string key)
         {
             var segments = key.Split('/', StringSplitOptions.RemoveEmptyEntries)
-                .Select(s => s == ".." ? "_" : string.Concat(s.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)));
+                .Select(s => s == ".." ? "_" : string.Concat(s.Select(c => InvalidFileNameChars.Contains(c) ? '_' : c)));
             return Path.Combine(_folder, Path.Combine(segments.ToArray()) + ".json");
         }
     }

@@ -32,7 +32,7 @@ namespace PelsaVik.Services.Common.SDK
         /// <summary>Null when the client calls anonymously.</summary>
         public IAuthenticator Authenticator { get; private set; }
 
-        /// <summary>Every client created afterwards gets a handler from the factory.</summary>
+        /// <summary>Kept for the maker's signature; the local replacements send no requests, so no handler is made.</summary>
         public static void AddDefaultPreHandler(Func<DelegatingHandler> factory) => DefaultPreHandlers.Add(factory);
 
         public void UseAuthenticator(IAuthenticator authenticator) => Authenticator = authenticator;

@@ -257,7 +257,6 @@ namespace ServiceBusNamespace
                 var stored = StoredMessage.From(message);
                 lock (_sync)
                 {
-                    stored.EnqueuedTime = DateTime.UtcNow;
                     if (_queues.TryGetValue(address, out var queue))
                     {
                         Enqueue(queue, stored);
