@@ -1,7 +1,8 @@
 // Stand-in for an Azure Service Bus namespace: the administration REST API, in plain HTTP with
-// ATOM XML bodies, for the calls that the code here makes: get, create and delete queues and
-// subscriptions, and list, get, create and delete a subscription's rules. A new subscription gets
-// the $Default rule that admits every message, unless its description brings its own.
+// ATOM XML bodies, for the calls that the code here makes: get and create queues and
+// subscriptions, and list, create and delete a subscription's rules. A new subscription gets
+// the $Default rule that admits every message, unless its description brings its own. A WebSocket
+// upgrade is handed back to the host.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,11 +24,18 @@ namespace ServiceBusNamespace
             _broker = broker;
         }
 
-        public async Task ServeAsync(Stream connection)
+        public async Task ServeAsync(Stream connection, Func<Stream, string, Task> upgrade)
         {
             await using var stream = new BufferedStream(connection);
-            while (await ReadRequestAsync(stream) is var (method, target, body))
+            while (await ReadRequestAsync(stream) is var (method, target, body, webSocketKey))
             {
+                if (webSocketKey != null)
+                {
+                    // The client sends nothing more until it is answered, so nothing is left in the buffer.
+                    await upgrade(connection, webSocketKey);
+                    return;
+                }
+
                 int status;
                 XElement response;
                 try
@@ -48,7 +56,7 @@ namespace ServiceBusNamespace
             }
         }
 
-        private static async Task<(string method, string target, string body)?> ReadRequestAsync(Stream stream)
+        private static async Task<(string method, string target, string body, string webSocketKey)?> ReadRequestAsync(Stream stream)
         {
             var head = new List<byte>();
             var one = new byte[1];
@@ -63,12 +71,12 @@ namespace ServiceBusNamespace
             }
 
             var lines = Encoding.ASCII.GetString(head.ToArray()).Split("\r\n");
-            var length = lines.Where(l => l.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
-                .Select(l => int.Parse(l["Content-Length:".Length..].Trim())).FirstOrDefault();
-            var body = new byte[length];
+            string Header(string name) => lines.Where(l => l.StartsWith(name + ":", StringComparison.OrdinalIgnoreCase))
+                .Select(l => l[(name.Length + 1)..].Trim()).FirstOrDefault();
+            var body = new byte[int.Parse(Header("Content-Length") ?? "0")];
             await stream.ReadExactlyAsync(body);
             var requestLine = lines[0].Split(' ');
-            return (requestLine[0], requestLine[1], Encoding.UTF8.GetString(body));
+            return (requestLine[0], requestLine[1], Encoding.UTF8.GetString(body), Header("Sec-WebSocket-Key"));
         }
 
         private (int, XElement) Handle(string method, string target, string body)
@@ -125,8 +133,6 @@ namespace ServiceBusNamespace
                 var ruleName = path[4];
                 switch (method)
                 {
-                    case "GET":
-                        return owner.Rules.TryGetValue(ruleName, out var rule) ? (200, EntryOf(ruleName, rule)) : NotFound(ruleName);
                     case "PUT":
                         if (owner.Rules.ContainsKey(ruleName))
                         {
@@ -143,7 +149,7 @@ namespace ServiceBusNamespace
             });
         }
 
-        /// <summary>Get, create or delete a queue or subscription, answering with its description as it was created.</summary>
+        /// <summary>Get or create a queue or subscription, answering with its description as it was created.</summary>
         private static (int, XElement) Entry(string method, string name, Dictionary<string, Entity> entities, string kind, string body,
             Func<string, XElement, Entity> create)
         {
@@ -155,8 +161,6 @@ namespace ServiceBusNamespace
                     return entities.ContainsKey(name)
                         ? Error(409, $"The messaging entity '{name}' already exists.")
                         : (201, EntryOf(name, create(name, Description(body, kind)).Description));
-                case "DELETE":
-                    return entities.Remove(name) ? (200, new XElement(Atom + "entry")) : NotFound(name);
                 default:
                     return Error(405, method);
             }

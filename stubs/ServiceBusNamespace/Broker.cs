@@ -1,7 +1,7 @@
 // Stand-in for an Azure Service Bus namespace: the AMQP side. It authorizes every put-token on
 // $cbs, takes messages from senders to queues and topics, hands them to peek-lock receivers
 // (and session receivers, one session each) with the lock token as delivery tag, settles the
-// complete, abandon, defer and dead-letter dispositions, and answers the lock renewals sent to an
+// complete, abandon and dead-letter dispositions, and answers the lock renewals sent to an
 // entity's $management node. Messages live in memory.
 using System;
 using System.Collections.Generic;
@@ -50,7 +50,7 @@ namespace ServiceBusNamespace
         {
             if (!topics.TryGetValue(name, out var topic))
             {
-                topics[name] = topic = new Topic(name);
+                topics[name] = topic = new Topic();
             }
 
             return topic;
@@ -199,7 +199,7 @@ namespace ServiceBusNamespace
                 link.Closed += (_, _) => OnConsumerClosed(entity, link);
                 if (!entity.RequiresSession)
                 {
-                    entity.Consumers.Add(new Consumer(link, entity, null));
+                    entity.Consumers.Add(new Consumer(link, null));
                     return Task.CompletedTask;
                 }
 
@@ -230,7 +230,7 @@ namespace ServiceBusNamespace
             source.FilterSet[new AmqpSymbol(SessionFilter)] = sessionId;
             link.Settings.Properties ??= new Fields();
             link.Settings.Properties[new AmqpSymbol("com.microsoft:locked-until-utc")] = (DateTime.UtcNow + entity.LockDuration).Ticks;
-            entity.Consumers.Add(new Consumer(link, entity, sessionId));
+            entity.Consumers.Add(new Consumer(link, sessionId));
         }
 
         private void OnConsumerClosed(Entity entity, SendingAmqpLink link)
@@ -318,13 +318,7 @@ namespace ServiceBusNamespace
                     message.LockToken = Guid.NewGuid();
                     message.LockedUntil = DateTime.UtcNow + entity.LockDuration;
                     message.LockedBy = consumer;
-                    var delivered = message.ToAmqpMessage();
-                    if (consumer.Link.Settings.SettleType == SettleMode.SettleOnSend)
-                    {
-                        entity.Messages.Remove(message);
-                    }
-
-                    consumer.Link.SendMessageNoWait(delivered, new ArraySegment<byte>(message.LockToken.ToByteArray()), new ArraySegment<byte>());
+                    consumer.Link.SendMessageNoWait(message.ToAmqpMessage(), new ArraySegment<byte>(message.LockToken.ToByteArray()), new ArraySegment<byte>());
                 }
             }
         }
@@ -357,15 +351,7 @@ namespace ServiceBusNamespace
                                 message.ApplicationProperties[pair.Key.Key.ToString()] = pair.Value;
                             }
 
-                            if (modified.UndeliverableHere == true)
-                            {
-                                message.Deferred = true;
-                            }
-                            else
-                            {
-                                Abandon(entity, message);
-                            }
-
+                            Abandon(entity, message);
                             break;
                     }
                 }

@@ -81,27 +81,19 @@ namespace ServiceBusNamespace
 
     internal sealed class Topic
     {
-        public Topic(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
         public Dictionary<string, Entity> Subscriptions { get; } = new(StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>A receiver on an entity; a session receiver holds one session.</summary>
     internal sealed class Consumer
     {
-        public Consumer(SendingAmqpLink link, Entity entity, string sessionId)
+        public Consumer(SendingAmqpLink link, string sessionId)
         {
             Link = link;
-            Entity = entity;
             SessionId = sessionId;
         }
 
         public SendingAmqpLink Link { get; }
-        public Entity Entity { get; }
         public string SessionId { get; }
     }
 
@@ -132,8 +124,7 @@ namespace ServiceBusNamespace
         public Guid LockToken { get; set; }
         public DateTime LockedUntil { get; set; }
         public Consumer LockedBy { get; set; }
-        public bool Deferred { get; set; }
-        public bool Available => LockedBy == null && !Deferred;
+        public bool Available => LockedBy == null;
         public string SessionId => Properties?.GroupId ?? "";
 
         public static StoredMessage From(AmqpMessage message)

@@ -1,11 +1,17 @@
 // Stand-in for an Azure Service Bus namespace. One port on 127.0.0.1 takes both what the
 // Azure.Messaging.ServiceBus client sends there when its connection string says
 // UseDevelopmentEmulator=true: AMQP connections (they open with the bytes "AMQP") and the
-// administration REST calls (plain HTTP), told apart by the first byte. AMQP connections are
-// passed on to the AMQP listener on a second, internal port.
+// administration REST calls (plain HTTP), told apart by the first byte, and AMQP over WebSockets
+// (an HTTP upgrade to the "amqp" subprotocol, which the administration API hands back). AMQP
+// connections, and the AMQP bytes in the WebSockets' binary messages, are passed on to the AMQP
+// listener on a second, internal port.
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Azure.Amqp;
 using Microsoft.Azure.Amqp.Sasl;
@@ -83,11 +89,11 @@ namespace ServiceBusNamespace
                 }
                 else if (first[0] == (byte)'A')
                 {
-                    await PipeAsync(socket);
+                    await PipeAsync(new NetworkStream(socket, true));
                 }
                 else
                 {
-                    await _administration.ServeAsync(new NetworkStream(socket, true));
+                    await _administration.ServeAsync(new NetworkStream(socket, true), UpgradeAsync);
                 }
             }
             catch (Exception e)
@@ -106,9 +112,19 @@ namespace ServiceBusNamespace
             return port;
         }
 
-        private async Task PipeAsync(Socket socket)
+        /// <summary>Answers a WebSocket upgrade for the "amqp" subprotocol, then carries AMQP in its binary messages.</summary>
+        private async Task UpgradeAsync(Stream connection, string key)
         {
-            using var client = new NetworkStream(socket, true);
+            var accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+            await connection.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nConnection: Upgrade\r\nUpgrade: websocket\r\n" +
+                                                                $"Sec-WebSocket-Accept: {accept}\r\nSec-WebSocket-Protocol: amqp\r\n\r\n"));
+            var webSocket = WebSocket.CreateFromStream(connection, isServer: true, "amqp", TimeSpan.FromSeconds(30));
+            await PipeAsync(WebSocketStream.Create(webSocket, WebSocketMessageType.Binary, ownsWebSocket: true));
+        }
+
+        private async Task PipeAsync(Stream client)
+        {
+            await using var _ = client;
             using var inner = new TcpClient();
             await inner.ConnectAsync(IPAddress.Loopback, _amqpPort);
             var server = inner.GetStream();

@@ -46,9 +46,10 @@ public sealed class Tenants : ITenantInfoProvider
 /// <summary>A Service Bus stand-in with the library's clients pointed at it.</summary>
 public sealed class Bus : IAsyncDisposable
 {
-    public Bus()
+    public Bus(ServiceBusTransportType? transportType = null)
     {
-        Clients = new ServiceBusClientProvider(null, serviceBusConfig: new ServiceBusConfiguration { ConnectionStringOverride = Host.ConnectionString });
+        Clients = new ServiceBusClientProvider(null,
+            serviceBusConfig: new ServiceBusConfiguration { ConnectionStringOverride = Host.ConnectionString, TransportType = transportType });
         Client = new ServiceBusClient(Host.ConnectionString);
         Admin = new ServiceBusAdministrationClient(Host.ConnectionString);
     }

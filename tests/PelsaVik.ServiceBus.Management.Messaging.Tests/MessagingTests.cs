@@ -1,3 +1,4 @@
+using Azure.Messaging.ServiceBus;
 using Azure.Messaging.ServiceBus.Administration;
 using PelsaVik.Services.Common.Messaging;
 using Xunit;
@@ -23,6 +24,20 @@ public class MessagingTests
         Assert.True(context.SubscriptionProperties.RequiresSession);
         await listener.Stop();
         Assert.Single(handler.Received);
+    }
+
+    [Fact]
+    public async Task A_published_event_reaches_its_handler_over_AMQP_over_WebSockets()
+    {
+        await using var bus = new Bus(ServiceBusTransportType.AmqpWebSockets);
+        var listener = new ServiceBusListener("inspections", bus.Clients);
+        var handler = new EventRecorder<PoleInspected>();
+        await listener.SubscribeToEvent(handler, "t1");
+
+        await new ServiceBusProvider(bus.Clients).PublishMessage("t1", new PoleInspected { Pole = "P-5" });
+
+        Assert.Equal("P-5", (await handler.First.Within()).Message.Pole);
+        await listener.Stop();
     }
 
     [Fact]
