@@ -88,7 +88,7 @@ namespace Caliburn.Micro
             var routedEvent = EventManager.GetRoutedEvents().FirstOrDefault(r => r.Name == match.Groups[1].Value && r.OwnerType.IsInstanceOfType(element));
             var methodName = match.Groups[2].Value;
             var withArgument = match.Groups[3].Success;
-            element.AddHandler(routedEvent, new RoutedEventHandler(async (_, _) =>
+            element.AddHandler(routedEvent, new RoutedEventHandler((_, _) =>
             {
                 for (DependencyObject node = element; node != null; node = LogicalTreeHelper.GetParent(node) ?? System.Windows.Media.VisualTreeHelper.GetParent(node))
                 {
@@ -96,11 +96,29 @@ namespace Caliburn.Micro
                     var method = target?.GetType().GetMethods().FirstOrDefault(m => m.Name == methodName && m.GetParameters().Length == (withArgument ? 1 : 0));
                     if (method == null)
                         continue;
-                    if (method.Invoke(target, withArgument ? new[] { element.DataContext } : null) is Task task)
-                        await task;
+                    ViewModelAction.Invoke(method, target, withArgument ? new[] { element.DataContext } : null);
                     return;
                 }
             }));
+        }
+    }
+
+    /// <summary>Calls a view model's action; one that fails is logged and the program goes on.</summary>
+    internal static class ViewModelAction
+    {
+        private static readonly ILog Log = LogManager.GetLog(typeof(ViewModelAction));
+
+        public static async void Invoke(MethodInfo method, object target, object[] arguments)
+        {
+            try
+            {
+                if (method.Invoke(target, arguments) is Task task)
+                    await task;
+            }
+            catch (Exception e)
+            {
+                Log.Error(e is TargetInvocationException { InnerException: { } inner } ? inner : e);
+            }
         }
     }
 
@@ -134,11 +152,7 @@ namespace Caliburn.Micro
                 var method = type.GetMethods(BindingFlags.Public | BindingFlags.Instance).FirstOrDefault(m => m.Name == name && m.GetParameters().Length == 0);
                 if (method != null && element is ButtonBase button)
                 {
-                    button.Click += async (_, _) =>
-                    {
-                        if (method.Invoke(viewModel, null) is Task task)
-                            await task;
-                    };
+                    button.Click += (_, _) => ViewModelAction.Invoke(method, viewModel, null);
                     if (type.GetProperty("Can" + name) != null)
                         button.SetBinding(UIElement.IsEnabledProperty, "Can" + name);
                     continue;

@@ -8,6 +8,8 @@ using System.ComponentModel.Composition;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using Caliburn.Micro;
 using PelsaVik.Client.Common;
@@ -112,7 +114,6 @@ namespace PelsaVik.Desktop.Common.Services
 
     public interface IToastService
     {
-        ObservableCollection<INotificationMessage> Toasts { get; }
         void Show(INotificationMessage message);
     }
 }
@@ -121,7 +122,7 @@ namespace PelsaVik.Desktop.Common.Services.Implementation
 {
     using PelsaVik.Desktop.Common.Services;
 
-    /// <summary>Runs the modules' steps in their order: startup, setup, initialize, shell loaded, tear down on exit.</summary>
+    /// <summary>Runs the modules' steps in their order: startup, setup, initialize, shell loaded, tear down at process exit.</summary>
     public abstract class ModuleManagerBase : IModuleManager
     {
         private readonly List<Lazy<IModule, IOrderable>> _modules;
@@ -140,10 +141,9 @@ namespace PelsaVik.Desktop.Common.Services.Implementation
                 await module.OnStartup(e.Args);
             }
 
-            if (Application.Current != null)
-            {
-                Application.Current.Exit += (_, _) => TearDown();
-            }
+            // The application's own Exit handler ends the process with Environment.Exit, which
+            // raises ProcessExit.
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => TearDown();
         }
 
         public void Setup()
@@ -264,7 +264,7 @@ namespace PelsaVik.Desktop.Common.Services.Implementation
         }
     }
 
-    /// <summary>Shows each toast for a few seconds, once the shell exists.</summary>
+    /// <summary>Shows each toast for a few seconds in a popup over the shell's window, once the shell exists.</summary>
     public abstract class ToastServiceBase : IToastService
     {
         private static readonly TimeSpan ShowFor = TimeSpan.FromSeconds(5);
@@ -275,15 +275,24 @@ namespace PelsaVik.Desktop.Common.Services.Implementation
             _shell = shellFactory;
         }
 
-        public ObservableCollection<INotificationMessage> Toasts { get; } = new();
-
         public async void Show(INotificationMessage message)
         {
             if (_shell.Value == null)
                 return;
-            Execute.OnUIThread(() => Toasts.Add(message));
+            Popup toast = null;
+            Execute.OnUIThread(() => toast = new Popup
+            {
+                PlacementTarget = (_shell.Value as IViewAware)?.GetView() as UIElement,
+                Placement = PlacementMode.Center,
+                Child = new Border
+                {
+                    Background = SystemColors.InfoBrush, BorderBrush = SystemColors.ActiveBorderBrush, BorderThickness = new Thickness(1),
+                    Padding = new Thickness(12), Child = new TextBlock { Text = message.Message, Foreground = SystemColors.InfoTextBrush }
+                },
+                IsOpen = true
+            });
             await Task.Delay(ShowFor);
-            Execute.OnUIThread(() => Toasts.Remove(message));
+            Execute.OnUIThread(() => toast.IsOpen = false);
         }
     }
 }

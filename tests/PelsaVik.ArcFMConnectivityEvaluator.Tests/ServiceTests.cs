@@ -51,6 +51,18 @@ public sealed class ServiceStatusTests : IDisposable
     }
 
     [Fact]
+    public async Task A_service_fails_when_one_of_its_addresses_fails()
+    {
+        var test = Test(_server.Url("status/200"), _server.Url("status/502"));
+
+        await test.RunTest(CancellationToken.None);
+
+        Assert.Equal(TestResultEnum.Failed, test.TestResultStatus);
+        Assert.Contains("200", test.Message);
+        Assert.Contains("502", test.Message);
+    }
+
+    [Fact]
     public async Task An_unreachable_address_fails_with_the_network_cause()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);

@@ -140,8 +140,9 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Modules
 
             if (aceMainViewModel != null)
             {
-                // Apps, AppSelected and Shutdown are used on the UI thread.
-                await Application.Current.Dispatcher.InvokeAsync(async () =>
+                // Apps, AppSelected and Shutdown are used on the UI thread. The inner task is awaited
+                // too, so an error in the run reaches the caller's catch.
+                await await Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     // This is an exact, case-sensitive match on AppName. With no match nothing
                     // happens and ExitOnCompletion is ignored.

@@ -101,9 +101,15 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.Header
             get => _selectedTheme;
             set
             {
-                // The theme is sent to the service only when it actually changed and the drop-down
-                // is open, so assignments made while it is closed stay local.
-                if (Set(ref _selectedTheme, value) && IsDropDownOpen)
+                // A changed theme is applied at once. It is sent to the service only when the
+                // drop-down is open, so assignments made while it is closed stay local.
+                if (!Set(ref _selectedTheme, value))
+                {
+                    return;
+                }
+
+                ThemingManager.ApplyTheme(value);
+                if (IsDropDownOpen)
                 {
                     _serviceClients.PutTheme(value);
                 }

@@ -95,9 +95,10 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.Tests
             // All tasks have finished by this point, so Result does not block.
             var results = tasks.Select(s => s.Result).ToList();
             TestSucceeded = results.All(r => r.Item1);
-            // Results are combined with a bitwise OR starting from NotTested, so the status
-            // carries every outcome seen.
-            TestResultStatus = results.Aggregate(TestResultEnum.NotTested, (s, f) => s | f.Item3);
+            // A cancelled run stays Cancelled; otherwise the service fails when any of its addresses
+            // fails and succeeds when all succeed (NotTested when it has none).
+            TestResultStatus = new[] { TestResultEnum.Cancelled, TestResultEnum.Failed, TestResultEnum.Succeeded }
+                .FirstOrDefault(r => results.Any(f => f.Item3 == r));
 
             // Cancelled probes add empty lines.
             Message = string.Join("\r\n", results.Select(s => s.Item4));

@@ -243,8 +243,8 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
         {
             try
             {
-                // The handler calls TestCompleted when the published TestEvent comes back on the
-                // "JobServices" queue for this tenant.
+                // The handler calls TestCompleted when the published TestEvent comes back through
+                // this app's subscription to the "JobServices" topic for this tenant.
                 await _serviceBusListener.SubscribeToEvent<TestEvent>(new HandleTest(TestCompleted), _userInfoProvider.User.TenantId, "JobServices");
                 TestPercentage = 50;
                 LogOutput(Resources.ServiceBus_Connected);
