@@ -9,7 +9,6 @@ using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Text;
-using System.Threading.Tasks;
 using Akavache.Sqlite3;
 using Newtonsoft.Json;
 using SQLitePCL;
@@ -99,7 +98,7 @@ namespace Akavache.Sqlite3
         private readonly object _sync = new();
         private readonly sqlite3 _db;
 
-        public SqlRawPersistentBlobCache(string databaseFile, IScheduler scheduler = null)
+        public SqlRawPersistentBlobCache(string databaseFile)
         {
             Batteries_V2.Init();
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(databaseFile))!);
@@ -192,7 +191,7 @@ namespace Akavache.Sqlite3
         private readonly IEncryptionProvider _encryption;
 
         public SQLiteEncryptedBlobCache(string databaseFile, IEncryptionProvider encryptionProvider, IScheduler scheduler = null)
-            : base(databaseFile, scheduler)
+            : base(databaseFile)
         {
             _encryption = encryptionProvider;
         }

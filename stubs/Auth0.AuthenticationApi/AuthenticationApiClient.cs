@@ -21,8 +21,6 @@ namespace Auth0.AuthenticationApi.Models
     public class AccessTokenResponse
     {
         [JsonProperty("access_token")] public string AccessToken { get; set; }
-        [JsonProperty("token_type")] public string TokenType { get; set; }
-        [JsonProperty("expires_in")] public int ExpiresIn { get; set; }
     }
 }
 

@@ -9,9 +9,7 @@ namespace AuthenticodeExaminer
 {
     public enum RevocationChecking
     {
-        None,
-        Offline,
-        Online
+        Offline
     }
 
     public enum SignatureCheckResult

@@ -21,8 +21,6 @@ namespace Caliburn.Micro
             _useApplication = useApplication;
         }
 
-        protected Application Application { get; private set; }
-
         /// <summary>Joins Caliburn.Micro to the container and, when asked, to the application's start.</summary>
         protected void Initialize()
         {
@@ -35,8 +33,7 @@ namespace Caliburn.Micro
             Configure();
             if (_useApplication && Application.Current != null)
             {
-                Application = Application.Current;
-                Application.Startup += OnStartup;
+                Application.Current.Startup += OnStartup;
             }
         }
 
@@ -44,33 +41,29 @@ namespace Caliburn.Micro
         {
         }
 
-        protected virtual IEnumerable<Assembly> SelectAssemblies() => new[] { GetType().Assembly };
+        protected abstract IEnumerable<Assembly> SelectAssemblies();
 
-        protected virtual object GetInstance(Type service, string key) => Activator.CreateInstance(service);
+        protected abstract object GetInstance(Type service, string key);
 
-        protected virtual IEnumerable<object> GetAllInstances(Type service) => new[] { Activator.CreateInstance(service) };
+        protected abstract IEnumerable<object> GetAllInstances(Type service);
 
-        protected virtual void BuildUp(object instance)
-        {
-        }
+        protected abstract void BuildUp(object instance);
 
-        protected virtual void OnStartup(object sender, StartupEventArgs e)
-        {
-        }
+        protected abstract void OnStartup(object sender, StartupEventArgs e);
 
         /// <summary>Shows the view of the view model that the container gives for the type, as the main window.</summary>
-        protected Task DisplayRootViewForAsync<TViewModel>(IDictionary<string, object> settings = null) =>
-            IoC.Get<IWindowManager>().ShowWindowAsync(IoC.GetInstance(typeof(TViewModel), null), null, settings);
+        protected Task DisplayRootViewForAsync<TViewModel>() =>
+            IoC.Get<IWindowManager>().ShowWindowAsync(IoC.GetInstance(typeof(TViewModel), null));
     }
 
-    public static class AssemblySource
+    internal static class AssemblySource
     {
         public static List<Assembly> Instance { get; } = new();
     }
 
     public interface IWindowManager
     {
-        Task ShowWindowAsync(object rootModel, object context = null, IDictionary<string, object> settings = null);
+        Task ShowWindowAsync(object rootModel);
     }
 
     public class WindowManager : IWindowManager
@@ -79,12 +72,12 @@ namespace Caliburn.Micro
         /// Shows the model's view in a window, activating the model first and deactivating it
         /// when the window closes.
         /// </summary>
-        public async Task ShowWindowAsync(object rootModel, object context = null, IDictionary<string, object> settings = null)
+        public async Task ShowWindowAsync(object rootModel)
         {
             var view = ViewLocator.LocateForModel(rootModel);
             var window = view as Window ?? new Window { Content = view, SizeToContent = SizeToContent.WidthAndHeight };
             ViewModelBinder.Bind(rootModel, window);
-            if (rootModel is IHaveDisplayName named && window.Title == string.Empty)
+            if (rootModel is IHaveDisplayName && window.Title == string.Empty)
             {
                 window.SetBinding(Window.TitleProperty, nameof(IHaveDisplayName.DisplayName));
             }
@@ -104,7 +97,7 @@ namespace Caliburn.Micro
     }
 
     /// <summary>Runs work on the application's dispatcher, and ties screens to the load and close of their views.</summary>
-    public class XamlPlatformProvider : IPlatformProvider
+    internal class XamlPlatformProvider : IPlatformProvider
     {
         private readonly Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
 

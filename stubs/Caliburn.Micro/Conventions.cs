@@ -1,7 +1,6 @@
 // Stand-in for the WPF part of Caliburn.Micro: finding a view model's view by name, and binding the
 // view's named elements to the view model's properties and methods by the same names.
 using System;
-using System.Collections;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -12,7 +11,7 @@ using System.Windows.Data;
 
 namespace Caliburn.Micro
 {
-    public static class ViewLocator
+    internal static class ViewLocator
     {
         /// <summary>
         /// The view of X.ViewModels.FooViewModel is X.Views.FooView, and that of X.Foo is
@@ -122,7 +121,7 @@ namespace Caliburn.Micro
         }
     }
 
-    public static class ViewModelBinder
+    internal static class ViewModelBinder
     {
         /// <summary>
         /// Makes the model the view's data context, attaches the view to the model, and binds each
@@ -180,9 +179,6 @@ namespace Caliburn.Micro
                     case ToggleButton toggle:
                         toggle.SetBinding(ToggleButton.IsCheckedProperty, new Binding(name) { Mode = BindingMode.TwoWay });
                         break;
-                    case ButtonBase:
-                        element.SetBinding(ButtonBase.CommandProperty, name);
-                        break;
                     case ContentControl content:
                         content.SetBinding(View.ModelProperty, name);
                         break;
@@ -194,12 +190,6 @@ namespace Caliburn.Micro
                         break;
                     case RangeBase range:
                         range.SetBinding(RangeBase.ValueProperty, name);
-                        break;
-                    case Image image:
-                        image.SetBinding(Image.SourceProperty, name);
-                        break;
-                    default:
-                        element.SetBinding(FrameworkElement.DataContextProperty, name);
                         break;
                 }
             }

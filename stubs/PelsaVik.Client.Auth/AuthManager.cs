@@ -1,10 +1,9 @@
 // Stand-in for the maker's client authentication library (not available). AuthManager looks the
 // organization up in the tenancy service (its local replacement), signs the user in through the
-// identity-provider client it is given, checks the required scope and the minimum requirements,
-// and hands on the signed-in user. The interactive identity-provider sign-in itself is a plain
+// identity-provider client it is given, checks the required scope (the program passes no minimum
+// requirements), and hands on the signed-in user. The interactive identity-provider sign-in itself is a plain
 // stand-in (see WpfAuth0ClientFactory).
 using System;
-using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using PelsaVik.Client.Auth.Contracts;
@@ -42,7 +41,6 @@ namespace PelsaVik.Client.Auth
         private readonly IAuthenticationSettingsStorage _storage;
         private readonly UserScopeEvaluator _scopeEvaluator;
         private readonly IAuth0ClientFactory _clientFactory;
-        private readonly IMinimumRequirementsEvaluator _requirements;
 
         public AuthManager(string clientName, string[] apiNames, IAuthenticationSettingsStorage storage, UserScopeEvaluator scopeEvaluator,
             IAuth0ClientFactory clientFactory, IMinimumRequirementsEvaluator requirements, DelegatingHandler handler, Guid sessionId)
@@ -52,7 +50,6 @@ namespace PelsaVik.Client.Auth
             _storage = storage;
             _scopeEvaluator = scopeEvaluator;
             _clientFactory = clientFactory;
-            _requirements = requirements;
             SessionId = sessionId;
         }
 
@@ -75,11 +72,6 @@ namespace PelsaVik.Client.Auth
             if (!_scopeEvaluator.HasRequiredScope(user))
             {
                 throw new UnauthorizedAccessException($"{user.DisplayName} may not use {_clientName}.");
-            }
-
-            if (_requirements != null && !_requirements.MeetsRequirements(user, out var failure))
-            {
-                throw new UnauthorizedAccessException(failure);
             }
 
             LoggedIn?.Invoke(this, new UserEventArgs(new SignedInUser(user, SessionId)));
@@ -109,40 +101,23 @@ namespace PelsaVik.Client.Auth
                 return Task.CompletedTask;
             }
 
-            public Task RequestTokenRefreshAsync()
-            {
-                TokenRefreshed?.Invoke(this, new UserEventArgs(this));
-                return Task.CompletedTask;
-            }
+            public Task RequestTokenRefreshAsync() => Task.CompletedTask;
         }
     }
 
-    /// <summary>Authorizes requests with the user's token for the service's API.</summary>
+    /// <summary>
+    /// The user's authenticator for a service. The local replacements send no requests and never
+    /// ask it, so it gives no Authorization header.
+    /// </summary>
     public class UserAuthenticator : IAuthenticator
     {
-        private readonly IUserInfoProvider _userInfoProvider;
-        private readonly TenantServiceResource _service;
-
         public UserAuthenticator(IUserInfoProvider userInfoProvider, TenantServiceResource service)
         {
-            _userInfoProvider = userInfoProvider;
-            _service = service;
         }
 
-        /// <summary>Null when the user holds no token for the service; an expired one is refreshed first.</summary>
-        public async Task<string> AuthenticateAsync()
-        {
-            var tokens = _userInfoProvider.User.TokenCache;
-            var key = _service?.Auth0ApiIdentifier ?? "";
-            if (tokens.TryGetValue(key, out var token) && token.AccessTokenExpiration < DateTime.UtcNow)
-            {
-                await _userInfoProvider.RequestTokenRefreshAsync();
-            }
+        public Task<string> AuthenticateAsync() => Task.FromResult<string>(null);
 
-            return tokens.TryGetValue(key, out token) ? "Bearer " + token.AccessToken : null;
-        }
-
-        public string Authenticate() => Task.Run(AuthenticateAsync).GetAwaiter().GetResult();
+        public string Authenticate() => null;
     }
 
     public static class ServiceClientExtensions
@@ -156,8 +131,8 @@ namespace PelsaVik.Client.Auth.Desktop
 {
     /// <summary>
     /// Plain stand-in for the interactive identity-provider sign-in, a service that can't be had: it
-    /// signs in the local account with the "Any" role and an "Application" scope for the client, and
-    /// issues no tokens.
+    /// signs in the local account with the role "Any" and the scope that the program asks for
+    /// ("Application:ACETool"), and issues no tokens.
     /// </summary>
     public class WpfAuth0ClientFactory : IAuth0ClientFactory
     {

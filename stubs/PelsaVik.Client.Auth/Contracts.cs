@@ -82,12 +82,6 @@ namespace PelsaVik.Client.Auth.Contracts
 
     public class ConnectionStatusEventArgs : EventArgs
     {
-        public ConnectionStatusEventArgs(bool isOnline)
-        {
-            IsOnline = isOnline;
-        }
-
-        public bool IsOnline { get; }
     }
 
     public interface IAuthenticationSettingsStorage

@@ -95,26 +95,15 @@ namespace PelsaVik.Desktop.Update
         }
     }
 
-    /// <summary>Restarts through Squirrel with the start's arguments, unless an update is being installed.</summary>
+    /// <summary>Restarts through Squirrel with the start's arguments; the stand-in never installs an update that would hold it back.</summary>
     public class SquirrelRestarter : IRestarter
     {
-        private readonly IAppUpdate _appUpdate;
-        private readonly INotificationService _notifications;
-
         public SquirrelRestarter(IAppUpdate appUpdate, INotificationService notifications)
         {
-            _appUpdate = appUpdate;
-            _notifications = notifications;
         }
 
         public void ShutdownAndRestartApplication(StartupEventArgs startupEventArgs = null)
         {
-            if (_appUpdate.IsUpdating)
-            {
-                _notifications.AddMessage(new InfoNotificationMessage("An update is being installed; restart afterwards.", NotificationType.Warning));
-                return;
-            }
-
             Squirrel.UpdateManager.RestartApp(arguments: string.Join(" ", (startupEventArgs?.Args ?? Array.Empty<string>()).Select(a => $"\"{a}\"")));
         }
     }
@@ -123,13 +112,11 @@ namespace PelsaVik.Desktop.Update
     public abstract class CheckForUpdatesModuleBase : IModule
     {
         private readonly IAppUpdate _appUpdate;
-        private readonly INotificationService _notifications;
         private readonly TimeSpan _interval;
 
         protected CheckForUpdatesModuleBase(IAppUpdate appUpdate, INotificationService notifications, IApplicationReady applicationReady, int intervalHours)
         {
             _appUpdate = appUpdate;
-            _notifications = notifications;
             _interval = TimeSpan.FromHours(intervalHours);
             applicationReady.ApplicationIsReady += async (_, _) => await CheckAsync();
         }

@@ -2,7 +2,6 @@
 // PelsaVik.WindowsPresentation (not available): headers, notification messages and panels,
 // window stages, themes and commands.
 using System;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Input;
@@ -66,18 +65,11 @@ namespace PelsaVik.Desktop.Common.ViewModels.Notifications
         }
     }
 
-    public class InfoNotificationViewModel : PropertyChangedBase, INotificationMessage
+    public class InfoNotificationViewModel : InfoNotificationMessage
     {
-        public InfoNotificationViewModel(string message, NotificationType notificationType)
+        public InfoNotificationViewModel(string message, NotificationType notificationType) : base(message, notificationType)
         {
-            Message = message;
-            NotificationType = notificationType;
-            Timestamp = DateTime.Now;
         }
-
-        public string Message { get; }
-        public DateTime Timestamp { get; }
-        public NotificationType NotificationType { get; }
     }
 
     public class ErrorNotificationViewModel : PropertyChangedBase, INotificationMessage
@@ -86,13 +78,11 @@ namespace PelsaVik.Desktop.Common.ViewModels.Notifications
         {
             ErrorMessageTitle = errorMessageTitle;
             Exception = exception;
-            PropertyName = propertyName;
             Timestamp = DateTime.Now;
         }
 
         public string ErrorMessageTitle { get; }
         public Exception Exception { get; }
-        public string PropertyName { get; }
         public string Message => $"{ErrorMessageTitle}: {Exception?.Message}";
         public DateTime Timestamp { get; }
         public NotificationType NotificationType => NotificationType.Error;

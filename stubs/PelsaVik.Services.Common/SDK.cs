@@ -2,7 +2,6 @@
 // available). The maker's services can't be reached, so their replacements keep their data in a
 // local folder that each service address names (see LocalServiceStore).
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -18,38 +17,37 @@ namespace PelsaVik.Services.Common.SDK
     }
 
     /// <summary>
-    /// Base of the service clients: their address and how they authenticate. The local
-    /// replacements send no requests, so the HTTP handlers and the authenticator are only kept.
+    /// Base of the service clients. The local replacements send no requests, so neither the HTTP
+    /// handlers nor the authenticator is kept.
     /// </summary>
     public abstract class ServiceClientBase
     {
-        private static readonly List<Func<DelegatingHandler>> DefaultPreHandlers = new();
-
         protected ServiceClientBase(Config config, HttpMessageHandler innerHandler = null)
         {
         }
 
-        /// <summary>Null when the client calls anonymously.</summary>
-        public IAuthenticator Authenticator { get; private set; }
-
         /// <summary>Kept for the maker's signature; the local replacements send no requests, so no handler is made.</summary>
-        public static void AddDefaultPreHandler(Func<DelegatingHandler> factory) => DefaultPreHandlers.Add(factory);
+        public static void AddDefaultPreHandler(Func<DelegatingHandler> factory)
+        {
+        }
 
-        public void UseAuthenticator(IAuthenticator authenticator) => Authenticator = authenticator;
+        public void UseAuthenticator(IAuthenticator authenticator)
+        {
+        }
 
-        public void UseAnonymous() => Authenticator = null;
+        public void UseAnonymous()
+        {
+        }
     }
 
-    /// <summary>The HTTP handler is taken for the maker's signature; the local replacements send no requests.</summary>
+    /// <summary>The authenticator and the HTTP handler are taken for the maker's signature; the local replacements send no requests.</summary>
     public class ArcFmServicesConfig
     {
         public ArcFmServicesConfig(IAuthenticator authenticator, ITenantInfoProvider tenantInfoProvider, HttpMessageHandler innerHandler = null)
         {
-            Authenticator = authenticator;
             TenantInfoProvider = tenantInfoProvider;
         }
 
-        public IAuthenticator Authenticator { get; }
         public ITenantInfoProvider TenantInfoProvider { get; }
     }
 

@@ -8,9 +8,9 @@ namespace Squirrel
 {
     public static class UpdateManager
     {
-        public static void RestartApp(string exeToStart = null, string arguments = null)
+        public static void RestartApp(string arguments)
         {
-            Process.Start(new ProcessStartInfo(exeToStart ?? Environment.ProcessPath!, arguments ?? string.Empty) { UseShellExecute = false });
+            Process.Start(new ProcessStartInfo(Environment.ProcessPath!, arguments ?? string.Empty) { UseShellExecute = false });
             Environment.Exit(0);
         }
     }
