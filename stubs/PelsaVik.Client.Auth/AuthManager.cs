@@ -1,8 +1,8 @@
 // Stand-in for the maker's client authentication library (not available). AuthManager looks the
 // organization up in the tenancy service (its local replacement), signs the user in through the
 // identity-provider client it is given, checks the required scope (the program passes no minimum
-// requirements), and hands on the signed-in user. The interactive identity-provider sign-in itself is a plain
-// stand-in (see WpfAuth0ClientFactory).
+// requirements), and hands on the signed-in user. The interactive identity-provider sign-in
+// itself is a plain stand-in (see WpfAuth0ClientFactory).
 using System;
 using System.Net.Http;
 using System.Threading.Tasks;

@@ -1,24 +1,14 @@
-using System.Collections.Concurrent;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;
 using PelsaVik.ArcFMConnectivityEvaluator.Modules;
+using PelsaVik.Metrics.Application.Tests;
 using Xunit;
 
 namespace PelsaVik.ArcFMConnectivityEvaluator.Tests;
 
 public class MetricsModuleTests
 {
-    private sealed class ReadChannel : ITelemetryChannel
-    {
-        public ConcurrentQueue<ITelemetry> Sent { get; } = new();
-        public bool? DeveloperMode { get; set; }
-        public string EndpointAddress { get; set; }
-        public void Send(ITelemetry item) => Sent.Enqueue(item);
-        public void Flush() { }
-        public void Dispose() { }
-    }
-
     [Fact]
     public void Setup_keeps_telemetry_on_disk_and_TearDown_sends_the_session_time()
     {
@@ -27,13 +17,13 @@ public class MetricsModuleTests
         module.Setup();
         Assert.IsType<PersistenceChannel>(TelemetryConfiguration.Active.TelemetryChannel);
         // The channel that the test reads, and a key, as the installed program's settings give one.
-        var channel = new ReadChannel();
+        var channel = new CapturingChannel();
         TelemetryConfiguration.Active.TelemetryChannel = channel;
         TelemetryConfiguration.Active.InstrumentationKey = "00000000-0000-0000-0000-000000000001";
         Thread.Sleep(20);
         module.TearDown();
 
-        var session = Assert.Single(channel.Sent.OfType<MetricTelemetry>(), m => m.Name == "Session Time");
+        var session = Assert.Single(channel.Items.OfType<MetricTelemetry>(), m => m.Name == "Session Time");
         Assert.True(session.Value > 0);
     }
 }
