@@ -135,12 +135,12 @@ namespace PelsaVik.Metrics.Application
         private void LogRequest(HttpRequestMessage request, string requestBody, HttpResponseMessage response, string responseBody, DisposableTimer timer, long seq)
         {
             if (!_logRemotely) return;
-            // LogRequest reads timer members without a null check, so this path needs the timer to
-            // have been created.
+            // The timer is null if the failure came before sending began, so the request is
+            // tracked as starting now with no duration.
             var rt = new RequestTelemetry
             {
-                StartTime = timer.StartTime,
-                Duration = TimeSpan.FromMilliseconds(timer.Timer.ElapsedMilliseconds),
+                StartTime = timer?.StartTime ?? DateTimeOffset.UtcNow,
+                Duration = TimeSpan.FromMilliseconds(timer?.Timer.ElapsedMilliseconds ?? 0),
                 HttpMethod = request.Method.Method,
                 ResponseCode = response != null ? ((int)response.StatusCode).ToString() : "Unknown",
                 Success = response?.IsSuccessStatusCode ?? false,

@@ -16,9 +16,9 @@ namespace PelsaVik.Metrics.Application
         protected EnvironmentInitializerBase(Guid? sessionId = null)
         {
             Add(s => s.Context.Device.OperatingSystem = RuntimeInformation.OSDescription);
-            // The id is decided inside the delegate, so with no sessionId each telemetry item gets
-            // a new random session id.
-            Add(s => s.Context.Session.Id = sessionId.HasValue ? sessionId.Value.ToString() : Guid.NewGuid().ToString());
+            // With no sessionId, one random id is drawn here and shared by every telemetry item.
+            var session = (sessionId ?? Guid.NewGuid()).ToString();
+            Add(s => s.Context.Session.Id = session);
             AddProperty("Language", CultureInfo.CurrentUICulture.Name);
             // The entry assembly is read on each item; in hosts with no managed entry assembly
             // this delegate throws, and the base class only traces the error.

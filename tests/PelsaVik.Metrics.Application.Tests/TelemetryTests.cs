@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -121,6 +122,22 @@ public sealed class DiagnosticLoggingHandlerTests : IDisposable
     }
 
     [Fact]
+    public async Task A_request_body_that_cannot_be_read_fails_with_its_own_error_and_is_tracked()
+    {
+        var (telemetryClient, channel) = CapturingChannel.CreateClient();
+        var client = ClientWith(new DiagnosticLoggingHandlerConfiguration { LogContent = true, TelemetryClient = telemetryClient });
+        var closed = new MemoryStream();
+        closed.Dispose();
+        var content = new StreamContent(closed);
+        content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => client.PostAsync(_baseUrl + "items", content));
+
+        Assert.Single(channel.Items.OfType<ExceptionTelemetry>());
+        Assert.Equal("Unknown", Assert.Single(channel.Items.OfType<RequestTelemetry>()).ResponseCode);
+    }
+
+    [Fact]
     public async Task Nothing_is_tracked_remotely_when_remote_logging_is_off()
     {
         var (telemetryClient, channel) = CapturingChannel.CreateClient();
@@ -163,6 +180,22 @@ public class MetricTests
         MetricTimer.Track("Works", () => { }, telemetryClient: telemetryClient);
 
         Assert.Equal("Works", Assert.IsType<MetricTelemetry>(Assert.Single(channel.Items)).Name);
+    }
+
+    private sealed class EnvironmentInitializer : EnvironmentInitializerBase;
+
+    [Fact]
+    public void Telemetry_of_one_run_shares_one_session_when_no_session_is_given()
+    {
+        var initializer = new EnvironmentInitializer();
+        var first = new EventTelemetry("first");
+        var second = new EventTelemetry("second");
+
+        initializer.Initialize(first);
+        initializer.Initialize(second);
+
+        Assert.False(string.IsNullOrEmpty(first.Context.Session.Id));
+        Assert.Equal(first.Context.Session.Id, second.Context.Session.Id);
     }
 
     [Fact]
