@@ -115,10 +115,15 @@ namespace PelsaVik.Client.Common.Validation
 		{
 			if (propertyName != null && _propertyGetters.TryGetValue(propertyName, out var propertyGetter))
 			{
-				// If we are validating as a result of a change, cancel any active validation
-				if (_activeValidations.TryGetValue(propertyName, out var currentValidation))
+				// If we are validating as a result of a change, cancel any active validation. The
+				// cancel and an older run's check-and-write share a lock, so that run either writes
+				// before this one starts or not at all.
+				lock (_activeValidations)
 				{
-					currentValidation.Cancel();
+					if (_activeValidations.TryGetValue(propertyName, out var currentValidation))
+					{
+						currentValidation.Cancel();
+					}
 				}
 
 				// 1) create a new cancellation token we can cancel if this property is changed again
@@ -142,16 +147,19 @@ namespace PelsaVik.Client.Common.Validation
 						// 3) Observe the cancellation token; it's better if we cancel before triggering the err
 						// changes and handling the results of this task, so we halt the broadcasting if we have
 						// a stale call to broadcast on.
-						if (cts.IsCancellationRequested)
-							return;
+						lock (_activeValidations)
+						{
+							if (cts.IsCancellationRequested)
+								return;
 
-						if (errors.Any())
-						{
-							_errors[propertyName] = errors.ToArray();
-						}
-						else
-						{
-							_errors.TryRemove(propertyName, out var _);
+							if (errors.Any())
+							{
+								_errors[propertyName] = errors.ToArray();
+							}
+							else
+							{
+								_errors.TryRemove(propertyName, out var _);
+							}
 						}
 
 						NotifyErrorsChanged(propertyName);
