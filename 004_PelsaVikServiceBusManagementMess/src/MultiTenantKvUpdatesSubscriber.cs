@@ -68,8 +68,8 @@ public class MultiTenantKvUpdatesSubscriber : IHandleEventWithContext<KeyUpdated
     }
 
     /// <summary>
-    /// A null value is a cached "no value" from GetKeyOrNull. ContainsKey, not a null check,
-    /// decides whether the store is queried.
+    /// A null value is a cached "no value" from GetKeyOrNull. The entry's presence, not a null
+    /// check, decides whether the store is queried.
     /// </summary>
     private readonly ConcurrentDictionary<(string key, string tenantId), JToken>
         _valuesCache = new();
@@ -140,26 +140,26 @@ public class MultiTenantKvUpdatesSubscriber : IHandleEventWithContext<KeyUpdated
         // Subscribing before the read lets an event that arrives after the fetch evict the value
         // just cached.
         await EnsureListening(tenantId);
-        if (_valuesCache.ContainsKey((key, tenantId)))
+        if (_valuesCache.TryGetValue((key, tenantId), out var cached))
         {
             Log.Information("KvUpdatesSubscriber:{@TenantId}:GetKey using cached value {@key}", tenantId, key);
-            return _valuesCache[(key, tenantId)].ToObject<T>();
+            return cached.ToObject<T>();
         }
 
         var response = await _arcFm.KvStorage(tenantId).Kv.GetKeyAsync(key);
         _valuesCache[(key, tenantId)] = response.Value;
-        return _valuesCache[(key, tenantId)].ToObject<T>();
+        return response.Value.ToObject<T>();
     }
 
     public async Task<T> GetKeyOrNull<T>(string key, string tenantId)
     {
         await EnsureListening(tenantId);
-        if (_valuesCache.ContainsKey((key, tenantId)))
+        if (_valuesCache.TryGetValue((key, tenantId), out var cached))
         {
             Log.Information("KvUpdatesSubscriber:{@TenantId}:GetKey using cached value {@key}", tenantId, key);
             // A null entry means the store had no value, so default is returned without calling
             // the store again.
-            return _valuesCache[(key, tenantId)] == null ? default : _valuesCache[(key, tenantId)].ToObject<T>();
+            return cached == null ? default : cached.ToObject<T>();
         }
 
         var response = await _arcFm.KvStorage(tenantId).Kv.GetKeyOrNullAsync(key);
@@ -173,7 +173,7 @@ public class MultiTenantKvUpdatesSubscriber : IHandleEventWithContext<KeyUpdated
             _valuesCache[(key, tenantId)] = response.Value;
         }
 
-        return _valuesCache[(key, tenantId)] == null ? default : _valuesCache[(key, tenantId)].ToObject<T>();
+        return response?.Value == null ? default : response.Value.ToObject<T>();
     }
 
     /// <summary>
@@ -182,7 +182,7 @@ public class MultiTenantKvUpdatesSubscriber : IHandleEventWithContext<KeyUpdated
     /// </summary>
     public void ListenForKeyUpdate(string key, string tenantId, Func<KeyUpdate, Task> callBackEvent)
     {
-        if (_updatedEvents.ContainsKey((key, tenantId)))
+        if (_updatedEvents.ContainsKey((RemoveTrailingWhack(key), tenantId)))
         {
             // Each key and tenant pair takes one callback; registering again for a stored pair
             // throws.
@@ -200,7 +200,7 @@ public class MultiTenantKvUpdatesSubscriber : IHandleEventWithContext<KeyUpdated
         string tenantId, bool recursive,
         Func<KeyUpdate, Task> callBackEvent)
     {
-        if (_updatedFolderEventsRecursive.ContainsKey((key, tenantId)) || _updatedFolderEvents.ContainsKey((key, tenantId)))
+        if (_updatedFolderEventsRecursive.ContainsKey((AppendTrailingWhack(key), tenantId)) || _updatedFolderEvents.ContainsKey((AppendTrailingWhack(key), tenantId)))
         {
             throw new NotSupportedException("multiple subscriptions to the same key is not supported");
         }

@@ -62,14 +62,14 @@ public class ServiceBusClientProvider : IServiceBusClientProvider {
 
             try {
                 // Checked again under the semaphore because another caller may have created the
-                // override clients while this one waited.
+                // override clients while this one waited; that caller's clients are returned.
                 if (!string.IsNullOrWhiteSpace(_serviceBusConfig?.ConnectionStringOverride) && !_cachedClients.ContainsKey(OverriddenKey)) {
                     var clients = new ServiceBusClients(new ServiceBusClient(_serviceBusConfig.ConnectionStringOverride, options), new ServiceBusAdministrationClient(_serviceBusConfig.ConnectionStringOverride), _serviceBusConfig.ConnectionStringOverride);
             
                     _cachedClients[OverriddenKey] = clients;
-                    
-                    return _cachedClients[OverriddenKey];
                 }
+
+                return _cachedClients[OverriddenKey];
             }
             finally {
                 _lockObj.Release();

@@ -74,13 +74,13 @@ public class ServiceBusHealthCheck : IDisposable {
 
     public ServiceBusHealthCheck(IServiceBusClientProvider serviceBusClientProvider, ServiceBusConfiguration serviceBusConfiguration, ITenantListSubscriber tenantListSubscriber) : this(serviceBusClientProvider, serviceBusConfiguration, tenantListSubscriber.TenantIds, new ServiceBusHealthCheckOptions()) {
         tenantListSubscriber.TenantAdded   += (sender, args) => {
-            _tenantIdList.Add(args.TenantId);
+            lock (_tenantIdList) _tenantIdList.Add(args.TenantId);
             // A new tenant starts with a null result, which reports as NotReported until its first
             // test completes.
             _results[args.TenantId] = null;
         };
 
-        tenantListSubscriber.TenantRemoved += (sender, args) => { _tenantIdList.Remove(args.TenantId); };
+        tenantListSubscriber.TenantRemoved += (sender, args) => { lock (_tenantIdList) _tenantIdList.Remove(args.TenantId); };
     }
 
     public ServiceBusHealthCheck(IServiceBusClientProvider serviceBusClientProvider, ServiceBusConfiguration serviceBusConfiguration, IEnumerable<string> tenantIdList) : this(serviceBusClientProvider, serviceBusConfiguration, tenantIdList, new ServiceBusHealthCheckOptions()) { }
@@ -119,10 +119,11 @@ public class ServiceBusHealthCheck : IDisposable {
         }
 
         var result = _results[tenantId];
-        // A result older than MinCycleTime is still Success within the extra
-        // MessageReceivedThreshold grace period, but a retest starts in the background.
+        // A result older than MinCycleTime starts a retest in the background. It stays Success
+        // until it is older than the cycle, which grows with the tenants, plus the
+        // MessageReceivedThreshold grace period.
         if (result.ReceivedTimestamp < DateTimeOffset.UtcNow.Subtract(_options.MinCycleTime)) {
-            if (result.ReceivedTimestamp < DateTimeOffset.UtcNow.Subtract(_options.MinCycleTime.Add(_options.MessageReceivedThreshold))) {
+            if (result.ReceivedTimestamp < DateTimeOffset.UtcNow.Subtract(_options.TotalDelay(_tenantIdList.Count).Add(_options.MessageReceivedThreshold))) {
                 return new TestStatus(TestStatusType.Error, "Did not receive message within time limit", result.ReceivedTimestamp);
             }
 
@@ -171,28 +172,38 @@ public class ServiceBusHealthCheck : IDisposable {
         while (!_token.IsCancellationRequested) {
             // Snapshot of the tenants at cycle start; tenants added mid-cycle wait for the next
             // cycle.
-            var queue = new Queue<string>(_tenantIdList);
+            ConcurrentQueue<string> queue;
+            lock (_tenantIdList) queue = new ConcurrentQueue<string>(_tenantIdList);
 
             Log.Debug("Health loop begin Delay => {@Delay} Started=> {@Start} Total processing Window=> {@TotalDelay}", _options.TenantProcessingTrigger, DateTime.Now, _options.TotalDelay(_tenantIdList.Count));
 
             var processingTenantsTimer = new System.Timers.Timer(_options.TenantProcessingTrigger.TotalMilliseconds);
-            // Timer callbacks can overlap if a test outlasts the trigger interval, and they share
-            // this unsynchronised queue.
+            // Timer callbacks can overlap if a test outlasts the trigger interval, so they share
+            // a concurrent queue, and a failed test is logged rather than thrown from async void.
             processingTenantsTimer.Elapsed += async (_, _) => {
                 
-                if (queue.Count == 0) {
+                if (!queue.TryDequeue(out var tenantId)) {
                     processingTenantsTimer.Stop();
                     Log.Debug("Nothing to do wait for next run");
                     return;
                 }
 
-                await ProcessTenant(queue.Dequeue());
+                try {
+                    await ProcessTenant(tenantId);
+                }
+                catch (Exception e) {
+                    Log.Error(e, "Health test failed {@TenantId}", tenantId);
+                }
             };
             processingTenantsTimer.Start();
             
-            // Cancelling _token makes this throw and ends the loop.
-            await Task.Delay(_options.TotalDelay(_tenantIdList.Count), _token.Token);
-            processingTenantsTimer.Dispose();
+            // Cancelling _token makes this throw and ends the loop, and the timer stops with it.
+            try {
+                await Task.Delay(_options.TotalDelay(_tenantIdList.Count), _token.Token);
+            }
+            finally {
+                processingTenantsTimer.Dispose();
+            }
             
             Log.Debug("Health loop Complete At => {@Completed}", DateTime.Now);
         }
@@ -229,7 +240,7 @@ public class ServiceBusHealthCheck : IDisposable {
         await PublishMessage(tenantId);
         
         try {
-            var linkedSource = CancellationTokenSource.CreateLinkedTokenSource(tokenSource.Token, _token.Token);
+            using var linkedSource = CancellationTokenSource.CreateLinkedTokenSource(tokenSource.Token, _token.Token);
             await Task.Delay(_options.MessageReceivedThreshold, linkedSource.Token);
             Log.Warning("Did not handle event for {@TenantId} within {@MessageReceivedThreshold}", tenantId, _options.MessageReceivedThreshold);
         }

@@ -1,4 +1,5 @@
 using PelsaVik.KvStorage.Contracts.Messages;
+using PelsaVik.ServiceBus.Management.Messaging.Configuration;
 using PelsaVik.ServiceBus.Management.Messaging.Exceptions;
 using Xunit;
 
@@ -7,15 +8,15 @@ namespace PelsaVik.ServiceBus.Management.Messaging.Tests;
 public class HealthCheckTests
 {
     [Fact]
-    public async Task A_tenant_reports_success_after_its_round_trip_and_error_once_the_result_is_stale()
+    public async Task A_tenant_reports_success_after_its_round_trip_and_error_once_the_result_is_older_than_a_cycle()
     {
         await using var bus = new Bus();
         var options = new ServiceBusHealthCheckOptions
         {
             StartDelay = TimeSpan.Zero, TenantProcessingTrigger = TimeSpan.FromMilliseconds(200),
-            MinCycleTime = TimeSpan.FromSeconds(2), MessageReceivedThreshold = TimeSpan.FromSeconds(1)
+            MinCycleTime = TimeSpan.FromSeconds(1), MessageReceivedThreshold = TimeSpan.FromSeconds(1)
         };
-        var check = new ServiceBusHealthCheck(bus.Clients, null, new[] { "t1" }, options);
+        var check = new ServiceBusHealthCheck(bus.Clients, null, new[] { "t1", "t2", "t3" }, options);
         Assert.Equal(TestStatusType.NotReported, check.GetStatusForTenant("t1").StatusType);
 
         var status = check.GetStatusForTenant("t1");
@@ -27,7 +28,10 @@ public class HealthCheckTests
 
         Assert.Equal(TestStatusType.Success, status.StatusType);
         check.Dispose();
-        await Task.Delay(3500);
+        // Three tenants make a cycle of three seconds, so a result is good for four.
+        await Task.Delay(2500);
+        Assert.Equal(TestStatusType.Success, check.GetStatusForTenant("t1").StatusType);
+        await Task.Delay(2000);
         Assert.Equal("Did not receive message within time limit", check.GetStatusForTenant("t1").Message);
     }
 
@@ -110,6 +114,22 @@ public class ClientProviderTests
 
         Assert.Equal(bus.Host.ConnectionString, first.ConnectionString);
         Assert.Same(first, await bus.Clients.GetServiceBusClients("t2"));
+    }
+
+    [Fact]
+    public async Task Concurrent_first_calls_all_get_the_override_clients()
+    {
+        await using var bus = new Bus();
+        var config = new ServiceBusConfiguration { ConnectionStringOverride = bus.Host.ConnectionString };
+
+        for (var round = 0; round < 200; round++)
+        {
+            var provider = new ServiceBusClientProvider(null, serviceBusConfig: config);
+            var start = new Barrier(2);
+            var clients = await Task.WhenAll(Enumerable.Range(0, 2).Select(i => Task.Run(() => { start.SignalAndWait(); return provider.GetServiceBusClients("t" + i); })));
+
+            Assert.All(clients, c => Assert.Same(clients[0], c));
+        }
     }
 
     [Fact]
