@@ -72,12 +72,13 @@ public class App : Application
             }
             catch (Exception)
             {
+                // The new copy starts first, since the shutdown's exit handler ends this process.
+                System.Diagnostics.Process.Start(ResourceAssembly.Location, arguments);
+
                 Current.Dispatcher.Invoke(() =>
                 {
                     Current.Shutdown();
                 });
-
-                System.Diagnostics.Process.Start(ResourceAssembly.Location, arguments);
             }
         });
     }

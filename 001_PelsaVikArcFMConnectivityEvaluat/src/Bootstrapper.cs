@@ -193,6 +193,10 @@ namespace PelsaVik.ArcFMConnectivityEvaluator
 		/// </summary>
 		protected override async void OnStartup(object sender, StartupEventArgs e)
 		{
+			// This is kept for restarts triggered by a logout or an update, which can come before
+			// the main window.
+			_priorStartupEventArgs = e;
+
 			//Register the arcfmconnectivityevaluator:// URL in the Registry if it doesn't exist
 			UriSchemeRegister.CheckAndUpdateRegistry("arcfmconnectivityevaluator");
 
@@ -328,8 +332,6 @@ namespace PelsaVik.ArcFMConnectivityEvaluator
 				return;
 			}
 
-			// This is kept for restarts triggered by a logout or an update.
-			_priorStartupEventArgs = e;
 			IModuleManager moduleManager = IoC.Get<IModuleManager>();
 			await moduleManager.OnStartup(e);
 			moduleManager.Setup();
@@ -338,7 +340,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator
 			DeepLinkNamedPipeFactory.StartNamedPipe(IoC.Get<DeepLinkProcessorModule>(), "ArcFMConnectivityEvaluator");
 
 			//start the main window
-			StartUpMainView(e);
+			await StartUpMainView(e);
 
 			_applicationReady.OnApplicationReady();
 

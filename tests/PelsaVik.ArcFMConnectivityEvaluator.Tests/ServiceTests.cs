@@ -146,6 +146,8 @@ public class ReportTests
         Assert.Equal(new[] { 3, 2 }, tables.Select(t => t.Rows.Count));
         Assert.Equal(new[] { "Access", "Auth0" }, new[] { 1, 2 }.Select(i => Texts(tables[0].Rows[i].Cells[1]).Single()));
         Assert.Equal(new[] { "https://a.example/", "https://b.example/" }, Texts(tables[0].Rows[1].Cells[2]));
+        var urls = tables[0].Rows[1].Cells[2].Elements.OfType<Paragraph>().Single().Elements;
+        Assert.Equal(SymbolName.LineBreak, Assert.IsType<Character>(urls[1]).SymbolName);
         var intro = section.Elements.OfType<Paragraph>().SelectMany(p => p.Elements.OfType<MigraDocCore.DocumentObjectModel.Text>()).Select(t => t.Content);
         Assert.Contains(intro, t => t.Contains("10.0.0.1, 10.0.0.2"));
         Assert.StartsWith("%PDF", File.ReadAllText(RenderToPdf(document)));

@@ -1,6 +1,7 @@
 using Akavache;
 using Akavache.Sqlite3;
 using PelsaVik.ArcFMConnectivityEvaluator.Services;
+using PelsaVik.Services.Common.SDK.Exceptions;
 using Xunit;
 
 namespace PelsaVik.ArcFMConnectivityEvaluator.Tests;
@@ -45,9 +46,9 @@ public class SignInTests
     }
 
     [Fact]
-    public async Task An_api_key_signs_in_as_the_tenant_with_the_token_roles()
+    public async Task An_api_key_signs_in_as_the_tenant_with_the_token_roles_and_refreshes_its_token()
     {
-        using var server = new LocalServer { Roles = ["Admin", "Editor.Admin"] };
+        using var server = new LocalServer { Roles = ["Admin", "Editor.Admin"], TokenLifetime = TimeSpan.FromMinutes(-1) };
         Local.Tenant("apikey-tenant", server.BaseUrl);
         var storage = Storage(Directory.CreateTempSubdirectory().FullName);
         var provider = new ApiKeyUserInfoProvider("client-id", "client-secret", "apikey-tenant", storage);
@@ -59,6 +60,14 @@ public class SignInTests
         Assert.Equal(new[] { "Admin", "Editor.Admin" }, provider.User.Roles);
         Assert.StartsWith("ey", provider.User.TokenCache["https://access.example/api"].AccessToken);
         Assert.Equal("apikey-tenant", (await storage.GetTenantInfoAsync()).TenantId);
+
+        server.TokenLifetime = TimeSpan.FromHours(1);
+        var refreshed = false;
+        provider.TokenRefreshed += (_, e) => refreshed = e.UserInfoProvider == provider;
+        await provider.RequestTokenRefreshAsync();
+
+        Assert.True(refreshed);
+        Assert.True(provider.User.TokenCache["https://access.example/api"].AccessTokenExpiration > DateTime.UtcNow);
     }
 
     [Fact]
@@ -68,7 +77,7 @@ public class SignInTests
         var provider = new ApiKeyUserInfoProvider("client-id", "client-secret", "no-such-tenant",
             Storage(Directory.CreateTempSubdirectory().FullName), logsOutputFolder: logs);
 
-        await provider.LoginAsync();
+        await Assert.ThrowsAsync<DetailedHttpRequestException>(provider.LoginAsync);
 
         Assert.Null(provider.User);
         var log = Assert.Single(Directory.GetFiles(logs, "LoginLog*.log"));

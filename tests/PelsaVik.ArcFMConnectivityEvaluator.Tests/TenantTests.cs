@@ -1,8 +1,10 @@
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PelsaVik.ArcFMConnectivityEvaluator.Services;
 using PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements;
 using PelsaVik.ArcFMConnectivityEvaluator.Services.TenantOperations;
 using PelsaVik.KvStorage.SDK;
+using PelsaVik.Services.Common.SDK;
 using PelsaVik.Services.Tenancy.SDK;
 using Xunit;
 
@@ -65,6 +67,11 @@ public class AppsTests
         var missing = new Markup(new ServiceClients(user), user);
         Assert.Equal(Properties.Resources.ServiceBus_RetrieveConnectionInfoFailed, await missing.NotifyCompletion.Task);
         Assert.Null(missing.OtherServices);
+        var noStorage = Local.Tenant("no-kv-tenant", server.BaseUrl);
+        noStorage.Services.RemoveAll(s => s.Name == "KvStorage");
+        File.WriteAllText(Path.Combine(LocalServiceStore.FolderFor("https://tenancy.platform.example"), "no-kv-tenant.json"), JsonConvert.SerializeObject(noStorage));
+        var withoutStorage = await SignedIn(server, "no-kv-tenant");
+        Assert.Equal(Properties.Resources.ServiceBus_RetrieveConnectionInfoFailed, await new Markup(new ServiceClients(withoutStorage), withoutStorage).NotifyCompletion.Task);
 
         await new KvStorageClient(new() { BaseUrl = tenant.ServiceResource("KvStorage").Url.ToString() }).Kv
             .PutKeyAsync("PelsaVik.ServiceBus/General", JObject.FromObject(new { connectionString = "Endpoint=sb://bus.example/;SharedAccessKeyName=k;SharedAccessKey=s" }));

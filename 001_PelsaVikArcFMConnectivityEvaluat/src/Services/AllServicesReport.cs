@@ -228,9 +228,11 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services
                     paragraph.Format.Alignment = ParagraphAlignment.Left;
 
                     // A null Urls leaves the URL cell empty; all URLs of one service go into the
-                    // same paragraph.
+                    // same paragraph, one to a line.
                     foreach (var uri in serviceDetail.Urls?? Enumerable.Empty<Uri>())
                     {
+                        if (paragraph.Elements.Count > 0)
+                            paragraph.AddLineBreak();
                         paragraph.AddText(uri.ToString());
                     }
                 }

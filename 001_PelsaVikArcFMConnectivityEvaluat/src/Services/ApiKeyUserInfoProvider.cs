@@ -105,8 +105,13 @@ public class ApiKeyUserInfoProvider : IUserInfoProvider
         }
         catch (Exception ex)
         {
-            // Failures are not rethrown. They reach a log only when a log folder was set.
+            // Failures reach a log when a log folder was set, and are rethrown to the caller.
             log?.Error($"Error logging in: {ex}");
+            throw;
+        }
+        finally
+        {
+            (log as IDisposable)?.Dispose();
         }
     }
 
@@ -115,9 +120,16 @@ public class ApiKeyUserInfoProvider : IUserInfoProvider
         return Task.CompletedTask;
     }
 
-    public Task RequestTokenRefreshAsync()
+    public async Task RequestTokenRefreshAsync()
     {
-        return _authenticator.AuthenticateAsync();
+        await _authenticator.AuthenticateAsync();
+        // The token, renewed if it had expired, replaces the cached one before callers are told.
+        User!.TokenCache[User.TenantInfo.ServiceResource("Access").Auth0ApiIdentifier] = new TokenInfo
+        {
+            AccessToken = _authenticator.Jwt.RawData,
+            AccessTokenExpiration = _authenticator.Jwt.ValidTo
+        };
+        TokenRefreshed?.Invoke(this, new UserEventArgs(this));
     }
 
     #region IUserInfoProvider Implementation

@@ -28,9 +28,9 @@ public class NotificationService: NotificationServiceBase
     private void ApplicationReady_ApplicationIsReady(object sender, EventArgs e)
     {
         // The flag is set before the replay, so replayed messages are processed instead of being
-        // queued again.
+        // queued again. Draining the queue also delivers a message queued during the replay.
         _applicationIsReady = true;
-        foreach (var valueTuple in _pendingMessages)
+        while (_pendingMessages.TryDequeue(out var valueTuple))
         {
             AddMessage(valueTuple.Item1, valueTuple.Item2);
         }

@@ -61,7 +61,8 @@ public class ServiceClients : IServiceClients
             {
                if(_connection == null)
                {
-                   var keyValueResource = await _kvStorage.Kv.GetKeyOrNullAsync(ServiceBusKey).ConfigureAwait(false);
+                   // A tenant without a storage service has no value to give.
+                   var keyValueResource = _kvStorage == null ? null : await _kvStorage.Kv.GetKeyOrNullAsync(ServiceBusKey).ConfigureAwait(false);
                    _connection = keyValueResource;
                }
             }
@@ -88,7 +89,7 @@ public class ServiceClients : IServiceClients
         // A null result is not cached, so a missing key is requested again on every call.
         if (_plugins == null)
         {
-            var keyValueResource = await _kvStorage.Kv.GetKeyOrNullAsync(PluginKey).ConfigureAwait(false);
+            var keyValueResource = _kvStorage == null ? null : await _kvStorage.Kv.GetKeyOrNullAsync(PluginKey).ConfigureAwait(false);
             _plugins = keyValueResource;
         }
         return _plugins;

@@ -266,6 +266,8 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services
                         paragraph.Format.Alignment = ParagraphAlignment.Left;
                         foreach (var testUri in testResult.ServiceUris)
                         {
+                            if (paragraph.Elements.Count > 0)
+                                paragraph.AddLineBreak();
                             paragraph.AddText(testUri.ToString());
                         }
 

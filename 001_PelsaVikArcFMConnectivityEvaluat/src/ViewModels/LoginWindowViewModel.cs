@@ -342,15 +342,16 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
                         ShowAdditionalErrorText = true;
                         var handler = new HttpClientHandler().DecorateWith(_diagnosticLoggingHandlerFactory.Create());
 
-                        var client = new HttpClient(handler);
+                        using var client = new HttpClient(handler);
 
                         if (LoginViewModel?.AuthManager?.TenantInfo == null)
                         {
                             var tenancyUrl = await _authSettingsStorage.GetTenancyServiceUri();
                             
                             var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, new Uri(tenancyUrl));
-                            var result = await client.SendAsync(httpRequestMessage);
-                            AdditionalErrorText = result.IsSuccessStatusCode
+                            // An unreachable service counts as an unsuccessful answer.
+                            var result = await client.SendAsync(httpRequestMessage).ContinueWith(t => t.IsCompletedSuccessfully && t.Result.IsSuccessStatusCode);
+                            AdditionalErrorText = result
                                 ? "Please verify your organization name and try again"
                                 : "Please verify connectivity to:\r\n" + tenancyUrl;
                         }
@@ -359,8 +360,8 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
                             var httpRequestMessage =
                                 new HttpRequestMessage(HttpMethod.Get,
                                     LoginViewModel.AuthManager.TenantInfo.Auth0Domain + "mobile");
-                            var result = await client.SendAsync(httpRequestMessage);
-                            AdditionalErrorText = result.IsSuccessStatusCode
+                            var result = await client.SendAsync(httpRequestMessage).ContinueWith(t => t.IsCompletedSuccessfully && t.Result.IsSuccessStatusCode);
+                            AdditionalErrorText = result
                                 ? string.Empty
                                 : "Please verify connectivity to:\r\n" + LoginViewModel.AuthManager.TenantInfo.Auth0Domain;
                         }

@@ -119,13 +119,14 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.TenantOperations
                                 tenants.TryAdd(item.TenantId, item);
                             }
                             _tenants = tenants;
-                            return;
                         }
-
-                        // if it's the first time we are starting up and we haven't been able to get a list, then fail
-                        _firstRunFaulted = true;                            
-                        if (ex is not null)
-                            ExceptionDispatchInfo.Capture(ex).Throw();
+                        else
+                        {
+                            // if it's the first time we are starting up and we haven't been able to get a list, then fail
+                            _firstRunFaulted = true;                            
+                            if (ex is not null)
+                                ExceptionDispatchInfo.Capture(ex).Throw();
+                        }
                     }
                 }
                 finally

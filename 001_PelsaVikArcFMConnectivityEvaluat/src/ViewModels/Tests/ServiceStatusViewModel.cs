@@ -116,7 +116,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.Tests
             // Redirects are not followed, so a redirect status is reported for the probed address
             // itself.
             httpClientHandler.AllowAutoRedirect = false;
-            var client = new HttpClient(httpClientHandler.DecorateWith(diag.Create()));
+            using var client = new HttpClient(httpClientHandler.DecorateWith(diag.Create()));
 
             client.BaseAddress = msg.RequestUri;
 
@@ -131,7 +131,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.Tests
                 }
                 else
                 {
-                    return (false, default, TestResultEnum.Failed, string.Format(Resources.WebService_Failed_Format, httpStatusMessage));
+                    return (false, result.StatusCode, TestResultEnum.Failed, string.Format(Resources.WebService_Failed_Format, httpStatusMessage));
                 }
             }
             catch (TaskCanceledException)

@@ -186,11 +186,10 @@ public class TestServicesListViewModel : Conductor<TestServicesListViewModel>.Co
     /// <summary> run tests </summary>
     public async Task TestServices()
     {
-        // A second call while a run is active works as a stop. It cancels the old token, clears
-        // TestsRunning and returns without starting new tests. The first call's await then
-        // completes and clears TestsRunning again.
+        // A second call while a run is active works as a stop. It cancels the old token, keeps it
+        // so late results are not recorded, clears TestsRunning and returns without starting new
+        // tests. The first call's await then completes and clears TestsRunning again.
         _cts?.Cancel();
-        _cts = new CancellationTokenSource();
         lock (_lock)
         {
             if (TestsRunning)
@@ -200,6 +199,7 @@ public class TestServicesListViewModel : Conductor<TestServicesListViewModel>.Co
             }
             TestsRunning = true;
         }
+        _cts = new CancellationTokenSource();
         AnyTestFailed = false;
         NumberOfTestsCompleted = 0;
         _testResultDictionary.Clear();
@@ -264,7 +264,7 @@ public class TestServicesListViewModel : Conductor<TestServicesListViewModel>.Co
         catch (Exception ex)
         {
             // Any failure yields null, and callers treat null as nothing to open.
-            Log.Error("Error creating report", ex);
+            Log.Error(ex, "Error creating report");
             pdfFilename = null;
         }
 
@@ -287,7 +287,7 @@ public class TestServicesListViewModel : Conductor<TestServicesListViewModel>.Co
         }
         catch (Exception ex)
         {
-            Log.Error("Error opening report", ex);
+            Log.Error(ex, "Error opening report");
         }
     }
 
@@ -305,7 +305,7 @@ public class TestServicesListViewModel : Conductor<TestServicesListViewModel>.Co
         }
         catch (Exception ex)
         {
-            Log.Error("Error opening reports location", ex);
+            Log.Error(ex, "Error opening reports location");
         }
     }
 
@@ -350,7 +350,9 @@ public class TestServicesListViewModel : Conductor<TestServicesListViewModel>.Co
         _testResultDictionary[test] = test.TestResultStatus;
         // Only successes count as completed, so progress reaches 100% only when every test
         // succeeds. For example, 7 passes out of 10 gives 70% even if the other 3 failed.
-        NumberOfTestsCompleted = _testResultDictionary.Count(p => p.Value == TestResultEnum.Succeeded);
+        // Counted and set under the lock, so a stale count is never written last.
+        lock (_lock)
+            NumberOfTestsCompleted = _testResultDictionary.Count(p => p.Value == TestResultEnum.Succeeded);
         // During a run the flag is only ever raised below. It is recomputed from all results only
         // once the run has stopped.
         lock (_lock)

@@ -207,7 +207,6 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
             _mre = new ManualResetEventSlim(false);
             AwaitingTestResults = true;
             _tcs = new CancellationTokenSource();
-            await ConfigureServiceBusConnections();
 
             if(await SubscribeToServiceBus())
                 await PublishEvent();
@@ -243,6 +242,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
         {
             try
             {
+                await ConfigureServiceBusConnections();
                 // The handler calls TestCompleted when the published TestEvent comes back through
                 // this app's subscription to the "JobServices" topic for this tenant.
                 await _serviceBusListener.SubscribeToEvent<TestEvent>(new HandleTest(TestCompleted), _userInfoProvider.User.TenantId, "JobServices");
@@ -256,8 +256,8 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
             }
             catch (Exception e)
             {
-                // A failed subscription ends the run here and reports failure, and PublishEvent is
-                // not called.
+                // A failed set-up or subscription ends the run here and reports failure, and
+                // PublishEvent is not called.
                 ChangeStatusText(Resources.ServiceBus_StartFailed);
                 _log.Error(string.Format(Resources.ServiceBus_StartFailed_Format, e.Message));
                 IsTestSuccessful = false;
@@ -284,16 +284,18 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
             
             await Task.WhenAny(timeoutTask, publishTask);
 
-            // The publish counts as failed only if the 60 s timer ran out on its own, not if it
-            // was cancelled.
-            if (timeoutTask.IsCompleted && !publishTask.IsCompleted)
+            // The publish counts as failed if it threw, or if the 60 s timer ran out on its own,
+            // not if it was cancelled.
+            if ((timeoutTask.IsCompleted && !publishTask.IsCompleted) || publishTask.IsFaulted)
             {
                 AwaitingTestResults = false;
                 if(!timeoutTask.IsCanceled)
                 {
                     IsTestSuccessful = false;
                     _testCompleted?.Invoke(this,IsTestSuccessful);
+                    _log.Error(publishTask.Exception, "Publishing the test event failed");
                     LogOutput(Resources.ServiceBus_SendFailed);
+                    await _serviceBusListener.Stop();
                 }
 
             }
@@ -314,6 +316,9 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
                         AwaitingTestResults = false;
                         IsTestSuccessful = false;
                         _testCompleted?.Invoke(this, IsTestSuccessful);
+                        // A late event then finds the run ended and reports nothing.
+                        _tcs.Cancel();
+                        await _serviceBusListener.Stop();
                     }
                 }
                 catch (TaskCanceledException)
@@ -329,8 +334,8 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
             TestPercentage = 0;
             OutgoingText = "";
             IncomingText = "";
-            // Reports whatever IsTestSuccessful holds at this point. StartTest sets it to true
-            // when a run begins.
+            // A cancelled run is reported as unsuccessful.
+            IsTestSuccessful = false;
             _testCompleted?.Invoke(this, IsTestSuccessful);
             // Cancelling stops the timeout and receive waits in PublishEvent, so the cancelled run
             // does not report failure afterwards.
@@ -425,7 +430,8 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
             if (!string.IsNullOrWhiteSpace(outputFolder))
             {
                 // With an output folder, the log for this and later runs goes to that folder in
-                // place of the default logs path.
+                // place of the default logs path, and the log it replaces is closed.
+                (_log as IDisposable)?.Dispose();
                 _log = new LoggerConfiguration()
                     .MinimumLevel.Verbose()
                     .WriteTo.Console()

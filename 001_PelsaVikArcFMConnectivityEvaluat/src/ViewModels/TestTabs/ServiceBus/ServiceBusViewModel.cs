@@ -226,7 +226,9 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
 
         public async Task ProcessDeepLink(DeepLinkArgs deepLinkArgs)
         {
-            if (!deepLinkArgs.RunTests)
+            // Without the bus among the app's requirements there are no protocol view models to
+            // run.
+            if (!deepLinkArgs.RunTests || TcpViewModel == null)
             {
                 return;
             }
