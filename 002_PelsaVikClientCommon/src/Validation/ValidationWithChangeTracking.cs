@@ -14,7 +14,7 @@ namespace PelsaVik.Client.Common.Validation
 	public class ValidationWithChangeTracking<T> : ViewModelValidator<T>
 		where T : INotifyPropertyChanged, INotifyDataErrorInfo
 	{
-		private readonly Dictionary<string, object> _mOriginalValues = new Dictionary<string, object>();
+		private readonly Dictionary<string, object> _originalPropertyValues = new Dictionary<string, object>();
 		private readonly T _viewModel;
 		private JToken _originalValues;
 		private JsonSerializer _serializer;
@@ -34,14 +34,13 @@ namespace PelsaVik.Client.Common.Validation
 		public void InitChangesTracking()
 		{
 			_originalValues = JToken.FromObject(_viewModel, _serializer);
-			if (_mOriginalValues.Count > 0)
+			if (_originalPropertyValues.Count > 0)
 			{
-				_mOriginalValues.Clear();
+				_originalPropertyValues.Clear();
 			}
-			T viewmodel = _viewModel;
-			foreach (var p in viewmodel.GetType().GetProperties().Where(p => Validators.ContainsKey(p.Name)).ToArray())
+			foreach (var p in _viewModel.GetType().GetProperties().Where(p => Validators.ContainsKey(p.Name)).ToArray())
 			{
-				_mOriginalValues.Add(p.Name, p.GetValue(_viewModel));
+				_originalPropertyValues.Add(p.Name, p.GetValue(_viewModel));
 			}
 		}
 
@@ -62,13 +61,12 @@ namespace PelsaVik.Client.Common.Validation
 		public Dictionary<string, object> GetChanges()
 		{
 			Dictionary<string, object> ret = new Dictionary<string, object>();
-			if (_mOriginalValues.Count > 0)
+			if (_originalPropertyValues.Count > 0)
 			{
-				T viewmodel = _viewModel;
-				foreach (var p in viewmodel.GetType().GetProperties().Where(p => Validators.ContainsKey(p.Name)).ToArray().Where(p =>
+				foreach (var p in _viewModel.GetType().GetProperties().Where(p => Validators.ContainsKey(p.Name)).ToArray().Where(p =>
 				{
 					object value = null;
-					_mOriginalValues.TryGetValue(p.Name, out value);
+					_originalPropertyValues.TryGetValue(p.Name, out value);
 					// Reference types without an Equals override count as changed whenever the
 					// instance is replaced, even with equal contents.
 					return !object.Equals(p.GetValue(_viewModel), value);

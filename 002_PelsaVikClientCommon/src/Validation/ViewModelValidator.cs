@@ -66,9 +66,9 @@ namespace PelsaVik.Client.Common.Validation
 				return _errors.Values.SelectMany(p => p);
 			}
 
-			IEnumerable<string> prpBrokenRules;
-			return _errors.TryGetValue(propertyName, out prpBrokenRules)
-				? prpBrokenRules
+			IEnumerable<string> propertyErrors;
+			return _errors.TryGetValue(propertyName, out propertyErrors)
+				? propertyErrors
 				: null;
 		}
 
