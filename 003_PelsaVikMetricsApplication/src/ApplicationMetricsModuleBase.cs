@@ -19,7 +19,7 @@ namespace PelsaVik.Metrics.Application
         private readonly string _instrumentationKey;
         private readonly bool _usePersistenceChannel;
         private readonly IEnumerable<Lazy<ITelemetryInitializer>> _contextInitializers;
-        private readonly TelemetryClient _tc = new TelemetryClient();
+        private readonly TelemetryClient _telemetryClient = new TelemetryClient();
         private MetricTimer _sessionTimer;
 
         protected ApplicationMetricsModuleBase(string instrumentationKey, bool usePersistenceChannel, IEnumerable<Lazy<ITelemetryInitializer>> contextInitializers)
@@ -50,12 +50,12 @@ namespace PelsaVik.Metrics.Application
             AppDomain.CurrentDomain.UnhandledException += CurrentDomainUnhandledException;
             // The session timer starts here, so session time covers Setup to TearDown; TearDown
             // disposes it, which sends the metric through the same client.
-            _sessionTimer = new MetricTimer("Session Time", null, null, _tc);
+            _sessionTimer = new MetricTimer("Session Time", null, null, _telemetryClient);
         }
 
         private void CurrentDomainUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            if (_tc == null) return;
+            if (_telemetryClient == null) return;
             var telemetry = new ExceptionTelemetry((Exception)e.ExceptionObject)
             {
                 SeverityLevel = SeverityLevel.Critical,
@@ -64,10 +64,10 @@ namespace PelsaVik.Metrics.Application
             // A new StackTrace is taken inside the handler, so it shows the thread that raised the
             // event, not the exception's own stack.
             telemetry.Properties.Add("CallingAssembly", WalkStackTrace(new StackTrace()));
-            _tc.TrackException(telemetry);
+            _telemetryClient.TrackException(telemetry);
             // Flush right away because the process is usually about to end after an unhandled
             // exception.
-            _tc.Flush();
+            _telemetryClient.Flush();
         }
 
         private string WalkStackTrace(StackTrace stackTrace)
@@ -97,9 +97,9 @@ namespace PelsaVik.Metrics.Application
 
         public void TearDown()
         {
-            if (_tc == null) return;
+            if (_telemetryClient == null) return;
             _sessionTimer?.Dispose();
-            _tc?.Flush();
+            _telemetryClient?.Flush();
             // The pause gives the channel time to send what Flush queued before the process exits.
             System.Threading.Thread.Sleep(TimeSpan.FromSeconds(1));
         }

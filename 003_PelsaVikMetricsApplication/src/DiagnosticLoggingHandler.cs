@@ -103,7 +103,7 @@ namespace PelsaVik.Metrics.Application
 
                 if (_logRemotely)
                 {
-                    var et = new ExceptionTelemetry
+                    var exceptionTelemetry = new ExceptionTelemetry
                     {
                         Sequence = seq.ToString(),
                         Timestamp = DateTimeOffset.Now,
@@ -116,7 +116,7 @@ namespace PelsaVik.Metrics.Application
                         { "ElapsedMilliseconds", timer?.Timer.ElapsedMilliseconds.ToString() }
                     }
                     };
-                    _client.TrackException(et);
+                    _client.TrackException(exceptionTelemetry);
                 }
                 // The original exception is rethrown after logging, so callers see the same
                 // failure.
@@ -137,7 +137,7 @@ namespace PelsaVik.Metrics.Application
             if (!_logRemotely) return;
             // The timer is null if the failure came before sending began, so the request is
             // tracked as starting now with no duration.
-            var rt = new RequestTelemetry
+            var requestTelemetry = new RequestTelemetry
             {
                 StartTime = timer?.StartTime ?? DateTimeOffset.UtcNow,
                 Duration = TimeSpan.FromMilliseconds(timer?.Timer.ElapsedMilliseconds ?? 0),
@@ -145,11 +145,11 @@ namespace PelsaVik.Metrics.Application
                 ResponseCode = response != null ? ((int)response.StatusCode).ToString() : "Unknown",
                 Success = response?.IsSuccessStatusCode ?? false,
                 Url = request.RequestUri,
-                Id = $"{_sessionId}.{seq.ToString()}",
+                Id = $"{_sessionId}.{seq}",
                 Sequence = seq.ToString(),
                 Name = request.Method.Method + " " + request.RequestUri.AbsolutePath,
             };
-            _client.TrackRequest(rt);
+            _client.TrackRequest(requestTelemetry);
         }
 
         private async Task<string> ReadBodyIfRequested(HttpContent content)
@@ -212,8 +212,7 @@ namespace PelsaVik.Metrics.Application
 
             if (request.Content != null)
             {
-                var rcHeaders = JArray.FromObject(request.Content.Headers);
-                headers.Merge(rcHeaders);
+                headers.Merge(JArray.FromObject(request.Content.Headers));
             }
             return headers.ToString(Formatting.None);
         }
