@@ -65,10 +65,10 @@ public class SessionCommandContext : CommandContext
 {
 
     internal SessionCommandContext(string tenantId,
-                                    string effectedTenantId,
+                                    string affectedTenantId,
                                     ProcessSessionMessageEventArgs session,
                                     QueueProperties properties)
-        : base(tenantId, effectedTenantId)
+        : base(tenantId, affectedTenantId)
     {
         // Fails fast at construction so a missing args object cannot surface later as a null
         // reference during dead-lettering.
@@ -94,10 +94,10 @@ public class SessionCommandContext : CommandContext
 public class NonSessionCommandContext : CommandContext
 {
     internal NonSessionCommandContext(string tenantId,
-                                    string effectedTenantId,
+                                    string affectedTenantId,
                                     ProcessMessageEventArgs eventArgs,
                                     QueueProperties properties)
-        : base(tenantId, effectedTenantId)
+        : base(tenantId, affectedTenantId)
     {
         MessageEventArgs = eventArgs ?? throw new ArgumentNullException(nameof(eventArgs));
         RawMessage = eventArgs.Message;

@@ -20,7 +20,7 @@ internal class CommandHandler<TCommand> : ICommandHandler where TCommand : IComm
     private readonly ServiceBusSessionProcessorOptions _sessionProcessorOptions;
     private readonly string _tenantId;
     private readonly IServiceBusClientProvider _serviceBusClientProvider;
-    private QueueProperties _queueDescription;
+    private QueueProperties _queueProperties;
     private readonly string _queuePath;
     private readonly IHandleCommandWithContext<TCommand> _commandHandlerWithContext;
     private readonly string _description;
@@ -75,16 +75,16 @@ internal class CommandHandler<TCommand> : ICommandHandler where TCommand : IComm
         // The queue must exist and its properties must be loaded before a processor is chosen.
         // RequiresSession decides the processor kind, and MaxDeliveryCount later drives the retry
         // decision.
-        _queueDescription = await GetOrCreateCommandQueueAsync();
+        _queueProperties = await GetOrCreateCommandQueueAsync();
          var serviceBus = await _serviceBusClientProvider.GetServiceBusClients(_tenantId);
 
 
-        if (_queueDescription.RequiresSession)
+        if (_queueProperties.RequiresSession)
         {
             _sessionProcessor = serviceBus.Client.CreateSessionProcessor(_queuePath, _sessionProcessorOptions);
             _sessionProcessor.ProcessMessageAsync += ProcessMessagesAsync;
             _sessionProcessor.ProcessErrorAsync += ProcessErrorAsync;
-            // Messages can arrive as soon as processing starts, so _queueDescription has to be set
+            // Messages can arrive as soon as processing starts, so _queueProperties has to be set
             // before this call.
             await _sessionProcessor.StartProcessingAsync();
         }
@@ -220,7 +220,7 @@ internal class CommandHandler<TCommand> : ICommandHandler where TCommand : IComm
                 GetAffectedTenantId(command, _tenantId),
                 sessionArgs,
                 nonSessionArgs,
-                _queueDescription));
+                _queueProperties));
             
             // An unsuccessful result that throws nothing leaves the message uncompleted. Whether
             // it is settled then depends on the processor options.
@@ -232,10 +232,10 @@ internal class CommandHandler<TCommand> : ICommandHandler where TCommand : IComm
         catch (Exception ex)
         {
             // On the last allowed delivery the message is dead-lettered, and the exception is
-            // swallowed. If the queue description is null, 0 is used, so any delivery counts as
+            // swallowed. If the queue properties are null, 0 is used, so any delivery counts as
             // the last. With MaxDeliveryCount 5, deliveries 1 to 4 rethrow and delivery 5
             // dead-letters.
-            if (message.DeliveryCount >= (_queueDescription?.MaxDeliveryCount ?? 0))
+            if (message.DeliveryCount >= (_queueProperties?.MaxDeliveryCount ?? 0))
             {
                 Log.Error(ex, "Error processing message of type: {@Command}={@Json}. Already attempted max number of retries. Creating DeadLetter.", typeof(TCommand).Name,
                     json);
@@ -252,7 +252,7 @@ internal class CommandHandler<TCommand> : ICommandHandler where TCommand : IComm
             else
             {
                 Log.Error(ex, "Error processing message of type: {@Command}={@Json}. Retrying: {@DeliveryCount}/{@MaxDeliveryCount}", typeof(TCommand).Name,
-                    json, message.DeliveryCount, _queueDescription?.MaxDeliveryCount ?? -1);
+                    json, message.DeliveryCount, _queueProperties?.MaxDeliveryCount ?? -1);
                 // Rethrowing hands the failure back to the processor so the message can be
                 // delivered again, which raises its DeliveryCount.
                 throw;

@@ -34,10 +34,10 @@ public class CustomQueueProvider : IQueueProvider {
 
         // Ignoring dispose exceptions because we don't know if this is necessary
         #pragma warning disable CA1031
-        var health = await _distributedLockProvider.CreateLock(tenantId + "@" + queueName).TryAcquireAsync();
+        var lockHandle = await _distributedLockProvider.CreateLock(tenantId + "@" + queueName).TryAcquireAsync();
         // If the lock is not acquired, creation is skipped and the existing queue is only read
         // below.
-        if (health is not null) {
+        if (lockHandle is not null) {
             try {
                 try {
                     if (!await adminClient.QueueExistsAsync(queueName)) {
@@ -54,8 +54,7 @@ public class CustomQueueProvider : IQueueProvider {
                         // description set above.
                         _setOptions(options);
                         
-                        var queueInfo = await adminClient.CreateQueueAsync(options);
-                        response   = queueInfo.Value;
+                        response   = (await adminClient.CreateQueueAsync(options)).Value;
                         wasCreated = true;
                     }
                 }
@@ -67,7 +66,7 @@ public class CustomQueueProvider : IQueueProvider {
                 // Dispose failures on the lock are swallowed so they cannot hide the result or an
                 // earlier exception.
                 try {
-                    await health.DisposeAsync();
+                    await lockHandle.DisposeAsync();
                 }
                 catch (Exception) {
                 }

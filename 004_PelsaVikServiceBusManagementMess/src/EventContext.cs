@@ -52,7 +52,7 @@ internal static class EventContextFactory
             return new SessionEventContext(tenantId, affectedTenantId, sessionMessageEventArgs, properties);
         }
 
-        return new NonSessionSessionEventContext(tenantId, affectedTenantId, processArgs, properties);
+        return new NonSessionEventContext(tenantId, affectedTenantId, processArgs, properties);
     }
 }
 
@@ -86,15 +86,15 @@ public class SessionEventContext : EventContext
 /// <summary>
 /// Event context for a message received without a session.
 /// </summary>
-public class NonSessionSessionEventContext : EventContext
+public class NonSessionEventContext : EventContext
 {
     public ProcessMessageEventArgs MessageEventArgs { get; }
 
-    internal NonSessionSessionEventContext(string tenantId,
-                                            string effectedTenantId,
+    internal NonSessionEventContext(string tenantId,
+                                            string affectedTenantId,
         ProcessMessageEventArgs eventArgs,
         SubscriptionProperties properties)
-        : base(tenantId, effectedTenantId)
+        : base(tenantId, affectedTenantId)
     {
         // Rejects null args at construction, so DeadLetterMessageAsync always has a receiver to
         // settle the message with.

@@ -26,7 +26,7 @@ internal class EventHandler<TEvent> : IEventHandler
     private readonly string _subscriptionName;
     private readonly IHandleEventWithContext<TEvent> _eventHandlerWithContext;
     private readonly IServiceBusClientProvider _serviceBusClientProvider;
-    private SubscriptionProperties _subscriptionDescription;
+    private SubscriptionProperties _subscriptionProperties;
     private ServiceBusProcessor _processor;
     private ServiceBusSessionProcessor _sessionProcessor;
 
@@ -83,17 +83,17 @@ internal class EventHandler<TEvent> : IEventHandler
 
         // The derived name is applied unless a subscription name is supplied; when only a
         // description is supplied, it is ignored and _description stays null.
-        var (descriptionTemp, subscriptionNameTemp) = PathFactory.SubscriptionNameWithDescriptionFor(applicationName, typeof(TEvent));
+        var (derivedDescription, derivedSubscriptionName) = PathFactory.SubscriptionNameWithDescriptionFor(applicationName, typeof(TEvent));
         if (description is null && subscriptionName is null)
         {
-            _description = descriptionTemp;
-            _subscriptionName = subscriptionNameTemp;
+            _description = derivedDescription;
+            _subscriptionName = derivedSubscriptionName;
         }
         else
         {
             if (subscriptionName is null)
             {
-                _subscriptionName = subscriptionNameTemp;
+                _subscriptionName = derivedSubscriptionName;
             }
             else
             {
@@ -113,11 +113,11 @@ internal class EventHandler<TEvent> : IEventHandler
             _subscriptionName,
             _tenantId);
 
-        _subscriptionDescription = await GetOrCreateEventSubscriptionAsync();
+        _subscriptionProperties = await GetOrCreateEventSubscriptionAsync();
         var client = await _serviceBusClientProvider.GetServiceBusClients(_tenantId);
         // The subscription's RequiresSession setting decides which processor kind is started; only
         // one of the two processor fields is ever set.
-        if (_subscriptionDescription?.RequiresSession ?? false)
+        if (_subscriptionProperties?.RequiresSession ?? false)
         {
             _sessionProcessor = client.Client.CreateSessionProcessor(_topicPath, _subscriptionName, _sessionProcessorOptions);
             _sessionProcessor.ProcessMessageAsync += ProcessMessagesAsync;
@@ -247,7 +247,7 @@ internal class EventHandler<TEvent> : IEventHandler
                     GetAffectedTenantId(e, _tenantId), 
                     sessionArgs, 
                     nonSessionArgs, 
-                    _subscriptionDescription));
+                    _subscriptionProperties));
             
             // Only a successful result completes the message here; otherwise it is left unsettled,
             // and settling it is left to the handler through the context.
@@ -262,7 +262,7 @@ internal class EventHandler<TEvent> : IEventHandler
             // Below MaxDeliveryCount the exception is rethrown so the message is abandoned and
             // redelivered; from that count on, it is dead-lettered with the error details. With no
             // subscription properties, the limit is 0 and every failure dead-letters.
-            if (message.DeliveryCount >= (_subscriptionDescription?.MaxDeliveryCount ?? 0))
+            if (message.DeliveryCount >= (_subscriptionProperties?.MaxDeliveryCount ?? 0))
             {
                 if (sessionArgs is not null)
                 {

@@ -79,17 +79,17 @@ public class KvTenantListSubscriber : ITenantListSubscriber, ITenantIdListProvid
         var tenantsToRemove = TenantIds.Except(currentlyConfiguredTenants.Tenants).ToList();
         var tenantsToAdd = currentlyConfiguredTenants.Tenants.Except(TenantIds).ToList();
         
-        foreach (var s in currentlyConfiguredTenants.Tenants)
+        foreach (var tenantId in currentlyConfiguredTenants.Tenants)
         {
-            _tenants.TryAdd(s, s);
+            _tenants.TryAdd(tenantId, tenantId);
         }
 
-        foreach (var s in tenantsToRemove)
+        foreach (var tenantId in tenantsToRemove)
         {
-            _tenants.TryRemove(s, out _);
+            _tenants.TryRemove(tenantId, out _);
         }
         
-        tenantsToRemove.ForEach(rm => TenantRemoved?.Invoke(this, new TenantRemovedEventArgs(rm)));
-        tenantsToAdd.ForEach(ad => TenantAdded?.Invoke(this, new TenantAddedEventArgs(ad)));
+        tenantsToRemove.ForEach(tenantId => TenantRemoved?.Invoke(this, new TenantRemovedEventArgs(tenantId)));
+        tenantsToAdd.ForEach(tenantId => TenantAdded?.Invoke(this, new TenantAddedEventArgs(tenantId)));
     }
 }

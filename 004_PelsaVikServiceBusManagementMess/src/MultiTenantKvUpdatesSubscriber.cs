@@ -38,14 +38,14 @@ public class MultiTenantKvUpdatesSubscriber : IHandleEventWithContext<KeyUpdated
     /// </summary>
     public MultiTenantKvUpdatesSubscriber(
         string applicationName,
-        IServiceBusClientProvider connectionStringProvider,
+        IServiceBusClientProvider serviceBusClientProvider,
         ArcFmServices arcFm,
         IDistributedLockProvider distributedLockProvider)
     {
         _listener = new ServiceBusListener(
             applicationName,
-            connectionStringProvider,
-            new CustomSubscriptionProvider(connectionStringProvider, distributedLockProvider,
+            serviceBusClientProvider,
+            new CustomSubscriptionProvider(serviceBusClientProvider, distributedLockProvider,
                 cfg =>
                 {
                     // Events here are not session-bound, and the bus removes the subscription
@@ -57,7 +57,7 @@ public class MultiTenantKvUpdatesSubscriber : IHandleEventWithContext<KeyUpdated
     }
 
     /// <summary>
-    ///     Direct Test Contructor
+    ///     Direct Test Constructor
     /// </summary>
     public MultiTenantKvUpdatesSubscriber(
         IServiceBusListener serviceBusListener,
