@@ -7,7 +7,7 @@ namespace PelsaVik.ServiceBus.Management.Messaging;
 /// </summary>
 public interface IServiceBusListener
 {
-    Task SubscribeToEvent<TEvent>(IHandleEventWithContext<TEvent> eventHandler, string tenantId, string topicPath = "JobServices",
+    Task SubscribeToEvent<TEvent>(IHandleEventWithContext<TEvent> eventHandler, string tenantId, string topicPath = ServiceBusListener.DefaultTopicPath,
         string? subscriptionName = null, string? description = null) where TEvent : IEvent;
     
     /// <summary>
@@ -16,7 +16,7 @@ public interface IServiceBusListener
     Task SubscribeToCommand<TCommand>(IHandleCommandWithContext<TCommand> commandHandler, string tenantId,
         string? description = null) where TCommand : ICommand;
 
-    Task SubscribeToMulticastEvent<TEvent>(IHandleEventWithContext<TEvent> handler, string tenantId, string topicPath = "JobServices",
+    Task SubscribeToMulticastEvent<TEvent>(IHandleEventWithContext<TEvent> handler, string tenantId, string topicPath = ServiceBusListener.DefaultTopicPath,
         string? description = null) where TEvent : IEvent;
     
     Task Stop();

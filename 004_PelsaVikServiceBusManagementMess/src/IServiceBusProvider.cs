@@ -10,7 +10,7 @@ public interface IServiceBusProvider
     /// JobServices.
     /// </summary>
     Task PublishMessage<T>(string tenantId, T message, Action<ServiceBusMessage>? configureMessage = null,
-        string topicName = "JobServices") where T : IEvent;
+        string topicName = ServiceBusListener.DefaultTopicPath) where T : IEvent;
 
     /// <summary>
     /// requiresSessions defaults to false; configureMessage can edit the message before it is sent.

@@ -80,7 +80,7 @@ public class ServiceBusClientProvider : IServiceBusClientProvider {
             await _lockObj.WaitAsync();
         
             try {
-                //Check again because ot could have been added on another thread after we passed the first check but before we got the lock
+                //Check again because it could have been added on another thread after we passed the first check but before we got the lock
                 if (!_cachedClients.ContainsKey(tenantId)) {
                     var setting = await _arcFm.KvStorage(tenantId).Kv.GetKeyOrNullAsync("PelsaVik.ServiceBus/General");
                     // Throws when the tenant has no setting or the setting has no connectionString

@@ -67,7 +67,7 @@ public class ServiceBusHealthCheck : IDisposable {
     private readonly          ServiceBusConfiguration        _serviceBusConfiguration;
     private readonly          ServiceBusHealthCheckOptions   _options;
     
-    private                   CancellationTokenSource        _token;
+    private                   CancellationTokenSource        _cancellation;
     private readonly          ConcurrentDictionary<string, MessageReceivedInformation> _results = new ();
     private readonly          SemaphoreSlim                  _semaphore = new(1, 1);
     private readonly          ConcurrentDictionary<string, Lock> _additionalProcessors = new();
@@ -92,10 +92,10 @@ public class ServiceBusHealthCheck : IDisposable {
         _tenantIdList             = tenantIdList.ToList();
         _provider                 = new ServiceBusProvider(serviceBusClientProvider);
 
-        foreach (var i in _tenantIdList) {
-            _results[i] = null;
+        foreach (var tenantId in _tenantIdList) {
+            _results[tenantId] = null;
         }
-        _token       = new CancellationTokenSource();
+        _cancellation       = new CancellationTokenSource();
 
         // The loop starts after StartDelay and runs detached, so its exceptions are never
         // observed.
@@ -169,7 +169,7 @@ public class ServiceBusHealthCheck : IDisposable {
     }
 
     private async Task StartHealthCheckLoop() {
-        while (!_token.IsCancellationRequested) {
+        while (!_cancellation.IsCancellationRequested) {
             // Snapshot of the tenants at cycle start; tenants added mid-cycle wait for the next
             // cycle.
             ConcurrentQueue<string> queue;
@@ -197,9 +197,9 @@ public class ServiceBusHealthCheck : IDisposable {
             };
             processingTenantsTimer.Start();
             
-            // Cancelling _token makes this throw and ends the loop, and the timer stops with it.
+            // Cancelling _cancellation makes this throw and ends the loop, and the timer stops with it.
             try {
-                await Task.Delay(_options.TotalDelay(_tenantIdList.Count), _token.Token);
+                await Task.Delay(_options.TotalDelay(_tenantIdList.Count), _cancellation.Token);
             }
             finally {
                 processingTenantsTimer.Dispose();
@@ -221,26 +221,26 @@ public class ServiceBusHealthCheck : IDisposable {
         var listener = new ServiceBusListener(
             "HealthTest", 
             _serviceBusClientProvider,
-            new CustomSubscriptionProvider(_serviceBusClientProvider, null, f => {
+            new CustomSubscriptionProvider(_serviceBusClientProvider, null, options => {
                 // Left-behind subscriptions are removed by the bus after 10 idle minutes.
-                f.AutoDeleteOnIdle = TimeSpan.FromMinutes(10);
-                f.UserMetadata     = "This is a temporary test subscription and can be deleted";
+                options.AutoDeleteOnIdle = TimeSpan.FromMinutes(10);
+                options.UserMetadata =    "This is a temporary test subscription and can be deleted";
             }));
                         
-        var handler = new HealthTestHandler((t, testResult) => {
+        var handler = new HealthTestHandler((receivedTenantId, testResult) => {
             Log.Debug("Event raised {@TenantId}", tenantId);
-            _results[t] = testResult;
+            _results[receivedTenantId] = testResult;
             // Cancelling here ends the wait below early; that TaskCanceledException is logged as
             // success.
             tokenSource.Cancel();
         });
             
-        await listener.SubscribeToEvent(handler, tenantId, "JobServices", CreateUniqueName());
+        await listener.SubscribeToEvent(handler, tenantId, ServiceBusListener.DefaultTopicPath, CreateUniqueName());
 
         await PublishMessage(tenantId);
         
         try {
-            using var linkedSource = CancellationTokenSource.CreateLinkedTokenSource(tokenSource.Token, _token.Token);
+            using var linkedSource = CancellationTokenSource.CreateLinkedTokenSource(tokenSource.Token, _cancellation.Token);
             await Task.Delay(_options.MessageReceivedThreshold, linkedSource.Token);
             Log.Warning("Did not handle event for {@TenantId} within {@MessageReceivedThreshold}", tenantId, _options.MessageReceivedThreshold);
         }
@@ -250,7 +250,7 @@ public class ServiceBusHealthCheck : IDisposable {
 
         try {
             // A short pause before stopping the listener; Dispose also ends it early.
-            await Task.Delay(1000, _token.Token);
+            await Task.Delay(1000, _cancellation.Token);
         }
         catch (TaskCanceledException) {
             //ignore, but give the service bus time to delete the subscription
@@ -263,7 +263,7 @@ public class ServiceBusHealthCheck : IDisposable {
         try {
             await _provider.PublishMessage(tenantId, new HealthCheckEvent{
                 WorkflowSessionId = Guid.NewGuid().ToString()
-            }, null, "JobServices").ConfigureAwait(false);
+            }, null, ServiceBusListener.DefaultTopicPath).ConfigureAwait(false);
         }
         #pragma warning disable CA1031
         catch (Exception e) {
@@ -293,7 +293,7 @@ public class ServiceBusHealthCheck : IDisposable {
     /// semaphore is disposed.
     /// </summary>
     public void Dispose() {
-        _token?.Cancel();
+        _cancellation?.Cancel();
         _semaphore?.Dispose();
     }
 }

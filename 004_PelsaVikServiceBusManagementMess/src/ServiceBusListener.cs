@@ -247,9 +247,9 @@ public class ServiceBusListener : IServiceBusListener
     }
 
     /// <summary>
-    /// Despite the name, this returns n cubed: 3 gives 27.
+    /// n cubed: 3 gives 27.
     /// </summary>
-    private static int FastDouble(int n) => n * (int)Math.Pow(n, 2);
+    private static int Cube(int n) => n * (int)Math.Pow(n, 2);
 
     /// <summary>
     /// Default cap is two hours in milliseconds (7,200,000). The product is plain int arithmetic.
@@ -257,7 +257,7 @@ public class ServiceBusListener : IServiceBusListener
     internal static async Task Delay(int count, int maxDelay = 1000 * 60 * 60 * 2)
     {
         // Seconds converted to milliseconds: count 4 gives 64 * 1000 = 64000 ms.
-        var nextDelay = FastDouble(count) * 1000;
+        var nextDelay = Cube(count) * 1000;
         if (nextDelay > maxDelay)
         {
             await Task.Delay(maxDelay).ConfigureAwait(false);

@@ -34,7 +34,7 @@ public static class ServiceBusProviderExtensions
             configureMessage?.Invoke(message);
             // Set after the caller's delegate runs, so it always overrides any
             // ScheduledEnqueueTime the caller chose.
-            message.ScheduledEnqueueTime = timeToSend!;
+            message.ScheduledEnqueueTime = timeToSend;
         });
     }
 
@@ -66,7 +66,7 @@ public static class ServiceBusProviderExtensions
         {
             configureMessage?.Invoke(message);
             // Applied last so that the scheduled time wins over any value set by configureMessage.
-            message.ScheduledEnqueueTime = timeToSend!;
+            message.ScheduledEnqueueTime = timeToSend;
         }, topicName);
     }
 }

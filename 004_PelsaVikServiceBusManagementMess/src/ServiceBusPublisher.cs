@@ -47,7 +47,7 @@ public static class ServiceBusPublisher
     {
         ServiceBusAdministrationClient managementClient = clients.AdminClient;
         // Create or check if a queue exists
-        if ((await managementClient.QueueExistsAsync(names!.StringValue)).Value is not true)
+        if ((await managementClient.QueueExistsAsync(names.StringValue)).Value is not true)
         {
             // Sessions are fixed when the queue is created. A later send with a different
             // requireSession does not change an existing queue. The short name is kept as user
