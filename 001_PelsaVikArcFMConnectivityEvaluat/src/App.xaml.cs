@@ -19,7 +19,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator;
 public class App : Application
 {
     internal const string PipeName = "ArcFMConnectivityEvaluator";
-    private static Mutex _m;
+    private static Mutex _mutex;
     private bool _contentLoaded;
     public static string ServiceUri { get; private set; } = "net.pipe://localhost/geospatialACE";
 
@@ -37,8 +37,8 @@ public class App : Application
                 .CreateLogger();
         Current.DispatcherUnhandledException += Current_DispatcherUnhandledException;
 
-        var pid = Process.GetCurrentProcess().SessionId;
-        _m = new Mutex(true, $"ArcFMConnectivityEvaluatorMutex-{pid}", out var instanceCreated);
+        var sessionId = Process.GetCurrentProcess().SessionId;
+        _mutex = new Mutex(true, $"ArcFMConnectivityEvaluatorMutex-{sessionId}", out var instanceCreated);
         if (!instanceCreated)
         {
             if (deepLinkProvider.DeepLinkRequested)
@@ -52,7 +52,7 @@ public class App : Application
         }
         else
         {
-            _m.ReleaseMutex();
+            _mutex.ReleaseMutex();
 
             Current.Exit += Current_Exit;
             var bootstrapper = new Bootstrapper(Dispatcher, deepLinkProvider);
@@ -62,7 +62,7 @@ public class App : Application
 
     public static void RestartApplication(string arguments)
     {
-        _m?.Dispose();
+        _mutex?.Dispose();
 
         Task.Delay(TimeSpan.FromSeconds(2)).ContinueWith(_ =>
         {
@@ -85,7 +85,7 @@ public class App : Application
 
     private void Current_Exit(object sender, ExitEventArgs e)
     {
-        _m?.Dispose();
+        _mutex?.Dispose();
         Environment.Exit(0);
     }
 

@@ -37,8 +37,7 @@ internal class AuthenticationSettingsStorage : IAuthenticationSettingsStorage
     {
         // When the key is missing, GetOrCreateObject stores and returns an empty string rather
         // than failing; the other string getters behave the same way.
-        var securedItem = await _secureBlobCache.GetOrCreateObject(OrganizationName, () => "");
-        return securedItem;
+        return await _secureBlobCache.GetOrCreateObject(OrganizationName, () => "");
     }
 
     public async Task SetOrganizationNameAsync(string organizationName)
@@ -48,8 +47,7 @@ internal class AuthenticationSettingsStorage : IAuthenticationSettingsStorage
 
     public async Task<string> GetLastConnectionAsync()
     {
-        var securedItem = await _secureBlobCache.GetOrCreateObject(LastConnection, () => "");
-        return securedItem;
+        return await _secureBlobCache.GetOrCreateObject(LastConnection, () => "");
     }
 
     public async Task SetLastConnectionAsync(string lastConnection)
@@ -59,8 +57,7 @@ internal class AuthenticationSettingsStorage : IAuthenticationSettingsStorage
 
     public async Task<string> GetRefreshTokenAsync()
     {
-        var securedItem = await _secureBlobCache.GetOrCreateObject(RefreshToken, () => "");
-        return securedItem;
+        return await _secureBlobCache.GetOrCreateObject(RefreshToken, () => "");
     }
 
     /// <summary>
@@ -82,8 +79,7 @@ internal class AuthenticationSettingsStorage : IAuthenticationSettingsStorage
     public async Task<User> GetUserAsync()
     {
         // A missing user comes back as null; callers must handle it.
-        var user = await _secureBlobCache.GetOrCreateObject<User>(UserKey, () => null);
-        return user;
+        return await _secureBlobCache.GetOrCreateObject<User>(UserKey, () => null);
     }
 
     public async Task SetUserAsync(User user)
@@ -103,8 +99,7 @@ internal class AuthenticationSettingsStorage : IAuthenticationSettingsStorage
 
     public async Task<TenantInfoResource> GetTenantInfoAsync()
     {
-        var tenantInfo = await _secureBlobCache.GetOrCreateObject<TenantInfoResource>(TenantInfoKey, () => null);
-        return tenantInfo;
+        return await _secureBlobCache.GetOrCreateObject<TenantInfoResource>(TenantInfoKey, () => null);
     }
 
     public async Task SetTenantInfo(TenantInfoResource tenantInfo)

@@ -113,7 +113,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator
 			ServiceClientBase.AddDefaultPreHandler(() => _diagnosticsLoggingHandlerFactory.Create());
 
 			var userScopeEvaluator = new UserScopeEvaluator("Application:ACETool");
-			_authManager = new AuthManager("ArcFM Connectivity Evaluator (OIDC)", new[] { "Access" }, _settingsStorage, userScopeEvaluator, new Client.Auth.Desktop.WpfAuth0ClientFactory(), null, _diagnosticsLoggingHandlerFactory.Create(), sessionId);
+			_authManager = new AuthManager("ArcFM Connectivity Evaluator (OIDC)", new[] { ServiceResourceNames.Web.Access }, _settingsStorage, userScopeEvaluator, new Client.Auth.Desktop.WpfAuth0ClientFactory(), null, _diagnosticsLoggingHandlerFactory.Create(), sessionId);
 
 			// Initialize calls Configure, which exports _settingsStorage, _authManager,
 			// _deepLinkProvider and the logging factory. They must all be assigned above this
@@ -126,8 +126,8 @@ namespace PelsaVik.ArcFMConnectivityEvaluator
 
 		protected override void Configure()
 		{
-			var catalog1 = new AssemblyCatalog(GetType().Assembly);
-			var aggregate = new AggregateCatalog { Catalogs = { catalog1 } };
+			var catalog = new AssemblyCatalog(GetType().Assembly);
+			var aggregate = new AggregateCatalog { Catalogs = { catalog } };
 			var compositionProvider = new CatalogExportProvider(aggregate);
 			_container = new CompositionContainer(compositionProvider);
 			// Catalog parts resolve their imports through the container, so they can import the
@@ -214,7 +214,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator
 			}
 
 			LoginWindowViewModel login = null;
-			IUserInfoProvider results;
+			IUserInfoProvider userInfoProvider;
 			// All three API-key values must be non-blank. Otherwise the interactive path runs,
 			// with the login window and the update check.
 			if (_deepLinkProvider.DeepLinkRequested &&
@@ -234,7 +234,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator
 					_authManager.SessionId,
 					_deepLinkProvider.DeepLinkArgs.OutputFolder);
 				await provider.LoginAsync();
-				results = provider;
+				userInfoProvider = provider;
 			}
 			else
 			{
@@ -243,14 +243,14 @@ namespace PelsaVik.ArcFMConnectivityEvaluator
 				//check for app updates and display progress in login window and restart if applied
 				await CheckForAndInstallUpdates(login);
 
-				results = await login.LoginAsync();
+				userInfoProvider = await login.LoginAsync();
 				await login.ShowLoadingProgress();
 
 				batch.AddExportedValue<IProductionStatus>(login); //add the production status provider to the composition container.
 			}
 
 
-			var userAuthenticator = new UserAuthenticator(results, results.User.TenantInfo.RequiredServiceResource(ServiceNames.Tenancy));
+			var userAuthenticator = new UserAuthenticator(userInfoProvider, userInfoProvider.User.TenantInfo.RequiredServiceResource(ServiceNames.Tenancy));
 
 			var httpMessageHandler = new HttpClientHandler
 			{
@@ -258,7 +258,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator
 				AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate
 			};
 
-			batch.AddExportedValue(results);
+			batch.AddExportedValue(userInfoProvider);
 			batch.AddExportedValue(e);
 			_container.Compose(batch);
 
@@ -267,7 +267,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator
 			ITenantInfoProvider tenantInfoProvider;
 			try
 			{ // components load before start-up code can execute, so we need to catch for exceptions on invalid tenant
-				if (results.User.TenantInfo.TenantId == "pelsavik")
+				if (userInfoProvider.User.TenantInfo.TenantId == "pelsavik")
 				{
 					// Only this tenant id uses the multi-tenant provider. Every other tenant uses
 					// the user's own tenant list.
@@ -281,7 +281,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator
 				{
 					tenantInfoProvider = new ClientManyTenantTenantInfoProvider(
 						productionStatus.IsProduction ? TenancyDeploymentEnvironment.Production : TenancyDeploymentEnvironment.Development,
-						results.User.Tenants,
+						userInfoProvider.User.Tenants,
 						httpMessageHandler);
 				}
 			}
@@ -289,7 +289,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator
 			{
 				// Any failure while building the provider signs the user out and restarts the app,
 				// and the rest of startup is skipped.
-				await results.LogoutAsync();
+				await userInfoProvider.LogoutAsync();
 				OnLogout(null, null);
 				return;
 			}
@@ -308,7 +308,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator
 			batch.AddExportedValue(arcFmServices);
 			_container.Compose(batch);
 
-			results.LoggedOut += OnLogout;
+			userInfoProvider.LoggedOut += OnLogout;
 
 			bool installIsValid;
 			try
@@ -316,9 +316,9 @@ namespace PelsaVik.ArcFMConnectivityEvaluator
 				await _validation;
 				installIsValid = ApplicationValidation.IsValid;
 			}
-			catch (Exception e1)
+			catch (Exception validationError)
 			{
-				Log.Error(e1.Message);
+				Log.Error(validationError.Message);
 				installIsValid = false;
 			}
 
@@ -337,7 +337,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator
 			moduleManager.Setup();
 
 			//starting up deep link handling
-			DeepLinkNamedPipeFactory.StartNamedPipe(IoC.Get<DeepLinkProcessorModule>(), "ArcFMConnectivityEvaluator");
+			DeepLinkNamedPipeFactory.StartNamedPipe(IoC.Get<DeepLinkProcessorModule>(), App.PipeName);
 
 			//start the main window
 			await StartUpMainView(e);

@@ -31,12 +31,12 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Modules
         private readonly IAppUpdate _appUpdate;
         private readonly INotificationService _notificationService;
         private readonly IEventAggregator _eventAggregator;
-        private readonly Lazy<AceMainViewModel> _solutionCenterView;
+        private readonly Lazy<AceMainViewModel> _aceMainViewModel;
         private readonly IAuthenticationSettingsStorage _authenticationSettingsStorage;
 
         [ImportingConstructor]
         public DeepLinkProcessorModule(
-            Lazy<AceMainViewModel> solutionCenterView,
+            Lazy<AceMainViewModel> aceMainViewModel,
             IDeepLinkProvider<DeepLinkArgs> deepLinkProvider,
             IAuthenticationSettingsStorage authenticationSettingsStorage,
             IAppUpdate appUpdate,
@@ -49,7 +49,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Modules
             _appUpdate = appUpdate;
             _notificationService = notificationService;
             _eventAggregator = eventAggregator;
-            _solutionCenterView = solutionCenterView;
+            _aceMainViewModel = aceMainViewModel;
             _authenticationSettingsStorage = authenticationSettingsStorage;
         }
 
@@ -83,7 +83,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Modules
                 }
 
                 // Reading Value creates the main view model if it does not exist yet.
-                if (_solutionCenterView.Value != null)
+                if (_aceMainViewModel.Value != null)
                 {
                     await NavigateToDeepLink(DeepLinkProvider.DeepLinkArgs);
                 }
@@ -136,7 +136,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Modules
         /// <param name="deepLinkArgs">Contains the DTO to send to the Solution App</param>
         private async Task NavigateToDeepLink(DeepLinkArgs deepLinkArgs)
         {
-            var aceMainViewModel = _solutionCenterView.Value;
+            var aceMainViewModel = _aceMainViewModel.Value;
 
             if (aceMainViewModel != null)
             {

@@ -10,6 +10,7 @@ using PelsaVik.Client.Auth;
 using PelsaVik.Client.Auth.Contracts;
 using PelsaVik.Client.Auth.Desktop;
 using PelsaVik.Services.Common;
+using PelsaVik.Services.Common.Extensions;
 using PelsaVik.Services.Common.SDK;
 using PelsaVik.Services.Tenancy.Contracts;
 using PelsaVik.Services.Tenancy.SDK;
@@ -73,7 +74,7 @@ public class ApiKeyUserInfoProvider : IUserInfoProvider
             // The authenticator needs the Auth0 domain and the Access API identifier, so the
             // tenant info must be fetched first.
             await _authenticationSettingsStorage.SetTenantInfo(tenantInfo);
-            var accessService = tenantInfo.ServiceResource("Access");
+            var accessService = tenantInfo.ServiceResource(ServiceResourceNames.Web.Access);
             _authenticator = new ClientCredentialsAuthenticator(_clientId, _clientSecret, accessService.Auth0ApiIdentifier, tenantInfo.Auth0Domain);
             await _authenticator.AuthenticateAsync();
             
@@ -124,7 +125,7 @@ public class ApiKeyUserInfoProvider : IUserInfoProvider
     {
         await _authenticator.AuthenticateAsync();
         // The token, renewed if it had expired, replaces the cached one before callers are told.
-        User!.TokenCache[User.TenantInfo.ServiceResource("Access").Auth0ApiIdentifier] = new TokenInfo
+        User!.TokenCache[User.TenantInfo.ServiceResource(ServiceResourceNames.Web.Access).Auth0ApiIdentifier] = new TokenInfo
         {
             AccessToken = _authenticator.Jwt.RawData,
             AccessTokenExpiration = _authenticator.Jwt.ValidTo

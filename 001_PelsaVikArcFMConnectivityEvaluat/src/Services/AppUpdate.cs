@@ -43,22 +43,19 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services
 
             // Only the production tenancy URI selects the "master" channel. Every other
             // environment gets "develop".
-            bool isApplicationInProductionOrDevEnvironment = ThreadingExtensions.Invoke(() => storage.GetTenancyServiceUri()) == "https://tenancy.platform.example";
+            bool isProductionTenancy = ThreadingExtensions.Invoke(() => storage.GetTenancyServiceUri()) == "https://tenancy.platform.example";
 
             try
             {
                 var tenantInfo = ThreadingExtensions.Invoke(() => storage.GetTenantInfoAsync());
-                var appUrl = tenantInfo.RequiredServiceResource("Apps").Url + @$"geo-connectivity-evaluator/{(isApplicationInProductionOrDevEnvironment ? "master" : "develop")}/";
-                var newUrl = appUrl;
-                return newUrl;
+                return tenantInfo.RequiredServiceResource("Apps").Url + @$"geo-connectivity-evaluator/{(isProductionTenancy ? "master" : "develop")}/";
             }
             catch
             {
                 // The production host has no suffix. Other environments add "-dev" to the host
                 // name.
-                var newUrl = $"https://apps-westus-01{(isApplicationInProductionOrDevEnvironment ? "" : "-dev")}" +
-                             $".platform.example/apps/geo-connectivity-evaluator/{(isApplicationInProductionOrDevEnvironment ? "master" : "develop")}/";
-                return newUrl;
+                return $"https://apps-westus-01{(isProductionTenancy ? "" : "-dev")}" +
+                       $".platform.example/apps/geo-connectivity-evaluator/{(isProductionTenancy ? "master" : "develop")}/";
             }
         }
     }

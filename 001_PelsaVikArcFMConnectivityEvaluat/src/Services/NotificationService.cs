@@ -30,9 +30,9 @@ public class NotificationService: NotificationServiceBase
         // The flag is set before the replay, so replayed messages are processed instead of being
         // queued again. Draining the queue also delivers a message queued during the replay.
         _applicationIsReady = true;
-        while (_pendingMessages.TryDequeue(out var valueTuple))
+        while (_pendingMessages.TryDequeue(out var pendingMessage))
         {
-            AddMessage(valueTuple.Item1, valueTuple.Item2);
+            AddMessage(pendingMessage.Item1, pendingMessage.Item2);
         }
     }
 

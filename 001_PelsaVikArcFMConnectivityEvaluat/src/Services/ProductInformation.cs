@@ -16,7 +16,7 @@ internal sealed class ProductInformation : IProductInformation
     internal static string? AppCopyrightInfo { get; private set; }
 
     
-    private const string Applicationame = "ArcFM Connectivity Evaluator";
+    private const string ProductName = "ArcFM Connectivity Evaluator";
     /// <summary>
     /// The displayed version is this fixed string, not the assembly version.
     /// </summary>
@@ -26,7 +26,7 @@ internal sealed class ProductInformation : IProductInformation
     public ProductInformation()
     {
         var entryAssembly = Assembly.GetEntryAssembly();
-        this.ApplicationName = Applicationame;
+        this.ApplicationName = ProductName;
         Version = MarketingVersion;
         CopyrightInformation = string.Format(CultureInfo.CurrentUICulture, Resources.Copyright_Information, GetCopyrightInfo(entryAssembly));
         SubTitle = string.Empty;

@@ -24,7 +24,7 @@ public class ServiceClients : IServiceClients
     /// <summary>
     /// Static, so one gate is shared by all instances.
     /// </summary>
-    private static SemaphoreSlim semaphoreSlim = new SemaphoreSlim(1,1);
+    private static SemaphoreSlim _connectionLock = new SemaphoreSlim(1,1);
     
     public IUserInfoProvider UserInfo { get; }
 
@@ -38,7 +38,7 @@ public class ServiceClients : IServiceClients
         var config = userInfoProvider.User!.TenantInfo.ServiceResource(KvStorageServiceName);
 
         // Production means the tenant's Tenancy service URL equals the production URI.
-        IsProduction = UserInfo.User.TenantInfo.RequiredServiceResource("Tenancy").Url == new Uri("https://tenancy.platform.example");
+        IsProduction = UserInfo.User.TenantInfo.RequiredServiceResource(ServiceNames.Tenancy).Url == new Uri("https://tenancy.platform.example");
 
         // The KvStorage client is created only when the tenant lists a KvStorage URL with
         // non-empty text.
@@ -56,19 +56,18 @@ public class ServiceClients : IServiceClients
         // requested on every call.
         if (_connection == null)
         {
-            await semaphoreSlim.WaitAsync();
+            await _connectionLock.WaitAsync();
             try
             {
                if(_connection == null)
                {
                    // A tenant without a storage service has no value to give.
-                   var keyValueResource = _kvStorage == null ? null : await _kvStorage.Kv.GetKeyOrNullAsync(ServiceBusKey).ConfigureAwait(false);
-                   _connection = keyValueResource;
+                   _connection = _kvStorage == null ? null : await _kvStorage.Kv.GetKeyOrNullAsync(ServiceBusKey).ConfigureAwait(false);
                }
             }
             finally
             {
-                semaphoreSlim.Release();
+                _connectionLock.Release();
             }
         }
         return _connection;
@@ -89,8 +88,7 @@ public class ServiceClients : IServiceClients
         // A null result is not cached, so a missing key is requested again on every call.
         if (_plugins == null)
         {
-            var keyValueResource = _kvStorage == null ? null : await _kvStorage.Kv.GetKeyOrNullAsync(PluginKey).ConfigureAwait(false);
-            _plugins = keyValueResource;
+            _plugins = _kvStorage == null ? null : await _kvStorage.Kv.GetKeyOrNullAsync(PluginKey).ConfigureAwait(false);
         }
         return _plugins;
     }
