@@ -19,7 +19,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
     [Export(typeof (IApplicationRequirements))]
     public class DHFC : BaseVisibilityManager, IApplicationRequirements 
     {
-        private readonly IServiceClients _client;
+        private readonly IServiceClients _serviceClients;
 
         private static readonly Uri ProdUpgradeUri = new Uri("https://releases.example/geo-dhfc/master/RELEASES");
         private static readonly Uri DevUpgradeUri = new Uri("https://releases.example/geo-dhfc/develop/RELEASES");
@@ -34,7 +34,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
         public IEnumerable<ServiceDetail> ServiceDetails =>
             new[]
             {
-                new ServiceDetail($"ArcFM Services ({string.Join(", ", ServiceNames.GetFailoverIps(UserInfoProvider))})", ApplicationNameAlias, UserInfoProvider.User.TenantInfo.RequiredServiceResource("Access").Url),
+                new ServiceDetail($"ArcFM Services ({string.Join(", ", ServiceNames.GetFailoverIps(UserInfoProvider))})", ApplicationNameAlias, UserInfoProvider.User.TenantInfo.RequiredServiceResource(ServiceResourceNames.Web.Access).Url),
             };
 
 
@@ -49,10 +49,10 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
         public Task Initialization => NotifyCompletion.Task;
 
         [ImportingConstructor]
-        public DHFC(IServiceClients client, IUserInfoProvider userInfoProvider)
+        public DHFC(IServiceClients serviceClients, IUserInfoProvider userInfoProvider)
             : base(userInfoProvider, new[] { "DHFC.Admin" }, new[] { "DHFC (OIDC)" })
         {
-            this._client = client;
+            this._serviceClients = serviceClients;
             // InitializeStorageUrl has no await, so OtherServices is complete when this
             // constructor returns. Exceptions fault Initialization.
             NotifyCompletion = NotifyTask.Create(InitializeStorageUrl);
@@ -64,12 +64,12 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
         /// </summary>
         private async Task InitializeStorageUrl()
         {
-            var tenancyUrl = _client.TenancyUrl;
+            var tenancyUrl = _serviceClients.TenancyUrl;
 
             Uri upgradeUrl;
             // Production picks the master release feed; every other environment gets the develop
             // feed.
-            if (_client.IsProduction)
+            if (_serviceClients.IsProduction)
             {
                 upgradeUrl = ProdUpgradeUri;
             }

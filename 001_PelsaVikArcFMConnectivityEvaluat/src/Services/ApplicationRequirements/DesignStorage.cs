@@ -45,7 +45,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
             // package check.
             this._serviceDetails = new List<ServiceDetail>
             {
-                new ServiceDetail($"ArcFM Services ({string.Join(", ", ServiceNames.GetFailoverIps(UserInfoProvider))})", ApplicationNameAlias, UserInfoProvider.User.TenantInfo.RequiredServiceResource("Access").Url)
+                new ServiceDetail($"ArcFM Services ({string.Join(", ", ServiceNames.GetFailoverIps(UserInfoProvider))})", ApplicationNameAlias, UserInfoProvider.User.TenantInfo.RequiredServiceResource(ServiceResourceNames.Web.Access).Url)
             };
 
             foreach (var uri in Constants.AppInsightsUrls)
@@ -56,10 +56,10 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
             // The returned collection is extended in place with the OpenID discovery document and
             // the connections endpoint. Both are added on top of whatever GetAuth0Urls yields for
             // this tenant.
-            var xUrls = ServiceNames.GetAuth0Urls(UserInfoProvider.User.TenantInfo, this);
-            xUrls.Add(new Uri("https://identity.example/.well-known/openid-configuration"));
-            xUrls.Add(new Uri("https://identity.example/public/api/YOUR_AUTH0_CLIENT_ID/connections"));
-            _otherServices.Add(new ServiceDetail(Resources.ServiceDisplayName_Auth0, ApplicationNameAlias, xUrls));
+            var auth0Urls = ServiceNames.GetAuth0Urls(UserInfoProvider.User.TenantInfo, this);
+            auth0Urls.Add(new Uri("https://identity.example/.well-known/openid-configuration"));
+            auth0Urls.Add(new Uri("https://identity.example/public/api/YOUR_AUTH0_CLIENT_ID/connections"));
+            _otherServices.Add(new ServiceDetail(Resources.ServiceDisplayName_Auth0, ApplicationNameAlias, auth0Urls));
             _otherServices.Add(new ServiceDetail(Resources.ServiceDisplayName_Tenancy, ApplicationNameAlias, _serviceClients.TenancyUrl));
         }
 

@@ -53,14 +53,14 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
         {
             this._serviceDetails = new List<ServiceDetail>
             {
-                new ServiceDetail($"ArcFM Services ({string.Join(", ", ServiceNames.GetFailoverIps(UserInfoProvider))})", ApplicationNameAlias, UserInfoProvider.User.TenantInfo.RequiredServiceResource("Access").Url)
+                new ServiceDetail($"ArcFM Services ({string.Join(", ", ServiceNames.GetFailoverIps(UserInfoProvider))})", ApplicationNameAlias, UserInfoProvider.User.TenantInfo.RequiredServiceResource(ServiceResourceNames.Web.Access).Url)
             };
 
             // Optional entry, listed only when the tenant has a DesignerStorage resource with a
             // URL.
-            var xSassStorageInfo = UserInfoProvider.User.TenantInfo.ServiceResource("DesignerStorage");
-            if (xSassStorageInfo?.Url != null)
-                this._serviceDetails.Add(new ServiceDetail("DesignerStorage", ApplicationNameAlias, xSassStorageInfo.Url));
+            var designerStorage = UserInfoProvider.User.TenantInfo.ServiceResource(ServiceNames.DesignerStorage);
+            if (designerStorage?.Url != null)
+                this._serviceDetails.Add(new ServiceDetail(ServiceNames.DesignerStorage, ApplicationNameAlias, designerStorage.Url));
 
             var tenancyUrl = _serviceClients.TenancyUrl;
 

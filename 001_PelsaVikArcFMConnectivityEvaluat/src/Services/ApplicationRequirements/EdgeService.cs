@@ -45,12 +45,12 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
         {
             _serviceDetails = new List<ServiceDetail>
             {
-                new ServiceDetail($"ArcFM Services ({string.Join(", ", ServiceNames.GetFailoverIps(UserInfoProvider))})", ApplicationNameAlias, UserInfoProvider.User.TenantInfo.RequiredServiceResource("Access").Url)
+                new ServiceDetail($"ArcFM Services ({string.Join(", ", ServiceNames.GetFailoverIps(UserInfoProvider))})", ApplicationNameAlias, UserInfoProvider.User.TenantInfo.RequiredServiceResource(ServiceResourceNames.Web.Access).Url)
             };
 
-            var xSassStorageInfo = UserInfoProvider.User.TenantInfo.ServiceResource("DesignerStorage");
-            if (xSassStorageInfo?.Url != null)
-                this._serviceDetails.Add(new ServiceDetail("DesignerStorage", ApplicationNameAlias, xSassStorageInfo.Url));
+            var designerStorage = UserInfoProvider.User.TenantInfo.ServiceResource(ServiceNames.DesignerStorage);
+            if (designerStorage?.Url != null)
+                this._serviceDetails.Add(new ServiceDetail(ServiceNames.DesignerStorage, ApplicationNameAlias, designerStorage.Url));
 
             var authDomain = new Uri(UserInfoProvider.User.TenantInfo.Auth0Domain);
             var tenancyUrl = _serviceClients.TenancyUrl;
@@ -68,7 +68,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
             try
             {
                 var connection = await _serviceClients.GetServiceBusConnectionStringAsync().ConfigureAwait(false);
-                string xUrl;
+                string connectionInfo;
                 // Reads the first child of the first child of the returned value. When any level
                 // is missing, no service-bus entry is added and the plain failure message is
                 // returned.
@@ -77,17 +77,17 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
                     var connectionString = connection.Value.First.First.ToString();
                     // If there is no ';', or it sits before index 11, Substring throws and the
                     // catch returns the formatted message.
-                    var endpointStartIndex = connectionString.IndexOf(";");
-                    var serverPath = connectionString.Substring(11, endpointStartIndex - 11);
+                    var endpointEndIndex = connectionString.IndexOf(";");
+                    var serverPath = connectionString.Substring(11, endpointEndIndex - 11);
                     var serviceBusUri = new Uri($"https{serverPath}");
                     _otherServices.Add(new ServiceDetail(Resources.ServiceDisplayName_ServiceBus, ApplicationNameAlias, serviceBusUri));
-                    xUrl = connectionString;
+                    connectionInfo = connectionString;
                 }
                 else
                 {
-                    xUrl = Resources.ServiceBus_RetrieveConnectionInfoFailed;
+                    connectionInfo = Resources.ServiceBus_RetrieveConnectionInfoFailed;
                 }
-                return xUrl;
+                return connectionInfo;
             }
             catch (Exception e)
             {

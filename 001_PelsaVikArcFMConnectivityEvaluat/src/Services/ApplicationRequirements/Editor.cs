@@ -53,7 +53,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
             #region Editor Upgrade Url
 
             Uri editorUpgradeUri;
-            Uri tpStorageUri;
+            Uri tilePackageStorageUri;
             Uri userAgentUpgradeUri;
 
             // The three feeds switch together, so production and development entries are never
@@ -61,13 +61,13 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
             if (_serviceClients.IsProduction)
             {
                 editorUpgradeUri = ProdUpgradeUri;
-                tpStorageUri = ProdTilePackageStorageUri;
+                tilePackageStorageUri = ProdTilePackageStorageUri;
                 userAgentUpgradeUri = ProdUserAgentUri;
             }
             else
             {
                 editorUpgradeUri = DevUpgradeUri;
-                tpStorageUri = DevTilePackageStorageUri;
+                tilePackageStorageUri = DevTilePackageStorageUri;
                 userAgentUpgradeUri = DevUserAgentUri;
             }
 
@@ -76,7 +76,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
             // Entries keep insertion order.
             _otherServices.Add(new ServiceDetail(Resources.Upgrade_Url, ApplicationNameAlias, editorUpgradeUri));
             _otherServices.Add(new ServiceDetail(Resources.ServiceDisplayName_UserAgent, ApplicationNameAlias, userAgentUpgradeUri));
-            _otherServices.Add(new ServiceDetail(Resources.TilePackageStorage_Url, ApplicationNameAlias, tpStorageUri));
+            _otherServices.Add(new ServiceDetail(Resources.TilePackageStorage_Url, ApplicationNameAlias, tilePackageStorageUri));
             _otherServices.Add(
                 new ServiceDetail(
                     Resources.ServiceDisplayName_Tenancy, 

@@ -68,19 +68,19 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
             var tenantUri = _serviceClients.TenancyUrl;
 
             // Built in a local and assigned once, so OtherServices is never a partial list.
-            var lst = new List<ServiceDetail>();
-            lst.Add(
+            var otherServices = new List<ServiceDetail>();
+            otherServices.Add(
                 new ServiceDetail(
                     Resources.ServiceDisplayName_Tenancy,
                     ApplicationNameAlias,
                     tenantUri));
-            lst.Add(
+            otherServices.Add(
                 new ServiceDetail(
                     Resources.ServiceDisplayName_Auth0,
                     ApplicationNameAlias,
                     ServiceNames.GetAuth0Urls(UserInfoProvider.User.TenantInfo, this)));
 
-            OtherServices = lst;
+            OtherServices = otherServices;
         }
     }
 }

@@ -77,25 +77,25 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
                 var filter = kvResource?.Value?.FirstOrDefault()?.FirstOrDefault();
                 if (filter != null)
                 {
-                    var val = kvResource.Value.First.First.ToString();
+                    var connectionString = kvResource.Value.First.First.ToString();
 
-                    var linkendpIndx = val.IndexOf(";");
-                    var ssubstring = val.Substring(11,
-                                        linkendpIndx - 11);
+                    var endpointEndIndex = connectionString.IndexOf(";");
+                    var serverPath = connectionString.Substring(11,
+                                        endpointEndIndex - 11);
 
-                    var sbusUrl = new Uri("https" + ssubstring);
+                    var serviceBusUri = new Uri("https" + serverPath);
 
                     _otherServices.Add(
                                     new ServiceDetail(
                                         Resources.ServiceDisplayName_ServiceBus,
                                         ApplicationNameAlias,
-                                        sbusUrl));
+                                        serviceBusUri));
 
                     // Published only on this path, after every entry, including the bus, is in
                     // place.
                     OtherServices = _otherServices;
 
-                    return val;
+                    return connectionString;
                 }
                 else
                 {

@@ -49,16 +49,16 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
         /// </summary>
         private async Task InitializeStorageUrl()
         {
-            #region Editor Upgrade Url
+            #region Upgrade Url
 
-            Uri editorUpgradeUri;
+            Uri upgradeUri;
             if (_serviceClients.IsProduction)
             {
-                editorUpgradeUri = ProdUpgradeUri;
+                upgradeUri = ProdUpgradeUri;
             }
             else
             {
-                editorUpgradeUri = DevUpgradeUri;
+                upgradeUri = DevUpgradeUri;
             }
 
             #endregion
@@ -68,7 +68,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
             var tenantUri = _serviceClients.TenancyUrl;
             
             // Here sign-in is listed before tenancy, because entries keep insertion order.
-            _otherServices.Add(new ServiceDetail(Resources.Upgrade_Url, ApplicationNameAlias, editorUpgradeUri));
+            _otherServices.Add(new ServiceDetail(Resources.Upgrade_Url, ApplicationNameAlias, upgradeUri));
             _otherServices.Add(
                     new ServiceDetail(
                         Resources.ServiceDisplayName_Auth0, 

@@ -50,17 +50,17 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
             var tenantAuthUri = new Uri(UserInfoProvider.User.TenantInfo.Auth0Domain);
             var tenantUri = _serviceClients.TenancyUrl;
 
-            Uri tpStorageUri;
+            Uri tilePackageStorageUri;
             if (_serviceClients.IsProduction)
             {
-                tpStorageUri = ProdTilePackageStorageUri;
+                tilePackageStorageUri = ProdTilePackageStorageUri;
             }
             else
             {
-                tpStorageUri = DevTilePackageStorageUri;
+                tilePackageStorageUri = DevTilePackageStorageUri;
             }
 
-                _otherServices.Add(new ServiceDetail(Resources.TilePackageStorage_Url, ApplicationNameAlias, tpStorageUri));
+                _otherServices.Add(new ServiceDetail(Resources.TilePackageStorage_Url, ApplicationNameAlias, tilePackageStorageUri));
             _otherServices.Add(
                     new ServiceDetail(
                         Resources.ServiceDisplayName_Tenancy, 

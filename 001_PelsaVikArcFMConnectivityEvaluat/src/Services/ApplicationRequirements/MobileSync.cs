@@ -38,7 +38,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
             {
                 return new[]
                 {
-                 new  ServiceDetail("ArcFM Services (" + string.Join(", ", ServiceNames.GetFailoverIps(UserInfoProvider)) + ")", ApplicationNameAlias, UserInfoProvider.User.TenantInfo.RequiredServiceResource("Access").Url)
+                 new  ServiceDetail("ArcFM Services (" + string.Join(", ", ServiceNames.GetFailoverIps(UserInfoProvider)) + ")", ApplicationNameAlias, UserInfoProvider.User.TenantInfo.RequiredServiceResource(ServiceResourceNames.Web.Access).Url)
                  };
             }
         }
@@ -59,10 +59,10 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
         {
             try
             {
-                var auth0 = new Uri(UserInfoProvider.User.TenantInfo.Auth0Domain);
+                var tenantAuthUri = new Uri(UserInfoProvider.User.TenantInfo.Auth0Domain);
                 var tenancyUrl = _serviceClients.TenancyUrl;
           
-                var serviceBusConnStrRaw = await _serviceClients.GetServiceBusConnectionStringAsync().ConfigureAwait(false);
+                var connection = await _serviceClients.GetServiceBusConnectionStringAsync().ConfigureAwait(false);
                 foreach (var appInsights in Constants.AppInsightsUrls)
                 {
                     _otherServices.Add(new ServiceDetail(Resources.ServiceDisplayName_ApplicationInsights, ApplicationNameAlias, new Uri(appInsights)));
@@ -73,18 +73,18 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
                 _otherServices.Add(new ServiceDetail(Resources.ServiceDisplayName_Auth0, ApplicationNameAlias, ServiceNames.GetAuth0Urls(UserInfoProvider.User.TenantInfo, this)));
                 // Only a non-null first token inside the first value counts as a connection
                 // string. Anything else returns the failure message.
-                if (serviceBusConnStrRaw?.Value?.FirstOrDefault()?.FirstOrDefault() != null)
+                if (connection?.Value?.FirstOrDefault()?.FirstOrDefault() != null)
                 {
-                    var serviceBusConnStr = serviceBusConnStrRaw.Value.First.First.ToString();
+                    var connectionString = connection.Value.First.First.ToString();
                
                     // This takes the text from index 11 up to the first ';' and puts "https" in
                     // front of it. With no ';' IndexOf gives -1, Substring throws, and the catch
                     // below reports it.
-                    var start = serviceBusConnStr.IndexOf(";");
-                    var sbUrlStr = serviceBusConnStr.Substring(11, start - 11);
-                    var sbUrl = new Uri("https" + sbUrlStr);
+                    var endpointEndIndex = connectionString.IndexOf(";");
+                    var serverPath = connectionString.Substring(11, endpointEndIndex - 11);
+                    var serviceBusUri = new Uri("https" + serverPath);
             
-                    _otherServices.Add(new ServiceDetail(Resources.ServiceDisplayName_ServiceBus, ApplicationNameAlias, sbUrl));
+                    _otherServices.Add(new ServiceDetail(Resources.ServiceDisplayName_ServiceBus, ApplicationNameAlias, serviceBusUri));
 
                     // OtherServices is assigned only here. After any failure it stays null, even
                     // though _otherServices may already hold entries.

@@ -40,7 +40,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
         {
             get
             {
-                return new[] { new ServiceDetail("ArcFM Services (" + string.Join(", ", ServiceNames.GetFailoverIps(UserInfoProvider)) + ")", ApplicationNameAlias, UserInfoProvider.User.TenantInfo.RequiredServiceResource("Access").Url) };
+                return new[] { new ServiceDetail("ArcFM Services (" + string.Join(", ", ServiceNames.GetFailoverIps(UserInfoProvider)) + ")", ApplicationNameAlias, UserInfoProvider.User.TenantInfo.RequiredServiceResource(ServiceResourceNames.Web.Access).Url) };
 
             }
         }
@@ -66,7 +66,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
 
         private async Task InitializeServices()
         {
-            var auth0 = new Uri(UserInfoProvider.User.TenantInfo.Auth0Domain);
+            var tenantAuthUri = new Uri(UserInfoProvider.User.TenantInfo.Auth0Domain);
             var services = new List<ServiceDetail>();
 
             Uri tilePackageStorageUri;
