@@ -80,9 +80,9 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services
             title.Font.Name = "Segoe UI Semibold";
             title.Font.Size = 14.0;
 
-            var st = _document.Styles.AddStyle(SubTitle, "Normal");
-            st.Font.Name = "Segoe UI Semibold";
-            st.Font.Size = 9.0;
+            var subTitle = _document.Styles.AddStyle(SubTitle, "Normal");
+            subTitle.Font.Name = "Segoe UI Semibold";
+            subTitle.Font.Size = 9.0;
 
             var reference = _document.Styles.AddStyle(Reference, "Normal");
             reference.ParagraphFormat.SpaceBefore = "5mm";

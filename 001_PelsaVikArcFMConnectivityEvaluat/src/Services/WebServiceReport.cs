@@ -33,7 +33,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services
         private Document _document;
         private TextFrame _titleFrame;
         private Table _table;
-        private Table _apiTable;
+        private Table _ipTable;
 
         #endregion Class Variables
 
@@ -97,14 +97,14 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services
             style.Font.Size = 9;
 
             // Heading1
-            var pageOneStyle = _document.Styles.AddStyle(Title, "Normal");
-            pageOneStyle.Font.Name = "Segoe UI Semibold";
-            pageOneStyle.Font.Size = 14;
+            var titleStyle = _document.Styles.AddStyle(Title, "Normal");
+            titleStyle.Font.Name = "Segoe UI Semibold";
+            titleStyle.Font.Size = 14;
 
             // Heading2
-            var pageTwoStyle = _document.Styles.AddStyle(SubTitle, "Normal");
-            pageTwoStyle.Font.Name = "Segoe UI Semibold";
-            pageTwoStyle.Font.Size = 9;
+            var subTitleStyle = _document.Styles.AddStyle(SubTitle, "Normal");
+            subTitleStyle.Font.Name = "Segoe UI Semibold";
+            subTitleStyle.Font.Size = 9;
 
             var referenceStyle = _document.Styles.AddStyle(Reference, "Normal");
             referenceStyle.ParagraphFormat.SpaceBefore = "5mm";
@@ -189,20 +189,20 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services
 
             if (createIPTable)
             {
-                _apiTable = section.AddTable();
-                _apiTable.Style = Table;
-                _apiTable.Borders.Color = TableBorder;
-                _apiTable.Borders.Width = 0.25;
-                _apiTable.Borders.Left.Width = 0.5;
-                _apiTable.Borders.Right.Width = 0.5;
-                _apiTable.Rows.LeftIndent = 0;
+                _ipTable = section.AddTable();
+                _ipTable.Style = Table;
+                _ipTable.Borders.Color = TableBorder;
+                _ipTable.Borders.Width = 0.25;
+                _ipTable.Borders.Left.Width = 0.5;
+                _ipTable.Borders.Right.Width = 0.5;
+                _ipTable.Rows.LeftIndent = 0;
 
-                _apiTable.AddColumn("0.30in");
-                _apiTable.AddColumn("2in");
-                _apiTable.AddColumn("5.75in");
-                _apiTable.AddColumn("2in");
+                _ipTable.AddColumn("0.30in");
+                _ipTable.AddColumn("2in");
+                _ipTable.AddColumn("5.75in");
+                _ipTable.AddColumn("2in");
 
-                var rowIP = _apiTable.AddRow();
+                var rowIP = _ipTable.AddRow();
                 // A heading row is repeated at the top of each page when the table breaks across
                 // pages. Cell 0 is the narrow row-number column and has no heading.
                 rowIP.HeadingFormat = true;
@@ -249,7 +249,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services
             var grouped = _testResults.GroupBy(p => p.TestResultStatus)
                 .OrderBy(p => p.Key);
 
-            var cntr = 1;
+            var rowNumber = 1;
             var ipCounter = 1;
             foreach (var group in grouped)
             {
@@ -259,7 +259,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services
                     {
                         var row = _table.AddRow();
 
-                        row.Cells[0].AddParagraph(cntr++.ToString());
+                        row.Cells[0].AddParagraph(rowNumber++.ToString());
                         row.Cells[1].AddParagraph(testResult.ServiceName).Format.Alignment = ParagraphAlignment.Left;
 
                         paragraph = row.Cells[2].AddParagraph();
@@ -295,18 +295,18 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services
         }
 
         /// <summary>
-        /// Needs _apiTable to have been created by CreatePage. Returns the next row number, so the
+        /// Needs _ipTable to have been created by CreatePage. Returns the next row number, so the
         /// caller must store the result to keep the numbering running.
         /// </summary>
-        private int AddIpRow(int i, ICloudServiceTest test)
+        private int AddIpRow(int rowNumber, ICloudServiceTest test)
         {
-            var row = _apiTable.AddRow();
-            row.Cells[0].AddParagraph(i++.ToString());
+            var row = _ipTable.AddRow();
+            row.Cells[0].AddParagraph(rowNumber++.ToString());
             row.Cells[1].AddParagraph(test.ServiceName).Format.Alignment = ParagraphAlignment.Left;
 
             var paragraph = row.Cells[2].AddParagraph();
             paragraph.Format.Alignment = ParagraphAlignment.Left;
-            paragraph.AddText(test.Service.IP.ToString());
+            paragraph.AddText(test.Service.IP);
 
             paragraph = row.Cells[3].AddParagraph(test.TestResultStatus.GetDisplayName());
             paragraph.Format.Alignment = ParagraphAlignment.Left;
@@ -321,7 +321,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services
                 paragraph.Format.Font.Color = TableGreen;
             }
 
-            return i;
+            return rowNumber;
         }
     }
 }
