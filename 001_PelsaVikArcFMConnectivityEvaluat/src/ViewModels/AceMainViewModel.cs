@@ -127,7 +127,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
         /// </summary>
         public async Task AppSelected(AppViewModel app, DeepLinkArgs deepLinkArgs)
         {
-            this.SelectedAppModel = new SelectedAppViewModel(this, app, (IUserInfoProvider)_userInfoProvider, _diagnosticLoggingHandlerFactory, this._connectivityEvaluators);
+            this.SelectedAppModel = new SelectedAppViewModel(this, app, _userInfoProvider, _diagnosticLoggingHandlerFactory, this._connectivityEvaluators);
             await this.SelectedAppModel.Initialize(deepLinkArgs);
             this.AppSelectionVisibility = Visibility.Hidden;
             this.AceMainVisibility = Visibility.Visible;

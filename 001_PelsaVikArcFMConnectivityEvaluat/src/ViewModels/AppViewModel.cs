@@ -29,11 +29,11 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
             base.OnViewLoaded(view);
    
 
-            var x = view as Views.AppView;
+            var appView = view as Views.AppView;
             // PathKey is a resource key, not a file path. The icon shows whichever resource has
             // that key and updates if that resource changes.
-            x.IconContent.SetResourceReference(System.Windows.Controls.ContentControl.ContentProperty, PathKey); 
-            x.InvalidateVisual();
+            appView.IconContent.SetResourceReference(System.Windows.Controls.ContentControl.ContentProperty, PathKey); 
+            appView.InvalidateVisual();
         }
 
         public string AppName

@@ -60,7 +60,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
         /// Created by Reset() and completed once, either by LoggedIn for single sign-on or by
         /// LoginWithNoUser.
         /// </summary>
-        private TaskCompletionSource<IUserInfoProvider> _tcs;
+        private TaskCompletionSource<IUserInfoProvider> _loginCompletion;
         private bool _showPluginProgress;
         private string _pluginProgressText;
         private string _additionalErrorText;
@@ -85,8 +85,9 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
 
             LoginViewModel = new LoginViewModel(authManager, authSettingsStorage);
             // This is a weak subscription, so LoginViewModel's event does not hold this instance
-            // alive. OnErrorsChanged relays its Error, OrganizationName and loading changes.
-            WeakEventManager<LoginViewModel, PropertyChangedEventArgs>.AddHandler(LoginViewModel, "PropertyChanged", OnErrorsChanged);
+            // alive. OnLoginViewModelPropertyChanged relays its Error, OrganizationName and loading
+            // changes.
+            WeakEventManager<LoginViewModel, PropertyChangedEventArgs>.AddHandler(LoginViewModel, "PropertyChanged", OnLoginViewModelPropertyChanged);
 
             var version = Assembly.GetEntryAssembly().GetName().Version;
             Version = $"{version.Major}.{version.Minor}.{version.Build}"; // don't include the revision number
@@ -204,7 +205,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
                 await _authSettingsStorage.SetTenantInfo(tenant);
 
                 // This requires a prior Reset().
-                _tcs.SetResult(new NoUserUserInfoProvider(tenant, _restarter));
+                _loginCompletion.SetResult(new NoUserUserInfoProvider(tenant, _restarter));
             }
             catch (Exception e)
             {
@@ -230,17 +231,17 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
         /// </summary>
         public Task<IUserInfoProvider> LoginAsync()
         {
-            if (_tcs == null)
+            if (_loginCompletion == null)
             {
                 throw new InvalidOperationException("Must call reset before awaiting the login.");
             }
 
-            return _tcs.Task;
+            return _loginCompletion.Task;
         }
 
         public void Reset()
         {
-            _tcs = new TaskCompletionSource<IUserInfoProvider>();
+            _loginCompletion = new TaskCompletionSource<IUserInfoProvider>();
             _performShutdown = true;
         }
 
@@ -261,7 +262,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
 
         private void LoggedIn(object sender, UserEventArgs e)
         {
-            _tcs.SetResult(e.UserInfoProvider);
+            _loginCompletion.SetResult(e.UserInfoProvider);
         }
 
         /// <summary>
@@ -331,7 +332,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
         /// unreachable one points to connectivity. With a tenant, the Auth0 domain is probed, and
         /// no extra text is shown when it answers.
         /// </summary>
-        private void OnErrorsChanged(object sender, PropertyChangedEventArgs e)
+        private void OnLoginViewModelPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName.Equals("Error"))
             {
@@ -404,7 +405,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
             };
             User.Auth0User.AdditionalClaims = new System.Collections.Generic.Dictionary<string, JToken>();
             // The role claim is stored under the standard WS-Federation role claim type.
-            User.Auth0User.AdditionalClaims["http://schemas.microsoft.com/ws/2008/06/identity/claims/role"] =
+            User.Auth0User.AdditionalClaims[System.Security.Claims.ClaimTypes.Role] =
                 new JArray("Any");
         }
 

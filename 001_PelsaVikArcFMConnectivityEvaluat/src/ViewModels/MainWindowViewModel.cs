@@ -32,8 +32,8 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
 
         private async Task ApplyPersistedTheme()
         {
-            var settingsClient = IoC.Get<IServiceClients>();
-            var theme = await settingsClient.GetTheme();
+            var serviceClients = IoC.Get<IServiceClients>();
+            var theme = await serviceClients.GetTheme();
             ThemingManager.ApplyTheme(theme?.Value?.ToObject<Theme>() ?? ThemingManager.Light);
         }
 

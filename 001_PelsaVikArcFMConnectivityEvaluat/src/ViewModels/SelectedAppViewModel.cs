@@ -158,25 +158,25 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels
         public async Task PreviousTab(IConnectivityEvaluator currentTab)
         {
             const int FirstTab = 1;
-            IConnectivityEvaluator nextTab;
+            IConnectivityEvaluator previousTab;
 
             // With the current tab at index 3, Items[2] is chosen. At index 0, tabIndex is -1 and
             // Items[1] is chosen. A tab not in Items gives -2, and null is activated.
             var tabIndex = Items.IndexOf(currentTab) - 1;
             if (tabIndex == -1 && Items.Count > FirstTab)
             {
-                nextTab = Items[FirstTab];
+                previousTab = Items[FirstTab];
             }
             else if (tabIndex > -1 && tabIndex < Items.Count - 1)
             {
-                nextTab = Items[tabIndex];
+                previousTab = Items[tabIndex];
             }
             else
             {
-                nextTab = null;
+                previousTab = null;
             }
 
-            await ActivateItemAsync(nextTab);
+            await ActivateItemAsync(previousTab);
         }
     }
 }

@@ -28,7 +28,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.Header
 
         [ImportingConstructor]
         public UpdatesIconViewModel(
-            [Import("Updates")] Lazy<IStage> stage,
+            [Import(Stages.UpdateStageViewModel.UpdateStageName)] Lazy<IStage> stage,
             IAppUpdate appUpdate)
         {
             _stage = stage;

@@ -40,7 +40,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.Header
             IAppUpdate appUpdate,
             IUserInfoProvider userInfoProvider,
             IServiceClients serviceClients,
-            [Import("About")] Lazy<IStage> stage, INotificationService notificationService)
+            [Import(Stages.AboutProductStageViewModel.AboutStageName)] Lazy<IStage> stage, INotificationService notificationService)
         {
             _appUpdate = appUpdate;
             _userInfoProvider = userInfoProvider;

@@ -22,15 +22,15 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.Stages
     public class AboutProductStageViewModel : StageViewModelBase
     {
         public const string AboutStageName = "About";
-        private readonly IProductInformation _productinfo;
-        private readonly IAppUpdate _appupdate;
+        private readonly IProductInformation _productInfo;
+        private readonly IAppUpdate _appUpdate;
         private readonly INotificationService _notificationService;
 
         [ImportingConstructor]
-        public AboutProductStageViewModel(IProductInformation productinfo, IAppUpdate appupdate, INotificationService notificationService)
+        public AboutProductStageViewModel(IProductInformation productInfo, IAppUpdate appUpdate, INotificationService notificationService)
         {
-            _productinfo = productinfo;
-            _appupdate = appupdate;
+            _productInfo = productInfo;
+            _appUpdate = appUpdate;
             _notificationService = notificationService;
             var assembly = Assembly.GetEntryAssembly();
             var version = assembly!.GetName().Version!;
@@ -39,11 +39,11 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.Stages
             OpenLogsCommand = new DelegateCommand(OpenLogs);
         }
 
-        public string CopyrightInformation => _productinfo.CopyrightInformation;
+        public string CopyrightInformation => _productInfo.CopyrightInformation;
 
         public string AssemblyVersion { get; }
 
-        public string Version => _productinfo.Version;
+        public string Version => _productInfo.Version;
 
         public string BuildVersion { get; }
 
@@ -85,7 +85,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.Stages
 
             try
             {
-                await _appupdate.CheckStatusAndUpdate();
+                await _appUpdate.CheckStatusAndUpdate();
             }
             catch(Exception ex)
             {           

@@ -60,19 +60,19 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.Tests
             }
             TestRunning = true;
 
-            var tasks = new List<Task<(bool testSucceeded, HttpStatusCode testresulthttpstatuscode, TestResultEnum testresult, string message)>>();
-            foreach (var u in ServiceUris)
+            var tasks = new List<Task<(bool testSucceeded, HttpStatusCode httpStatusCode, TestResultEnum testResult, string message)>>();
+            foreach (var uri in ServiceUris)
             {
-                var msg = new HttpRequestMessage { RequestUri = u, Method = HttpMethod.Get };
+                var request = new HttpRequestMessage { RequestUri = uri, Method = HttpMethod.Get };
 
                 // The Application Insights ingestion endpoint is probed by POSTing to its track
                 // path rather than by a plain GET.
-                if (u.ToString().IndexOf("https://dc.services.visualstudio.com", StringComparison.OrdinalIgnoreCase) >= 0)
+                if (uri.ToString().IndexOf("https://dc.services.visualstudio.com", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    msg = new HttpRequestMessage { RequestUri = new Uri($"{u}/v2/track"), Method = HttpMethod.Post };
+                    request = new HttpRequestMessage { RequestUri = new Uri($"{uri}/v2/track"), Method = HttpMethod.Post };
                 }
 
-                tasks.Add(SendRequest(msg, _cts.Token, _diagnosticLoggingHandlerFactory));
+                tasks.Add(SendRequest(request, _cts.Token, _diagnosticLoggingHandlerFactory));
             }
 
             try
@@ -94,14 +94,14 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.Tests
 
             // All tasks have finished by this point, so Result does not block.
             var results = tasks.Select(s => s.Result).ToList();
-            TestSucceeded = results.All(r => r.Item1);
+            TestSucceeded = results.All(r => r.testSucceeded);
             // A cancelled run stays Cancelled; otherwise the service fails when any of its addresses
             // fails and succeeds when all succeed (NotTested when it has none).
             TestResultStatus = new[] { TestResultEnum.Cancelled, TestResultEnum.Failed, TestResultEnum.Succeeded }
-                .FirstOrDefault(r => results.Any(f => f.Item3 == r));
+                .FirstOrDefault(r => results.Any(f => f.testResult == r));
 
             // Cancelled probes add empty lines.
-            Message = string.Join("\r\n", results.Select(s => s.Item4));
+            Message = string.Join("\r\n", results.Select(s => s.message));
 
             TestStatus = TestStatusEnum.Complete;
             TestRunning = false;
@@ -109,29 +109,29 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.Tests
             _testRunCompleted?.Invoke(this);
         }
 
-        private async Task<(bool testSucceeded, HttpStatusCode testresulthttpstatuscode, TestResultEnum testresult, string message)> SendRequest(HttpRequestMessage msg, CancellationToken cancellationToken, DiagnosticLoggingHandlerFactory diag)
+        private async Task<(bool testSucceeded, HttpStatusCode httpStatusCode, TestResultEnum testResult, string message)> SendRequest(HttpRequestMessage request, CancellationToken cancellationToken, DiagnosticLoggingHandlerFactory diagnosticLoggingHandlerFactory)
         {
-            HttpResponseMessage result = null;
+            HttpResponseMessage response = null;
             var httpClientHandler = new HttpClientHandler();
             // Redirects are not followed, so a redirect status is reported for the probed address
             // itself.
             httpClientHandler.AllowAutoRedirect = false;
-            using var client = new HttpClient(httpClientHandler.DecorateWith(diag.Create()));
+            using var client = new HttpClient(httpClientHandler.DecorateWith(diagnosticLoggingHandlerFactory.Create()));
 
-            client.BaseAddress = msg.RequestUri;
+            client.BaseAddress = request.RequestUri;
 
             try
             {
-                result = await client.SendAsync(msg, cancellationToken);
-                var httpStatusMessage = $"{(int)result.StatusCode} {result.ReasonPhrase}";
+                response = await client.SendAsync(request, cancellationToken);
+                var httpStatusMessage = $"{(int)response.StatusCode} {response.ReasonPhrase}";
 
-                if (result.IsSuccessStatusCode)
+                if (response.IsSuccessStatusCode)
                 {
-                    return (true, result.StatusCode, TestResultEnum.Succeeded, string.Format(Resources.WebService_Success_Format, httpStatusMessage));
+                    return (true, response.StatusCode, TestResultEnum.Succeeded, string.Format(Resources.WebService_Success_Format, httpStatusMessage));
                 }
                 else
                 {
-                    return (false, result.StatusCode, TestResultEnum.Failed, string.Format(Resources.WebService_Failed_Format, httpStatusMessage));
+                    return (false, response.StatusCode, TestResultEnum.Failed, string.Format(Resources.WebService_Failed_Format, httpStatusMessage));
                 }
             }
             catch (TaskCanceledException)
@@ -146,14 +146,14 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.Tests
                 }
                 else
                 {
-                    return (false, default, TestResultEnum.Failed, string.Format(Resources.Exception_TimeOut, msg.RequestUri));
+                    return (false, default, TestResultEnum.Failed, string.Format(Resources.Exception_TimeOut, request.RequestUri));
                 }
             }
             catch (Exception ex)
             {
                 // 599 marks a failure with no response, and the inner exception's message is
                 // preferred because it usually names the network cause.
-                return (false, result?.StatusCode ?? (HttpStatusCode)599, TestResultEnum.Failed, ex.InnerException?.Message ?? ex.Message);
+                return (false, response?.StatusCode ?? (HttpStatusCode)599, TestResultEnum.Failed, ex.InnerException?.Message ?? ex.Message);
             }
         }
 

@@ -36,7 +36,7 @@ public class TestServicesListViewModel : Conductor<TestServicesListViewModel>.Co
     private readonly DiagnosticLoggingHandlerFactory _diagnosticLoggingHandlerFactory;
     private bool _isVisible = true;
     private readonly BindableCollection<ServiceStatusViewModel> _tests;
-    private readonly BindableCollection<ServiceStatusViewModel> _appInsightsAndAuth0Tests;
+    private readonly BindableCollection<ServiceStatusViewModel> _untestedServices;
     readonly object _lock = new();
 
     private readonly ConcurrentDictionary<ICloudServiceTest, TestResultEnum> _testResultDictionary = [];
@@ -47,7 +47,7 @@ public class TestServicesListViewModel : Conductor<TestServicesListViewModel>.Co
     private int _numberOfTestsCompleted;
     private int _numberOfTests;
     private bool _anyTestFailed;
-    private double _perctangeOfTestsCompleted;
+    private double _percentageOfTestsCompleted;
 
     private CancellationTokenSource? _cts;
 
@@ -71,7 +71,7 @@ public class TestServicesListViewModel : Conductor<TestServicesListViewModel>.Co
 
         // This filter is the reverse of the one above, so these services are never run here. They
         // reach the report through the union in SaveTestReport.
-        _appInsightsAndAuth0Tests = new BindableCollection<ServiceStatusViewModel>(nonTestedServices
+        _untestedServices = new BindableCollection<ServiceStatusViewModel>(nonTestedServices
             .Where(s => s.Urls == null || !s.Urls.Any())
             .Select(t => new ServiceStatusViewModel(t, f =>
             {
@@ -148,8 +148,8 @@ public class TestServicesListViewModel : Conductor<TestServicesListViewModel>.Co
 
     public double PercentageOfTestsCompleted
     {
-        get => _perctangeOfTestsCompleted;
-        set => Set(ref _perctangeOfTestsCompleted, value);
+        get => _percentageOfTestsCompleted;
+        set => Set(ref _percentageOfTestsCompleted, value);
     }
 
     public bool AnyTestFailed
@@ -243,7 +243,7 @@ public class TestServicesListViewModel : Conductor<TestServicesListViewModel>.Co
         try
         {
             // The report lists both tested and untested services. Union drops duplicates.
-            var report = new WebServiceReport(_tests.Union(_appInsightsAndAuth0Tests), Header.Text!, _userInfoProvider);
+            var report = new WebServiceReport(_tests.Union(_untestedServices), Header.Text!, _userInfoProvider);
             var doc = report.CreateDocument();
             doc.UseCmykColor = true;
 
@@ -323,7 +323,7 @@ public class TestServicesListViewModel : Conductor<TestServicesListViewModel>.Co
         view.SortDescriptions.Add(new SortDescription
             { PropertyName = "ServiceName", Direction = ListSortDirection.Ascending });
         view.IsLiveSorting = true;
-        view!.GroupDescriptions.Add(new PropertyGroupDescription { PropertyName = "TestResultStatus" });
+        view.GroupDescriptions.Add(new PropertyGroupDescription { PropertyName = "TestResultStatus" });
         view.IsLiveGrouping = true;
         ((System.Collections.Specialized.INotifyCollectionChanged)view).CollectionChanged += (s, e) =>
         {
@@ -334,7 +334,7 @@ public class TestServicesListViewModel : Conductor<TestServicesListViewModel>.Co
                 view.MoveCurrentToNext();
             }
         };
-        return view!;
+        return view;
     }
 
 

@@ -49,7 +49,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
         private bool _sendTestMessageIsVisible;
         private bool _testServiceBusIsVisible;
         private bool _awaitingTestResults;
-        private CancellationTokenSource _tcs;
+        private CancellationTokenSource _testCancellation;
         private double _testPercentage;
         private bool _isTestSuccessful;
         private string _protocolName;
@@ -60,12 +60,12 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
         /// Static, so it is shared by every protocol view model. Only the check-and-cancel step in
         /// ProtocolClicked is serialized, and RunTest runs after the release.
         /// </summary>
-        private static SemaphoreSlim _semaphoreSlim = new SemaphoreSlim(1, 1);
+        private static SemaphoreSlim _clickLock = new SemaphoreSlim(1, 1);
         /// <summary>
         /// Set by PublishEvent just before publishing. TestCompleted blocks on it, so a received
         /// event cannot report success before the publish step has started.
         /// </summary>
-        private ManualResetEventSlim _mre;
+        private ManualResetEventSlim _publishStarted;
         private bool _isEnabled;
         private string _instructions;
         private readonly object _lock = new object();
@@ -204,9 +204,9 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
             TestCancelled = false;
             // Each run gets a fresh reset event and cancellation source, so a cancel or signal
             // from an earlier run does not carry over.
-            _mre = new ManualResetEventSlim(false);
+            _publishStarted = new ManualResetEventSlim(false);
             AwaitingTestResults = true;
-            _tcs = new CancellationTokenSource();
+            _testCancellation = new CancellationTokenSource();
 
             if(await SubscribeToServiceBus())
                 await PublishEvent();
@@ -271,16 +271,16 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
         {
             LogOutput(Resources.ServiceBus_SendTestResults);
             TestPercentage = 75;
-            _mre.Set();
+            _publishStarted.Set();
             var publishTask = _serviceBusProvider.PublishMessage<TestEvent>(
                 _userInfoProvider.User.TenantId,
                 new TestEvent($"Test message over {_protocol.ToString().ToUpper()}!")
                 {
                     WorkflowSessionId = Guid.NewGuid().ToString()
                 }, topicName: "JobServices");
-            // Shares _tcs with the cancel and success paths. Cancelling it ends this wait without
-            // reporting a failure.
-            var timeoutTask = Task.Delay(60000, _tcs.Token);
+            // Shares _testCancellation with the cancel and success paths. Cancelling it ends this
+            // wait without reporting a failure.
+            var timeoutTask = Task.Delay(60000, _testCancellation.Token);
             
             await Task.WhenAny(timeoutTask, publishTask);
 
@@ -305,9 +305,9 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
 
                 try
                 {
-                    // Waits up to 60 s for the event to come back. TestCompleted cancels _tcs on
-                    // success, which lands in the empty catch and ends quietly.
-                    await Task.Delay(60000, _tcs.Token);
+                    // Waits up to 60 s for the event to come back. TestCompleted cancels
+                    // _testCancellation on success, which lands in the empty catch and ends quietly.
+                    await Task.Delay(60000, _testCancellation.Token);
                     // Still awaiting after the full wait means no event arrived, so the run is
                     // reported as a receive failure.
                     if (AwaitingTestResults)
@@ -317,7 +317,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
                         IsTestSuccessful = false;
                         _testCompleted?.Invoke(this, IsTestSuccessful);
                         // A late event then finds the run ended and reports nothing.
-                        _tcs.Cancel();
+                        _testCancellation.Cancel();
                         await _serviceBusListener.Stop();
                     }
                 }
@@ -339,7 +339,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
             _testCompleted?.Invoke(this, IsTestSuccessful);
             // Cancelling stops the timeout and receive waits in PublishEvent, so the cancelled run
             // does not report failure afterwards.
-            _tcs?.Cancel();
+            _testCancellation?.Cancel();
             SendTestMessageIsVisible = false;
             TestServiceBusIsVisible = true;
             await _serviceBusListener.Stop();
@@ -347,13 +347,13 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
 
         private async Task TestCompleted()
         {
-            // If _tcs is already cancelled, Task.Run never runs the delegate, so an event arriving
-            // after a cancel or finish reports nothing.
+            // If _testCancellation is already cancelled, Task.Run never runs the delegate, so an
+            // event arriving after a cancel or finish reports nothing.
             await Task.Run(async () =>
             {
                 try
                 {
-                    _mre.Wait();
+                    _publishStarted.Wait();
                     LogOutput(string.Format(Resources.ServiceBus_Success_Format, _protocol.ToString().ToUpper()));
                     TestPercentage = 100;
                     // This is the only place that takes _lock. The state change, the callback and
@@ -363,7 +363,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
                         AwaitingTestResults = false;
                         IsTestSuccessful = true;
                         _testCompleted?.Invoke(this, IsTestSuccessful);
-                        _tcs.Cancel();
+                        _testCancellation.Cancel();
                     }
 
                     await _serviceBusListener.Stop();
@@ -379,7 +379,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
                     throw;
                 }
                 
-            }, _tcs.Token);
+            }, _testCancellation.Token);
         }
 
         public Task MessageReceived(TestMessageReceived message)
@@ -404,7 +404,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
 
         public async Task ProtocolClicked()
         {
-            await _semaphoreSlim.WaitAsync();
+            await _clickLock.WaitAsync();
             try
             {
                
@@ -419,7 +419,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServiceBus
             }
             finally
             {
-                _semaphoreSlim.Release();
+                _clickLock.Release();
             }
 
             await RunTest();

@@ -35,7 +35,7 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServicesList
         private const string DefaultFolderPath = ".\\Reports\\"; // Default output path for the generated reports
 
         // App Shell for events etc
-        private readonly AceMainViewModel _mainView;
+        private readonly AceMainViewModel _mainViewModel;
         // User information provider for retrieving user identity
         private readonly IUserInfoProvider _userInfoProvider;
         
@@ -58,9 +58,9 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServicesList
         // The header for the tab map
         public TextHeaderViewModel Header { get; } = new TextHeaderViewModel(Resources.AllServices_Header);
 
-        public ServicesListViewModel(AceMainViewModel mainView, IUserInfoProvider userInfoProvider)
+        public ServicesListViewModel(AceMainViewModel mainViewModel, IUserInfoProvider userInfoProvider)
         {
-            _mainView = mainView;
+            _mainViewModel = mainViewModel;
             _userInfoProvider = userInfoProvider;
             // The task starts here, before Services is built. Services wraps Items itself, so
             // items added later still show up through its change notifications.
@@ -76,21 +76,21 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServicesList
         {
             // Service details go in before other services. Each app's Requirements.Initialization
             // is awaited in turn, so one slow app holds back the rest.
-            Items.AddRange(await CreateServiceDetailsSummary(_mainView));
-            Items.AddRange(await CreateOtherServicesSummary(_mainView));
+            Items.AddRange(await CreateServiceDetailsSummary(_mainViewModel));
+            Items.AddRange(await CreateOtherServicesSummary(_mainViewModel));
         }
 
         /// <summary>
         /// This method aggregates services from the context.
         /// </summary>
-        public async Task<IEnumerable<ServiceDetail>> CreateServiceDetailsSummary(AceMainViewModel view)
+        public async Task<IEnumerable<ServiceDetail>> CreateServiceDetailsSummary(AceMainViewModel mainViewModel)
         {
             var services = new List<ServiceDetail>();
 
-            foreach (var viewApp in view.Apps)
+            foreach (var app in mainViewModel.Apps)
             {
-                await viewApp.Requirements.Initialization;
-                var requirementsServiceDetails = viewApp.Requirements.ServiceDetails;
+                await app.Requirements.Initialization;
+                var requirementsServiceDetails = app.Requirements.ServiceDetails;
                 services.AddRange(requirementsServiceDetails);
             }
 
@@ -100,10 +100,10 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.ServicesList
         /// <summary>
         /// This method aggregates services from the context.
         /// </summary>
-        public async Task<IEnumerable<ServiceDetail>> CreateOtherServicesSummary(AceMainViewModel view)
+        public async Task<IEnumerable<ServiceDetail>> CreateOtherServicesSummary(AceMainViewModel mainViewModel)
         {
             var result = new List<ServiceDetail>();
-            foreach (var app in view.Apps)
+            foreach (var app in mainViewModel.Apps)
             {
                 await app.Requirements.Initialization;
                 // Keeps only entries with at least one URL. A null Urls gives null, and null ==

@@ -128,10 +128,10 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.ViewModels.TestTabs.WebServices
 
         public void ScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
-            var elem = (ScrollViewer)sender;
+            var scrollViewer = (ScrollViewer)sender;
             // Delta is positive when the wheel turns away from the user, so subtracting it scrolls
             // up. One notch is usually 120.
-            elem.ScrollToVerticalOffset(elem.VerticalOffset - e.Delta);
+            scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset - e.Delta);
         }
 
         private IEnumerable<ServiceDetail> CreateServiceDetailsSummary(IApplicationRequirements requirements)
