@@ -74,8 +74,8 @@ namespace PelsaVik.ArcFMConnectivityEvaluator.Services.ApplicationRequirements
 
                 // Guards the First.First access below. A missing or empty value returns the
                 // failure message, and OtherServices stays null.
-                var filter = kvResource?.Value?.FirstOrDefault()?.FirstOrDefault();
-                if (filter != null)
+                var connectionStringToken = kvResource?.Value?.FirstOrDefault()?.FirstOrDefault();
+                if (connectionStringToken != null)
                 {
                     var connectionString = kvResource.Value.First.First.ToString();
 
