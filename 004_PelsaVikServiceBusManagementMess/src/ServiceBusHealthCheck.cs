@@ -224,7 +224,7 @@ public class ServiceBusHealthCheck : IDisposable {
             new CustomSubscriptionProvider(_serviceBusClientProvider, null, options => {
                 // Left-behind subscriptions are removed by the bus after 10 idle minutes.
                 options.AutoDeleteOnIdle = TimeSpan.FromMinutes(10);
-                options.UserMetadata =    "This is a temporary test subscription and can be deleted";
+                options.UserMetadata     = "This is a temporary test subscription and can be deleted";
             }));
                         
         var handler = new HealthTestHandler((receivedTenantId, testResult) => {
